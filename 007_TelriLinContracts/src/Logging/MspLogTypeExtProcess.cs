@@ -1,0 +1,10 @@
+namespace TelriLin.Contracts.Logging
+{
+    /// <summary>
+    /// Logging category marker for ExtProcess.
+    /// </summary>
+    public class MspLogTypeExtProcess : MspLogTypeBase
+    {
+        public MspLogTypeExtProcess() { }
+    }
+}

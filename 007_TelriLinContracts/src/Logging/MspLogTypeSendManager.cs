@@ -1,0 +1,10 @@
+namespace TelriLin.Contracts.Logging
+{
+    /// <summary>
+    /// Logging category marker for the send manager.
+    /// </summary>
+    public class MspLogTypeSendManager : MspLogTypeBase
+    {
+        public MspLogTypeSendManager() { }
+    }
+}

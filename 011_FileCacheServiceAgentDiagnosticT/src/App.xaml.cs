@@ -1,0 +1,11 @@
+namespace FileCacheServiceAgent.DiagnosticTool
+{
+    using System.Windows;
+
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

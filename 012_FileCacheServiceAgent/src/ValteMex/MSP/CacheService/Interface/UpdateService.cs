@@ -1,0 +1,8 @@
+using FileCacheServiceAgent.Interface;
+
+namespace ValteMex.MSP.CacheService.Interface
+{
+    public class UpdateService : FileCacheServiceAgent.Interface.UpdateService
+    {
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.ServiceProcess;
+using dradaria.agent.framework;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using dradaria.agent.ReactiveXMPPInterface;
+using System.Runtime.Remoting.Messaging;
+
+namespace dradaria.agent.ReactiveManagement
+{
+    public class ReactiveManagerXMPP
+    {
+        static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(AgentActionMessageHandler)));
+        /// <summary>
+        /// Init runs only once, when this instance is first created, so a failed setup is never
+        /// retried.
+        /// </summary>
+        public static readonly ReactiveManagerXMPP Instance = new ReactiveManagerXMPP();
+        IReqactiveXMPPInterface remotingObject;
+
+        private ReactiveManagerXMPP()
+        {
+            Init();
+        }
+        private void Init()
+        {
+            try
+            {
+                IpcClientChannel clientChannel = new IpcClientChannel("xmpp", null);
+                // Registering a channel whose name "xmpp" is already registered throws; the empty
+                // catch then leaves remotingObject null.
+                ChannelServices.RegisterChannel(clientChannel, true);
+                // GetObject only builds a proxy without contacting the service, so an absent
+                // service surfaces as an exception in XMPPSend.
+                remotingObject = (IReqactiveXMPPInterface)Activator.GetObject(typeof(IReqactiveXMPPInterface), "ipc://ReactiveManagerXMPPIpcChannel/RemotingObjectReactiveDll");
+            }
+            catch { }
+
+        }
+
+        public bool XMPPSend(AgentLog logger, Object obj)
+        {
+            bool bSuccess = true;
+
+            try
+            {
+                if (remotingObject != null)
+                {
+                    remotingObject.XMPPSend("dradaria.agent.ReactiveManagementDll.XMPPSend", obj);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (logger != null && logger.IsErrorEnabled)
+                    logger.ErrorFormat("XMPPSend: Exception: " + ex.Message);
+                bSuccess = false;
+            }
+
+            return bSuccess;
+        }
+    }
+}
