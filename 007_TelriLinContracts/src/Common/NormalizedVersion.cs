@@ -344,17 +344,17 @@ namespace TelriLin.Contracts.Common
         private static int Compare(NormalizedVersion version1, NormalizedVersion version2)
         {
             // A null sorts before any instance.
-            if (version1 == null && version2 == null)
+            if ((object)version1 == null && (object)version2 == null)
             {
                 return 0;
             }
 
-            if (version1 == null)
+            if ((object)version1 == null)
             {
                 return -1;
             }
 
-            if (version2 == null)
+            if ((object)version2 == null)
             {
                 return 1;
             }

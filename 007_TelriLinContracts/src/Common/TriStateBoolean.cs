@@ -7,6 +7,7 @@ namespace TelriLin.Contracts.Common
     {
         @false,
         @true,
-        auto
+        auto,
+        True = @true
     }
 }

@@ -8,5 +8,7 @@ namespace TelriLin.Contracts.ExtProcess
         NotStarted,
         Ok,
         Error,
+        Aborted,
+        Success = Ok,
     }
 }

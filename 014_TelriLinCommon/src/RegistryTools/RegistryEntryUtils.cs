@@ -297,13 +297,13 @@ namespace TelriLin.Common.RegistryTools
                 // RegistryValueKind.None.
                 case RegistryEntryDataType.None:
                 case RegistryEntryDataType.String:
-                case RegistryEntryDataType.ExpandString:
+                case RegistryEntryDataType.ExpandableString:
                     return typeof(string);
                 case RegistryEntryDataType.MultiString:
                     return typeof(string[]);
-                case RegistryEntryDataType.DWORD:
+                case RegistryEntryDataType.DWord:
                     return typeof(int);
-                case RegistryEntryDataType.QWORD:
+                case RegistryEntryDataType.QWord:
                     return typeof(long);
                 case RegistryEntryDataType.Binary:
                     return typeof(byte[]);
@@ -344,15 +344,15 @@ namespace TelriLin.Common.RegistryTools
             {
                 case RegistryEntryDataType.String:
                     return RegistryValueKind.String;
-                case RegistryEntryDataType.DWORD:
+                case RegistryEntryDataType.DWord:
                     return RegistryValueKind.DWord;
-                case RegistryEntryDataType.QWORD:
+                case RegistryEntryDataType.QWord:
                     return RegistryValueKind.QWord;
                 case RegistryEntryDataType.Binary:
                     return RegistryValueKind.Binary;
                 case RegistryEntryDataType.MultiString:
                     return RegistryValueKind.MultiString;
-                case RegistryEntryDataType.ExpandString:
+                case RegistryEntryDataType.ExpandableString:
                     return RegistryValueKind.ExpandString;
                 case RegistryEntryDataType.None:
                     return RegistryValueKind.None;

@@ -47,6 +47,12 @@ namespace TelriLin.Contracts.Common.Utility
         /// Dynamic data (Win9x ONLY)
         /// </summary>        
         HKEY_DYN_DATA = 0x80000006,
+
+        ClassesRoot = HKEY_CLASSES_ROOT,
+        CurrentUser = HKEY_CURRENT_USER,
+        LocalMachine = HKEY_LOCAL_MACHINE,
+        Users = HKEY_USERS,
+        CurrentConfig = HKEY_CURRENT_CONFIG,
     }
 
     /// <summary>

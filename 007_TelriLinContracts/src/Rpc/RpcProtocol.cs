@@ -1,0 +1,13 @@
+namespace TelriLin.Contracts.Rpc
+{
+    /// <summary>
+    /// Transport of the RPC server and client.
+    /// </summary>
+    public enum RpcProtocol
+    {
+        Pipes,
+        NETTcp,
+        Ncacn_ip_tcp,
+        Ncalrpc,
+    }
+}
