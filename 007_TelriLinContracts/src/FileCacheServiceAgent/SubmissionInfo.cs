@@ -37,7 +37,11 @@ namespace TelriLin.Contracts.FileCacheServiceAgent
             _language = language;
             _recache = recache;
             _isPatchFile = IsPatchFile;
+            // Set by the server channel sink of the call that submits it.
+            _clientIP = System.Runtime.Remoting.Messaging.CallContext.GetData("ClientIPAddress") as string;
         }
+
+        public string ClientIP { get { return _clientIP; } }
 
         public string UUID { get { return _uuid; } }
         public string URL { get { return _url; } }
