@@ -1,3 +1,4 @@
+using TelriLin.Contracts.Common.Utility;
 using TelriLin.Contracts.FileCacheServiceAgent;
 using TelriLin.Contracts.Logging;
 using Polly;
