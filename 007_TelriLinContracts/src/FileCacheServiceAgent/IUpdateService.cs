@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TelriLin.Contracts.FileCacheServiceAgent
 {
     /// <summary>
-    /// Update side of the File Cache Service Agent: submits files to cache and fetches cached files.
+    /// Client side of the File Cache Service Agent's update service.
     /// </summary>
     public interface IUpdateService
     {
@@ -13,9 +13,6 @@ namespace TelriLin.Contracts.FileCacheServiceAgent
         List<string> ListAllUpdates();
         Dictionary<string, string> DownloadInfo(string uuid);
         Dictionary<string, string> DownloadInfoByURL(string URL);
-        /// <summary>
-        /// Copies the cached file into the folder destination; destination becomes the file's full path.
-        /// </summary>
         DownloadStatus Download(string uuid, string location, string filename, long fileSize, string checksum, ref string destination);
         DownloadStatus Download(string uuid, string location, string filename, long fileSize, ref string destination);
     }
