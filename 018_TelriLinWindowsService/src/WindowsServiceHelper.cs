@@ -49,6 +49,10 @@ namespace TelriLin.WindowsService
       _logger.Debug("Enter >>> " + FullClassName + ".WaitForConsole(\"" + serviceThread.GetType().FullName + "\")");
       try
       {
+        // Without a console (input redirected) Mono's ReadKey returns at once instead of throwing
+        // as .NET does, so this takes the wait-without-console path below itself.
+        if (Console.IsInputRedirected)
+          throw new InvalidOperationException("No console to read keys from.");
         Console.WriteLine(@"Press ESC to stop the program." + "\n" + @"Press 'p' to start a poll for commands." + "\n");
         ConsoleKey consoleKey;
         do

@@ -8,12 +8,12 @@ namespace FileCacheServiceAgent.Update.Objects
 
         public string DetailsUrl { get; }
 
-        public CachedSharedComponent(string GUID, string Name, string SharedComponentID, string detailsUrl)
+        public CachedSharedComponent(string componentId, string friendlyName, string componentName, string relativeDetailsPath)
         {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.SharedComponentID = SharedComponentID;
-            DetailsUrl = detailsUrl;
+            GUID = componentId;
+            Name = friendlyName;
+            SharedComponentID = componentName;
+            DetailsUrl = relativeDetailsPath;
         }
     }
 }
