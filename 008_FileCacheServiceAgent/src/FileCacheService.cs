@@ -8,6 +8,7 @@ using System.Runtime.Remoting.Channels.Tcp;
 using FileCacheServiceAgent.Administration;
 using FileCacheServiceAgent.Interface;
 using FileCacheServiceAgent.Interface.Utilities;
+using FileCacheServiceAgent.Send;
 using FileCacheServiceAgent.Update;
 using TelriLin.Contracts.Logging;
 using TelriLin.Contracts.WindowsService;
@@ -64,6 +65,8 @@ namespace FileCacheServiceAgent
             AdministrationObserver.Attach(administrationManager);
             UpdateServiceObserver.AttachAdministrationObserver(administrationManager);
             UpdateServiceObserver.AttachUpdateObserver(updateManager);
+            SendManager.Instance().Start();
+            SendServiceObserver.AttachSendObserver(SendManager.Instance());
 
             string portName = ConfigurationManager.AppSettings["FileCacheServiceAgent.IpcPortName"] ?? "CacheService";
             var ipcChannel = new IpcServerChannel(portName, portName);
@@ -90,6 +93,7 @@ namespace FileCacheServiceAgent
             ChannelServices.UnregisterChannel(tcpChannel);
             ChannelServices.UnregisterChannel(ipcChannel);
             updateManager.Stop();
+            SendManager.Instance().Stop();
         }
     }
 }

@@ -12,20 +12,23 @@ namespace FileCacheServiceAgent.Tests
     /// <summary>
     /// Starts the service as the README does (mono FileCacheServiceAgent.exe debug) on the IPC port
     /// CacheService and TCP 15000, a second instance acting as the probe (IPC CacheServiceProbe, TCP
-    /// 15001), and python's http.server on 127.0.0.1:18301 serving WebRoot.
+    /// 15001), python's http.server on 127.0.0.1:18301 serving WebRoot and moto's server on
+    /// 127.0.0.1:18310 standing in for AWS SNS and SQS (AWS_ENDPOINT_URL points the service at it).
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
         public const string WebUrl = "http://127.0.0.1:18301/";
+        public const string AwsUrl = "http://127.0.0.1:18310";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "fcsa-tests-" + Guid.NewGuid().ToString("N"));
         public string WebRoot => Path.Combine(Root, "web");
         public string ServiceData => Path.Combine(Root, "service");
-        private readonly Process _service, _probe, _web;
+        private readonly Process _service, _probe, _web, _aws;
 
         public ServiceFixture()
         {
             Directory.CreateDirectory(WebRoot);
             _web = Start("python3", $"-m http.server 18301 --bind 127.0.0.1 --directory \"{WebRoot}\"", Root);
+            _aws = Start("python3", "-m moto.server -H 127.0.0.1 -p 18310", Root);
             _probe = StartService("probe", "CacheServiceProbe", 15001);
             _service = StartService("service", "CacheService", 15000);
             var updateService = new UpdateService(Log);
@@ -51,6 +54,8 @@ namespace FileCacheServiceAgent.Tests
                 $"<add key=\"FileCacheServiceAgent.IpcPortName\" value=\"{ipcPortName}\" />" +
                 $"<add key=\"FileCacheServiceAgent.TcpPort\" value=\"{tcpPort}\" />" +
                 "<add key=\"FileCacheServiceAgent.TcpBindTo\" value=\"127.0.0.1\" />" +
+                "<add key=\"FileCacheServiceAgent.SendRetryIntervalSeconds\" value=\"1\" />" +
+                "<add key=\"FileCacheServiceAgent.MaxSendAttempts\" value=\"3\" />" +
                 "</appSettings></configuration>");
             return Start("mono", "FileCacheServiceAgent.exe debug", bin);
         }
@@ -66,6 +71,7 @@ namespace FileCacheServiceAgent.Tests
                 RedirectStandardError = true,
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            startInfo.EnvironmentVariables["AWS_ENDPOINT_URL"] = AwsUrl;
             var process = Process.Start(startInfo);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
@@ -99,7 +105,7 @@ namespace FileCacheServiceAgent.Tests
 
         public void Dispose()
         {
-            foreach (Process process in new[] { _service, _probe, _web })
+            foreach (Process process in new[] { _service, _probe, _web, _aws })
             {
                 try
                 {

@@ -162,6 +162,7 @@ namespace TelriLin.Perun.PerunConfiguration
         private bool DownloadPerunMetadata(string perunMetadataUrl)
         {
             _logger.Info(ClassName + ".DownloadPerunMetadata => Downloading " + perunMetadataUrl + " to " + PerunMetadataFile + "...");
+            Directory.CreateDirectory(Path.GetDirectoryName(PerunMetadataFile));
             // Writes straight over the cached archive path, so a failed download may leave that
             // file changed.
             var downloadResult = _downloadUtility.DownloadByURL(perunMetadataUrl, PerunMetadataFile);
