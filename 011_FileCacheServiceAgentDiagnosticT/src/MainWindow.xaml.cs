@@ -15,6 +15,7 @@ using Microsoft.Win32;
 using System.Globalization;
 using System.Windows.Media;
 using System.Threading;
+using FileCacheServiceAgent.Interface;
 using FileCacheServiceAgent.Interface.Client;
 using TelriLin.Contracts.FileCacheServiceAgent;
 
@@ -128,6 +129,10 @@ namespace FileCacheServiceAgent.DiagnosticTool
 					this._adminReadOnly = false;
 					break;
 				}
+			}
+			if (this._adminReadOnly)
+			{
+				this.ReadOnlyAdministrator();
 			}
 		}
 
@@ -916,7 +921,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 				{
 					TelriLin.Contracts.FileCacheServiceAgent.IUpdateService updateService = new FileCacheServiceAgent.Interface.Client.UpdateService(
 						new TelriLin.Logging.MspLogT<TelriLin.Contracts.Logging.MspLogTypeFileCacheServiceAgent>());
-					updateService.Submit(submitInfo.UUID, submitInfo.URL, submitInfo.Recache, submitInfo.isPatchFile);
+					updateService.Submit(submitInfo.UUID, submitInfo.URL, submitInfo.Filename, submitInfo.Name, submitInfo.SizeNeededInBytes, submitInfo.Kbs, submitInfo.Version, submitInfo.Architecture, submitInfo.Language, submitInfo.Recache, submitInfo.isPatchFile);
 					submitted.Add(submitInfo);
 				}
 				catch (System.Exception error)
@@ -1765,7 +1770,10 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			try
 			{
 				TelriLin.Contracts.FileCacheServiceAgent.IAdministration administration = new FileCacheServiceAgent.Administration.Client.Administration();
-				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, proxyProbeVendor, out message);
+				// The probe settings, which this form does not show, are sent back as the service has
+				// them.
+				administration.GetConfiguration(out _, out _, out _, out _, out _, out _, out _, out string proxyCacheService, out bool canBypassProxyCacheService, out int bypassProxyCacheServiceTimeoutSeconds);
+				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, proxyProbeVendor, proxyCacheService, canBypassProxyCacheService, bypassProxyCacheServiceTimeoutSeconds, out message);
 			}
 			catch (System.Exception error)
 			{
