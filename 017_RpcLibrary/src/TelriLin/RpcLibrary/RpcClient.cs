@@ -28,8 +28,9 @@ namespace TelriLin.RpcLibrary
 			_logger.Debug($@"Enter >>> {FullClassName}..ctor(""{iid}"", ""{protocol}"", ""{server}"", ""{id}"")");
 			_logger.Info($@"Starting RPC Client [ IId = {iid}, Protocol = ""{protocol}"", Server = ""{server}"", Id = ""{id}""]");
 
-			// Every protocol other than Ncacn_ip_tcp maps to local RPC (ncalrpc).
-			var protSeq = protocol == RpcProtocol.Ncacn_ip_tcp ? RpcProtseq.ncacn_ip_tcp : RpcProtseq.ncalrpc;
+			// Pipes maps to named pipes (ncacn_np), as on the server; the rest, other than
+			// Ncacn_ip_tcp, map to local RPC (ncalrpc).
+			var protSeq = protocol == RpcProtocol.Ncacn_ip_tcp ? RpcProtseq.ncacn_ip_tcp : protocol == RpcProtocol.Pipes ? RpcProtseq.ncacn_np : RpcProtseq.ncalrpc;
 			_client = new RpcClientApi(iid, protSeq, server, id);
 
 			_logger.Debug($@"Exit  <<< {FullClassName}..ctor(""{iid}"", ""{protocol}"", ""{server}"", ""{id}"")");

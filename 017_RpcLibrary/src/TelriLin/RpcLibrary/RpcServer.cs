@@ -59,6 +59,11 @@ namespace TelriLin.RpcLibrary
 			_fileIoUtility = fileIoUtility;
 		}
 
+		public RpcServer(IMspLogT<MspLogTypeRpcServer> logger, IFileIoUtility fileIoUtility, WrapperQueue wrapperQueue)
+			: this(logger, fileIoUtility)
+		{
+		}
+
 		public void Init(RequestHandlerAgentConfiguration configuration)
 		{
 			Init(configuration, RpcAuthentication.RpcC_AuthnDefault);
@@ -101,6 +106,9 @@ namespace TelriLin.RpcLibrary
 					break;
 				case RpcProtocol.Ncalrpc:
 					_server.AddProtocol(RpcProtseq.ncalrpc, configuration.Id, configuration.MaxCalls, secureLocalRpc);
+					break;
+				case RpcProtocol.Pipes:
+					_server.AddProtocol(RpcProtseq.ncacn_np, configuration.Id, configuration.MaxCalls, secureLocalRpc);
 					break;
 				default:
 					throw new InvalidOperationException($"Uknown protocol {configuration.Protocol}");
