@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -97,6 +98,22 @@ namespace TelriLin.Interop.RpcLibrary
 
 			_stopping.Cancel();
 			_tcpListeners.ForEach(l => l.Stop());
+			foreach (var endpoint in _endpoints.Where(e => e.Key != RpcProtseq.ncacn_ip_tcp))
+			{
+				// A pipe listener sees the stop once a connection wakes it.
+				using (var wake = new NamedPipeClientStream(".", RpcWire.PipeName(endpoint.Key, endpoint.Value), PipeDirection.InOut))
+				{
+					try
+					{
+						wake.Connect(1000);
+					}
+					catch (Exception)
+					{
+						// The listener has already ended.
+					}
+				}
+			}
+
 			_listeners.ForEach(t => t.Join(StopWait));
 			_tcpListeners.Clear();
 			_listeners.Clear();
@@ -130,21 +147,38 @@ namespace TelriLin.Interop.RpcLibrary
 
 		private void ListenPipe(RpcProtseq protocol, string pipeName, CancellationToken stopping)
 		{
-			while (!stopping.IsCancellationRequested)
+			var pipe = NewPipe(pipeName);
+			while (true)
 			{
-				var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+				// The next instance is made before this one connects: the pipe stays open to
+				// clients only while one instance of it is not yet connected.
+				var next = NewPipe(pipeName);
 				try
 				{
-					pipe.WaitForConnectionAsync(stopping).Wait();
+					pipe.WaitForConnection();
 				}
-				catch (Exception)
+				catch (IOException)
 				{
 					pipe.Dispose();
-					return; // listening stopped
+					pipe = next;
+					continue; // the client left before the connection was made
+				}
+
+				if (stopping.IsCancellationRequested)
+				{
+					pipe.Dispose();
+					next.Dispose();
+					return;
 				}
 
 				StartCall(pipe, new RpcClientInfo(protocol, pipeName), pipe);
+				pipe = next;
 			}
+		}
+
+		private static NamedPipeServerStream NewPipe(string pipeName)
+		{
+			return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
 		}
 
 		private void StartCall(Stream stream, IRpcClientInfo client, IDisposable connection)
