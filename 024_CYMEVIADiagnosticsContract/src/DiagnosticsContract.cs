@@ -71,12 +71,10 @@ namespace CYMEVIA.Diagnostics.Contract
                : executionParameters.ZipFilePath;
             log.DebugFormat("Diagnostics will be generated to {0}, ignoring log files older than {1} days.", filePath, executionParameters.IgnoreFilesOlderThanDays);
 
+            // Set before the thread starts, so a very fast run's Finished is never overwritten.
+            progress.State = DiagnosticsState.Running;
             currentThread = new System.Threading.Thread(StartDiagnostics);
             currentThread.Start();
-
-            // Set after the thread starts, so a very fast run can already be Finished and then be
-            // overwritten back to Running.
-            progress.State = DiagnosticsState.Running;
 
             timer = new System.Timers.Timer(timerInterval);
             timer.AutoReset = true;
