@@ -16,6 +16,8 @@ using System.Configuration;
 using log4net;
 using log4net.Config;
 
+[assembly: XmlConfigurator(Watch = false)]
+
 namespace CYMEVIA.Diagnostics {
     /// <summary>
     /// Interaction logic for App.xaml

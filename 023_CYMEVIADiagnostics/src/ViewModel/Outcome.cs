@@ -242,6 +242,16 @@ namespace CYMEVIA.Diagnostics.ViewModel
             return string.Format("File size: {0} {1}", size, suffixes[suffix]);
         }
 
+        /// <summary>
+        /// Shows the size of the zip just written.
+        /// </summary>
+        internal void Refresh()
+        {
+            SizeInfo = File.Exists(_godViewModel.FileName) ? GetSizeInfo(new FileInfo(_godViewModel.FileName).Length) : null;
+            OnPropertyChanged("SizeInfo");
+            OnPropertyChanged("LocationInfo");
+        }
+
         private void ShowInFolder()
         {
             // The file name goes straight after "/select," so Explorer opens its folder with the
