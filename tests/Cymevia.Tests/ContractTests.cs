@@ -31,8 +31,8 @@ namespace Cymevia.Tests
             {
                 var options = contract.GetDataCollectionOptions();
 
-                Assert.Equal(new[] { "Orion Core", "Crash Dumps" }, options.Select(o => o.Name));
-                var logs = options[0].Tasks.Single(t => t.Name == "Orion Core Logs");
+                Assert.Equal(new[] { "Core", "Crash Dumps" }, options.Select(o => o.Name));
+                var logs = options[0].Tasks.Single(t => t.Name == "Core Logs");
                 Assert.True(logs.IsChecked);
                 Assert.Equal(new[] { "Log Files" }, logs.Categories);
             }
@@ -47,7 +47,7 @@ namespace Cymevia.Tests
                 var zipFile = engine.PathOf("out", "result.zip");
                 contract.RunDiagnostics(new ExecutionParameters
                 {
-                    ZipFilePath = zipFile, IgnoreFilesOlderThanDays = 5, IncludedGroups = new[] { "Orion Core" }.ToList()
+                    ZipFilePath = zipFile, IgnoreFilesOlderThanDays = 5, IncludedGroups = new[] { "Core" }.ToList()
                 });
                 WaitWhileRunning(contract.GetProgress());
 
@@ -55,9 +55,9 @@ namespace Cymevia.Tests
                 Assert.Equal(2, contract.GetProgress().CompletedTaskCount);
                 Assert.Equal(zipFile, contract.GetDiagnosticsResult());
                 var entries = EngineFolder.Entries(zipFile);
-                Assert.Contains("Orion Core/Orion Core Logs/new.log", entries);
-                Assert.Contains("Orion Core/Orion Core Configuration/CYMEVIA.Diagnostics.exe.config", entries);
-                Assert.DoesNotContain("Orion Core/Orion Core Logs/old.log", entries);
+                Assert.Contains("Core/Core Logs/new.log", entries);
+                Assert.Contains("Core/Core Configuration/CYMEVIA.Diagnostics.exe.config", entries);
+                Assert.DoesNotContain("Core/Core Logs/old.log", entries);
                 Assert.DoesNotContain(entries, e => e.StartsWith("Crash Dumps/"));
             }
         }

@@ -32,9 +32,9 @@ namespace Cymevia.Tests
                 configuration.ToggleTaskItemCommand.Execute(configuration.Categories.Single(c => c.Description == "Log Files"));
 
                 Assert.Equal("Included data (2 of 3 selected)", configuration.Summary);
-                var core = configuration.Groups.Single(g => g.Description == "Orion Core");
+                var core = configuration.Groups.Single(g => g.Description == "Core");
                 Assert.Null(core.ShouldExecute);
-                Assert.False(collector.Groups.SelectMany(g => g.Tasks).Single(t => t.Description == "Orion Core Logs").ShouldExecute);
+                Assert.False(collector.Groups.SelectMany(g => g.Tasks).Single(t => t.Description == "Core Logs").ShouldExecute);
 
                 // A mixed group is selected as a whole.
                 configuration.ToggleTaskItemCommand.Execute(core);
@@ -59,7 +59,7 @@ namespace Cymevia.Tests
 
                     Assert.Equal("Included data (2 of 3 selected)", second.Summary);
                     Assert.False(second.Groups.Single(g => g.Description == "Crash Dumps").ShouldExecute);
-                    Assert.True(second.Groups.Single(g => g.Description == "Orion Core").ShouldExecute);
+                    Assert.True(second.Groups.Single(g => g.Description == "Core").ShouldExecute);
                 }
             }
             finally
@@ -86,9 +86,9 @@ namespace Cymevia.Tests
                 Assert.Same(collector.Outcome, collector.CurrentPage);
                 Assert.StartsWith("File size: ", collector.Outcome.SizeInfo);
                 var entries = EngineFolder.Entries(collector.FileName);
-                Assert.Contains("Orion Core/Orion Core Logs/new.log", entries);
+                Assert.Contains("Core/Core Logs/new.log", entries);
                 Assert.Contains("Attachments/screen.png", entries);
-                Assert.DoesNotContain("Orion Core/Orion Core Logs/old.log", entries);
+                Assert.DoesNotContain("Core/Core Logs/old.log", entries);
                 Assert.DoesNotContain(entries, e => e.StartsWith("Crash Dumps/"));
                 using (var zip = ZipFile.OpenRead(collector.FileName))
                 using (var reader = new StreamReader(zip.GetEntry("Comments.txt").Open()))
