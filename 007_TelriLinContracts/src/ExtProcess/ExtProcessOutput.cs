@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json.Linq;
 
 namespace TelriLin.Contracts.ExtProcess
 {
@@ -10,12 +11,15 @@ namespace TelriLin.Contracts.ExtProcess
         }
 
         /// <summary>
-        /// Casts the untyped Data to T, so a mismatched type throws InvalidCastException.
+        /// Casts the untyped Data to T; a value that the JSON file gave another type (a number read
+        /// as Int64, an enum as its number) is converted to T.
         /// </summary>
         public ExtProcessOutput(ExtProcessOutput<object> objectOutput)
         {
             Result = objectOutput.Result;
-            Data = (T)objectOutput.Data;
+            Data = objectOutput.Data == null || objectOutput.Data is T
+                ? (T)objectOutput.Data
+                : JToken.FromObject(objectOutput.Data).ToObject<T>();
             Exception = objectOutput.Exception;
         }
 
