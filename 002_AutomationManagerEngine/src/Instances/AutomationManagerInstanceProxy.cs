@@ -216,6 +216,7 @@ namespace AutomationManager.Engine.Instances
                     },
                     _resultsStore, dataProvider).Perform();
 
+                executePolicyResponse.PolicyInstanceId = policyParameters.PolicyInstanceId;
                 executePolicyResponse.ExitCode = exitCode;
                     executePolicyResponse.ResultCode = ResultCodes.OK;
                 return executePolicyResponse;
@@ -293,6 +294,7 @@ namespace AutomationManager.Engine.Instances
             {
                 _log.InfoFormat("Terminating processes for policy instance ID: {0}", instanceId);
 
+                policyHandler?.StopPolicy(instanceId);
                 PolicyProcessKiller.KillProcesses(instanceId);
                 // Processes are killed before the record is removed so a running instance is not
                 // left without a store entry.

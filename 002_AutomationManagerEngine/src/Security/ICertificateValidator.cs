@@ -1,0 +1,8 @@
+namespace AutomationManager.Engine.Security
+{
+    public interface ICertificateValidator
+    {
+        bool Validate(string filePath);
+        bool ValidateAll(string directoryPath);
+    }
+}

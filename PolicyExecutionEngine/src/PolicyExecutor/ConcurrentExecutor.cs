@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using AutomationManager.Logging;
+using PolicyExecutionEngine;
+using PolicyExecutionEngine.PolicyExecutor;
+
+namespace PolicyExecutor
+{
+    /// <summary>
+    /// A queued policy run.
+    /// </summary>
+    public class Policy
+    {
+        public Guid PolicyID { get; set; }
+        public Guid PolicyInstanceID { get; set; }
+        public string Script { get; set; }
+        public string Parameters { get; set; }
+    }
+
+    public enum ExecutorState
+    {
+        Ready,
+        Busy,
+        Invalid
+    }
+
+    public delegate void ExecutorReadyHandler(ConcurrentExecutor sender);
+
+    /// <summary>
+    /// Runs policies on background threads, at most MaxJobs at a time. It is one per AppDomain;
+    /// OnReady is raised whenever a run ends.
+    /// </summary>
+    public class ConcurrentExecutor
+    {
+        private const string MODULE = "ConcurrentExecutor";
+        private readonly object _locker = new object();
+        private readonly HashSet<Guid> _running = new HashSet<Guid>();
+
+        private ConcurrentExecutor()
+        {
+        }
+
+        public static ConcurrentExecutor Instance { get; } = new ConcurrentExecutor();
+
+        public event ExecutorReadyHandler OnReady;
+
+        public int MaxJobs { get; set; } = 1;
+
+        public ExecutorState State
+        {
+            get
+            {
+                lock (_locker)
+                    return _running.Count < MaxJobs ? ExecutorState.Ready : ExecutorState.Busy;
+            }
+        }
+
+        public void Run(Policy policy, IResultsStore resultsStore)
+        {
+            lock (_locker)
+            {
+                if (_running.Count >= MaxJobs)
+                    throw new InvalidOperationException($"{MODULE}: {MaxJobs} jobs are running already.");
+                _running.Add(policy.PolicyInstanceID);
+            }
+
+            new Thread(() =>
+            {
+                try
+                {
+                    PolicyScript.RunAndRecord(resultsStore, policy.PolicyInstanceID, policy.Script, policy.Parameters);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, MODULE);
+                    resultsStore.AppendResults(policy.PolicyInstanceID, $"The policy could not be run: {ex.Message}");
+                }
+                finally
+                {
+                    lock (_locker)
+                        _running.Remove(policy.PolicyInstanceID);
+                    OnReady?.Invoke(this);
+                }
+            }) { IsBackground = true, Name = "Policy " + policy.PolicyInstanceID }.Start();
+        }
+
+        public void StopJob(Guid policyInstanceId)
+        {
+            PolicyProcessKiller.KillProcesses(policyInstanceId);
+        }
+
+        public void StopAllJobs()
+        {
+            List<Guid> running;
+            lock (_locker)
+                running = new List<Guid>(_running);
+            running.ForEach(PolicyProcessKiller.KillProcesses);
+        }
+    }
+
+    /// <summary>
+    /// Ends the PowerShell process of a policy run of this AppDomain.
+    /// </summary>
+    public static class PolicyProcessKiller
+    {
+        private static readonly ConcurrentDictionary<Guid, Process> Processes = new ConcurrentDictionary<Guid, Process>();
+
+        public static void Register(Guid policyInstanceId, Process process) => Processes[policyInstanceId] = process;
+
+        public static void Unregister(Guid policyInstanceId) => Processes.TryRemove(policyInstanceId, out _);
+
+        public static void KillProcesses(Guid policyInstanceId)
+        {
+            if (!Processes.TryGetValue(policyInstanceId, out var process))
+                return;
+            try
+            {
+                process.Kill();
+                Logger.Info($"Killed process {process.Id} of policy instance {policyInstanceId}", nameof(PolicyProcessKiller));
+            }
+            catch (InvalidOperationException)
+            {
+                // The process has ended already.
+            }
+        }
+    }
+
+    /// <summary>
+    /// Module-tagged messages into the engine's log.
+    /// </summary>
+    public static class Logger
+    {
+        private static readonly Log _log = new Log("PolicyExecutor");
+
+        public static void Info(string message, string module) => _log.Info($"{module}: {message}");
+
+        public static void Error(string message, string module) => _log.Error($"{module}: {message}");
+
+        public static void Error(Exception exception, string module) => _log.Error($"{module}: {exception.Message}", exception);
+    }
+}
