@@ -10,10 +10,9 @@ namespace AutomationManager.Tests
     {
         private static readonly string AmxPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AMX.exe");
 
-        static AmxTests()
+        public AmxTests()
         {
-            // Sets the data folder that AMX inherits.
-            GC.KeepAlive(TestEnvironment.DataFolder);
+            TestEnvironment.Prepare();
         }
 
         [Fact]

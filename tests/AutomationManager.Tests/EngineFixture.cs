@@ -22,6 +22,13 @@ namespace AutomationManager.Tests
             Environment.SetEnvironmentVariable("AUTOMATIONMANAGER_DATA", DataFolder);
         }
 
+        /// <summary>
+        /// Sets the data folder before the first log line picks its file; AMX inherits it.
+        /// </summary>
+        public static void Prepare()
+        {
+        }
+
         public static string PolicyServerConfig(string password = "policy-pass") =>
             Convert.ToBase64String(Encoding.ASCII.GetBytes(
                 $"client1|policy-user|{Convert.ToBase64String(Encoding.UTF8.GetBytes(password))}||http://127.0.0.1:18210|policies"));
@@ -54,6 +61,7 @@ namespace AutomationManager.Tests
 
         public EngineFixture()
         {
+            TestEnvironment.Prepare();
             Instance = new InstanceProvider().Create(new NormalizedVersion("1.0.0.0"), AppDomain.CurrentDomain.BaseDirectory);
             var response = Instance.Initialize(new AutomationManagerConfiguration
             {

@@ -119,6 +119,11 @@ namespace AutomationManager.Tests
 
     public class PolicyQueueTests
     {
+        public PolicyQueueTests()
+        {
+            TestEnvironment.Prepare();
+        }
+
         [Fact]
         public void Queue_HonoursConcurrencyLimit()
         {
