@@ -18,9 +18,12 @@ namespace dradaria.agent.module.snmp
     /// </summary>
     public class SnmpMonitor : NBaseModule
     {
-        private static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(SnmpMonitor)), null, null);
-
         private readonly Dictionary<int, GroupManagerV3Support> groups = new Dictionary<int, GroupManagerV3Support>();
+
+        public SnmpMonitor()
+        {
+            moduleName = "SnmpMonitoringModule.dll";
+        }
 
         public override DTOResponse Execute(DTORequest request)
         {

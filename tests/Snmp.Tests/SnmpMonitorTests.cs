@@ -1,0 +1,142 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
+using dradaria.agent.module.snmp;
+using Xunit;
+
+namespace Snmp.Tests
+{
+    /// <summary>The SNMP monitoring task of 026, run as the agent runs it, against snmpd.</summary>
+    public class SnmpMonitorTests
+    {
+        private static T_Data Run(SnmpMonitor task, int taskId, Hashtable parameters)
+        {
+            DTOResponse response = task.Execute(TaskRequest(taskId, parameters));
+            return response.Data.Single();
+        }
+
+        private static DTORequest TaskRequest(int taskId, Hashtable parameters)
+        {
+            return new DTORequest(taskId, parameters, null);
+        }
+
+        private static Hashtable Params(int port, params string[] keyValues)
+        {
+            var h = new Hashtable { { Keys.TARGET_URI, "127.0.0.1" }, { Keys.SNMP_VERSION, "2" }, { Keys.PORT, port.ToString() },
+                { Keys.SNMP_COMMUNITY, "public" }, { Keys.SNMP_TIMEOUT, "1000" }, { Keys.SNMP_RETRY, "0" } };
+            for (int i = 0; i < keyValues.Length; i += 2) h[keyValues[i]] = keyValues[i + 1];
+            return h;
+        }
+
+        private static string Cooked(T_Data data, string name)
+        {
+            Assert.Null(data.ErrorMessage);
+            return data.Cooked.Single(c => c.ScanDetail == name).CookedData;
+        }
+
+        [Fact]
+        public void Task_CooksScalarRecipeAndRegex()
+        {
+            T_Data data = Run(new SnmpMonitor(), 1, Params(161,
+                "Variable.uptime", "1.3.6.1.2.1.1.3.0", "Variable.descr", "1.3.6.1.2.1.1.1.0",
+                "Scandetail.1.ScandetailName", "UPTIME_S", "Scandetail.1.Recipe", "$uptime / 100", "Scandetail.1.Type", "UINT32",
+                "Scandetail.2.ScandetailName", "OS", "Scandetail.2.Recipe", "$descr", "Scandetail.2.Type", "STRING", "Scandetail.2.Regex.1", @"^(\w+) "));
+            Assert.Equal(1, data.TaskID);
+            Assert.True(ulong.Parse(Cooked(data, "UPTIME_S")) < 10 * 24 * 3600);
+            Assert.Equal("Linux", Cooked(data, "OS"));
+        }
+
+        [Fact]
+        public void Task_CounterDeltaNeedsTwoRuns_AndMapsAStatus()
+        {
+            var task = new SnmpMonitor();
+            Hashtable p = Params(161, "IndexOid", "1.3.6.1.2.1.2.2.1.2", "IndexValue", "lo",
+                "Variable.ifInOctets", "1.3.6.1.2.1.2.2.1.10", "Variable.status", "1.3.6.1.2.1.2.2.1.8",
+                "Scandetail.1.ScandetailName", "IN", "Scandetail.1.Recipe", "^ifInOctets", "Scandetail.1.Type", "COUNTER32",
+                "Scandetail.2.ScandetailName", "STATUS", "Scandetail.2.Recipe", "$status",
+                "Scandetail.2.Map.1", "1", "Scandetail.2.MapValue.1", "up", "Scandetail.2.Map.2", "2-7", "Scandetail.2.MapValue.2", "down");
+
+            T_Data first = Run(task, 2, p);
+            Assert.StartsWith("202 ", first.ErrorMessage);
+            Assert.Null(first.Cooked);
+
+            T_Data second = Run(task, 2, p);
+            Assert.True(ulong.Parse(Cooked(second, "IN")) < 1UL << 32);
+            Assert.Equal("up", Cooked(second, "STATUS"));
+        }
+
+        [Fact]
+        public void Task_PercentOfPhysicalMemoryUsed()
+        {
+            T_Data data = Run(new SnmpMonitor(), 3, Params(161, "IndexOid", "1.3.6.1.2.1.25.2.3.1.3", "IndexValue", "Physical memory",
+                "Variable.used", "1.3.6.1.2.1.25.2.3.1.6", "Variable.size", "1.3.6.1.2.1.25.2.3.1.5",
+                "Scandetail.1.ScandetailName", "RAM_USED", "Scandetail.1.Recipe", "( $used * 100 ) / $size", "Scandetail.1.Type", "PERCENT"));
+            int percent = int.Parse(Cooked(data, "RAM_USED"));
+            Assert.InRange(percent, 1, 100);
+        }
+
+        [Fact]
+        public void Task_BadParameters_GiveTheModulesErrorCode()
+        {
+            var task = new SnmpMonitor();
+            Assert.StartsWith("101 ", Run(task, 4, Params(161, "Scandetail.1.ScandetailName", "X", "Scandetail.1.Recipe", "$missing")).ErrorMessage);
+            Assert.StartsWith("101 ", Run(task, 5, Params(161, Keys.SNMP_RETRY, "many")).ErrorMessage);
+            Hashtable deltaOfText = Params(161, "Variable.descr", "1.3.6.1.2.1.1.1.0", "Scandetail.1.ScandetailName", "X", "Scandetail.1.Recipe", "^descr");
+            Assert.StartsWith("202 ", Run(task, 6, deltaOfText).ErrorMessage);
+            Assert.StartsWith("102 ", Run(task, 6, deltaOfText).ErrorMessage);
+        }
+
+        [Fact]
+        public void Task_SeesARebootWhenUptimeGoesBack()
+        {
+            const int port = 18561;
+            string dir = Path.Combine(Path.GetTempPath(), "snmp-tests-reboot");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "agentaddress udp:127.0.0.1:" + port + "\nrocommunity public 127.0.0.1\n");
+            var task = new SnmpMonitor();
+            Hashtable p = Params(port, "Variable.uptime", "1.3.6.1.2.1.1.3.0",
+                "Scandetail.1.ScandetailName", "UP", "Scandetail.1.Recipe", "^uptime", "Scandetail.1.Type", "TIMETICKS");
+            Process agent = StartAgent(dir);
+            try
+            {
+                Thread.Sleep(1500);
+                Assert.StartsWith("202 ", Run(task, 7, p).ErrorMessage);
+                Assert.Null(Run(task, 7, p).ErrorMessage);
+                StopAgent(agent);
+                agent = StartAgent(dir);
+                Assert.StartsWith("203 ", Run(task, 7, p).ErrorMessage);
+            }
+            finally
+            {
+                StopAgent(agent);
+            }
+        }
+
+        private static Process StartAgent(string dir)
+        {
+            var info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lf /dev/null -C -c " + Path.Combine(dir, "snmpd.conf"))
+            {
+                UseShellExecute = false
+            };
+            info.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = Path.Combine(dir, "persist");
+            Process agent = Process.Start(info);
+            var client = new dradaria.agent.module.snmp.v3support.SnmpClientV3Support(SnmpClientTests.Config("2", port: 18561));
+            for (int i = 0; i < 50; i++)
+            {
+                try { client.getSystemUptime(); return agent; }
+                catch (Exception) { Thread.Sleep(100); }
+            }
+            return agent;
+        }
+
+        private static void StopAgent(Process agent)
+        {
+            if (!agent.HasExited) { agent.Kill(); agent.WaitForExit(5000); }
+        }
+    }
+}
