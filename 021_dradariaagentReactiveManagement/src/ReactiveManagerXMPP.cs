@@ -27,10 +27,11 @@ namespace dradaria.agent.ReactiveManagement
         {
             try
             {
-                IpcClientChannel clientChannel = new IpcClientChannel("xmpp", null);
+                // The properties form of the constructor, which Mono also accepts.
+                IpcClientChannel clientChannel = new IpcClientChannel(new System.Collections.Hashtable { { "name", "xmpp" } }, null);
                 // Registering a channel whose name "xmpp" is already registered throws; the empty
-                // catch then leaves remotingObject null.
-                ChannelServices.RegisterChannel(clientChannel, true);
+                // catch then leaves remotingObject null. Mono's IPC channel cannot be secured.
+                ChannelServices.RegisterChannel(clientChannel, Type.GetType("Mono.Runtime") == null);
                 // GetObject only builds a proxy without contacting the service, so an absent
                 // service surfaces as an exception in XMPPSend.
                 remotingObject = (IReqactiveXMPPInterface)Activator.GetObject(typeof(IReqactiveXMPPInterface), "ipc://ReactiveManagerXMPPIpcChannel/RemotingObjectReactiveDll");

@@ -26,7 +26,6 @@ namespace dradaria.agent.framework
                 + (string.IsNullOrEmpty(taskId) ? "" : "[Task " + taskId + "] ");
         }
 
-        public bool IsTraceEnabled { get { return _log.Logger.IsEnabledFor(Level.Trace); } }
         public bool IsDebugEnabled { get { return _log.IsDebugEnabled; } }
         public bool IsInfoEnabled { get { return _log.IsInfoEnabled; } }
         public bool IsWarnEnabled { get { return _log.IsWarnEnabled; } }
@@ -50,7 +49,7 @@ namespace dradaria.agent.framework
 
         public void TraceFormat(string format, params object[] args)
         {
-            if (IsTraceEnabled)
+            if (_log.Logger.IsEnabledFor(Level.Trace))
                 _log.Logger.Log(typeof(AgentLog), Level.Trace, Format(format, args), null);
         }
 
@@ -58,8 +57,10 @@ namespace dradaria.agent.framework
         public void Debug(object message, Exception exception) { _log.Debug(Text(message), exception); }
         public void DebugFormat(string format, params object[] args) { if (IsDebugEnabled) _log.Debug(Format(format, args)); }
         public void Info(object message) { _log.Info(Text(message)); }
+        public void Info(object message, Exception exception) { _log.Info(Text(message), exception); }
         public void InfoFormat(string format, params object[] args) { if (IsInfoEnabled) _log.Info(Format(format, args)); }
         public void Warn(object message) { _log.Warn(Text(message)); }
+        public void Warn(object message, Exception exception) { _log.Warn(Text(message), exception); }
         public void WarnFormat(string format, params object[] args) { if (IsWarnEnabled) _log.Warn(Format(format, args)); }
         public void Error(object message) { _log.Error(Text(message)); }
         public void Error(object message, Exception exception) { _log.Error(Text(message), exception); }
