@@ -16,7 +16,8 @@ namespace AgentHost
     /// hands it the task and prints the result.
     ///   AgentHost.exe task.json        runs the task in its module
     ///   AgentHost.exe xmpp task.json   sends the task's parameters through ReactiveManagerXMPP
-    /// A task file: { "Module": "X.dll", "TaskID": 1, "TaskType": "...", "Parameters": {..}, "Thresholds": {"KEY": true} }.
+    ///   AgentHost.exe discovery task.json   scans the task's target as the discovery job does
+    /// A task file: { "Module": "X.dll", "TaskID": 1, "TaskType": "...", "Parameters": {..}, "Thresholds": {"KEY": true}, "Runs": 1 }.
     /// With a TaskType, the module's public static Execute(string taskType, Hashtable parameters)
     /// runs it; without, the module's NBaseModule class does.
     /// </summary>
@@ -27,6 +28,9 @@ namespace AgentHost
         public string TaskType { get; set; }
         public Dictionary<string, string> Parameters { get; set; } = new Dictionary<string, string>();
         public Dictionary<string, bool> Thresholds { get; set; } = new Dictionary<string, bool>();
+        /// <summary>How many times the module runs the task, IntervalSeconds apart.</summary>
+        public int Runs { get; set; } = 1;
+        public int IntervalSeconds { get; set; } = 5;
     }
 
     public static class Program
@@ -53,6 +57,9 @@ namespace AgentHost
                 return sent ? 0 : 1;
             }
 
+            if (args[0] == "discovery")
+                return Discovery.Run(parameters);
+
             string modulePath = Path.IsPathRooted(task.Module) ? task.Module : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, task.Module);
             Assembly module = Assembly.LoadFrom(modulePath);
             if (!string.IsNullOrEmpty(task.TaskType))
@@ -68,8 +75,13 @@ namespace AgentHost
             Type moduleType = module.GetExportedTypes().First(t => typeof(NBaseModule).IsAssignableFrom(t) && !t.IsAbstract);
             NBaseModule instance = (NBaseModule)Activator.CreateInstance(moduleType);
             Dictionary<string, ThresholdParams> thresholds = task.Thresholds.ToDictionary(t => t.Key, t => new ThresholdParams { Monitoringtypeon = t.Value });
-            DTOResponse response = instance.Execute(new DTORequest(task.TaskID, parameters, thresholds));
-            Console.Write(response.dumpToString2());
+            for (int run = 1; run <= task.Runs; run++)
+            {
+                if (run > 1)
+                    System.Threading.Thread.Sleep(task.IntervalSeconds * 1000);
+                DTOResponse response = instance.Execute(new DTORequest(task.TaskID, parameters, thresholds));
+                Console.Write(response.dumpToString2());
+            }
             return 0;
         }
     }
