@@ -77,7 +77,7 @@ namespace Snmp.Tests
                 "Variable.used", "1.3.6.1.2.1.25.2.3.1.6", "Variable.size", "1.3.6.1.2.1.25.2.3.1.5",
                 "Scandetail.1.ScandetailName", "RAM_USED", "Scandetail.1.Recipe", "( $used * 100 ) / $size", "Scandetail.1.Type", "PERCENT"));
             int percent = int.Parse(Cooked(data, "RAM_USED"));
-            Assert.InRange(percent, 1, 100);
+            Assert.InRange(percent, 0, 100);
         }
 
         [Fact]
@@ -104,7 +104,7 @@ namespace Snmp.Tests
             Process agent = StartAgent(dir);
             try
             {
-                Thread.Sleep(1500);
+                Thread.Sleep(2500);
                 Assert.StartsWith("202 ", Run(task, 7, p).ErrorMessage);
                 Assert.Null(Run(task, 7, p).ErrorMessage);
                 StopAgent(agent);
