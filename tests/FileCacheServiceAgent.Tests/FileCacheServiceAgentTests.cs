@@ -27,6 +27,12 @@ namespace FileCacheServiceAgent.Tests
             Configure(c => { c.ProxyCacheService = string.Empty; c.CanBypassProxyCacheService = true; });
         }
 
+        /// <summary>
+        /// The service's administration object itself, for the calls that the 010 client does not offer.
+        /// </summary>
+        private static FileCacheServiceAgent.Administration.Administration RemoteAdministration =>
+            (FileCacheServiceAgent.Administration.Administration)Activator.GetObject(typeof(FileCacheServiceAgent.Administration.Administration), "ipc://CacheService/Administration");
+
         private void Configure(Action<IFileCacheServiceAgentConfiguration> change)
         {
             IFileCacheServiceAgentConfiguration configuration = _administration.GetConfiguration();
@@ -168,9 +174,7 @@ namespace FileCacheServiceAgent.Tests
             _administration.GetStatistics(out _, out _, out _, out _, out _, out ulong failed, out _, out _, out _, out _, out _, out _, out _);
             Assert.True(failed >= 1);
 
-            var remoteAdministration = (FileCacheServiceAgent.Administration.Administration)Activator.GetObject(
-                typeof(FileCacheServiceAgent.Administration.Administration), "ipc://CacheService/Administration");
-            remoteAdministration.QueueFailedDownloads();
+            RemoteAdministration.QueueFailedDownloads();
             WaitFor(() => _updateService.DownloadInfo(uuid), "downloadAttempts", "2");
         }
 
@@ -221,6 +225,21 @@ namespace FileCacheServiceAgent.Tests
             info = _updateService.DownloadInfo(uuid);
             Assert.StartsWith(newLocation, info["cachedLocation"]);
             Assert.Equal(DownloadStatus.Success, Fetch(info, "update5.bin", info["checksum"], out _));
+        }
+
+        [Fact]
+        public void NeededFiles_SharedComponentFromTheSisServerIsCached()
+        {
+            Directory.CreateDirectory(Path.Combine(_fixture.WebRoot, "PatchManagement"));
+            File.WriteAllText(Path.Combine(_fixture.WebRoot, "PatchManagement", "cymevia.cfg"), "global configuration");
+            File.WriteAllText(Path.Combine(_fixture.WebRoot, "PatchManagement", "CymeviaConfiguration_details.json"),
+                "{\"name\":\"cymevia\",\"fileSize\":\"20\",\"uri\":\"/PatchManagement/cymevia.cfg\",\"version\":\"7\"}");
+            Configure(c => c.SisServerUrl = ServiceFixture.WebUrl);
+
+            RemoteAdministration.QueueNeededFileDownload();
+            Dictionary<string, string> info = WaitFor(() => _updateService.DownloadInfo("4E91ABA2-C0AC-411F-818C-F244403D3DA7"), "isupdatepresent", "true");
+            Assert.Equal("7", info["version"]);
+            Assert.Equal("global configuration", File.ReadAllText(info["cachedLocation"]));
         }
     }
 }

@@ -241,6 +241,8 @@ namespace FileCacheServiceAgent.Update
         /// </summary>
         public void QueueSharedComponents(string sisUrl)
         {
+            // SharedComponentClient keeps the details files there.
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelriLin", "FileCacheServiceAgent"));
             foreach (CachedSharedComponent component in Identifiers.Components)
             {
                 ComponentDetails details = new SharedComponentClient(_log, sisUrl, component.DetailsUrl).GetComponentDetails();
