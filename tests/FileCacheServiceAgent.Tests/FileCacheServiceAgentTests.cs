@@ -195,7 +195,15 @@ namespace FileCacheServiceAgent.Tests
         public void Probe_ServesTheFileThroughNUSClientPublic()
         {
             Configure(c => { c.ProxyCacheService = "127.0.0.1:15001@probe"; c.CanBypassProxyCacheService = false; });
-            Dictionary<string, string> info = Cache("update4.bin", 300 * 1024, out _, 120);
+            Dictionary<string, string> info;
+            try
+            {
+                info = Cache("update4.bin", 300 * 1024, out _, 120);
+            }
+            finally
+            {
+                Configure(c => { c.ProxyCacheService = string.Empty; c.CanBypassProxyCacheService = true; });
+            }
 
             var probe = new NUSClientPublic.UpdateService(IPAddress.Loopback, 15001, "probe");
             Assert.Equal("true", probe.DownloadInfo(info["uuid"])["isupdatepresent"]);
@@ -240,6 +248,18 @@ namespace FileCacheServiceAgent.Tests
             Dictionary<string, string> info = WaitFor(() => _updateService.DownloadInfo("4E91ABA2-C0AC-411F-818C-F244403D3DA7"), "isupdatepresent", "true");
             Assert.Equal("7", info["version"]);
             Assert.Equal("global configuration", File.ReadAllText(info["cachedLocation"]));
+        }
+
+        [Fact]
+        public void Submit_OfAFileChangedSinceCachingDownloadsItAgain()
+        {
+            Dictionary<string, string> info = Cache("update6.bin", 3000, out string url);
+            string file = Path.Combine(_fixture.WebRoot, "update6.bin");
+            File.WriteAllText(file, "new content");
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(1));
+
+            _updateService.Submit(info["uuid"], url, false, false);
+            WaitFor(() => _updateService.DownloadInfo(info["uuid"]), "checksum", Sha1(file));
         }
     }
 }

@@ -41,6 +41,7 @@ namespace FileCacheServiceAgent.Update
         private readonly Dictionary<string, DownloadInfo> _pending = new Dictionary<string, DownloadInfo>();
         private readonly Dictionary<string, DownloadInfo> _failed = new Dictionary<string, DownloadInfo>();
         private volatile bool _disableCachingInProgress;
+        private readonly HashSet<string> _changeChecks = new HashSet<string>();
 
         public static UpdateManager Instance() => _instance ?? (_instance = new UpdateManager());
 
@@ -141,7 +142,9 @@ namespace FileCacheServiceAgent.Update
             _log.Info($"{FullClassName}.Submit => uuid {s.UUID}, url {s.URL}, recache {s.Recache}, from {s.ClientIP ?? "local"}");
             lock (_lock)
             {
-                if (_pending.ContainsKey(s.UUID) || (_availableUpdates.ContainsKey(s.UUID) && !s.Recache))
+                if (_availableUpdates.TryGetValue(s.UUID, out UploadInfo cached) && !s.Recache)
+                    CheckForChange(s, cached);
+                if (_pending.ContainsKey(s.UUID) || (cached != null && !s.Recache))
                     return;
                 _failed.Remove(s.UUID);
                 _availableUpdates.Remove(s.UUID);
@@ -153,6 +156,30 @@ namespace FileCacheServiceAgent.Update
                 _pending[s.UUID] = di;
                 _downloadQueue.Add(di);
             }
+        }
+
+        /// <summary>
+        /// Submits the update again with recache when the file at its URL changed after it was
+        /// cached; the check runs in the background, one at a time per update.
+        /// </summary>
+        private void CheckForChange(SubmissionInfo s, UploadInfo cached)
+        {
+            if (!_changeChecks.Add(s.UUID))
+                return;
+            var update = new Objects.Update { Url = cached.URL, CachedDateTime = cached.CachedDateTime };
+            Task.Run(() =>
+            {
+                try
+                {
+                    if (Utility.Instance.FileHasChangedSinceLastDownload(update, _log))
+                        SubmissionQueue.Add(new SubmissionInfo(s.UUID, s.URL, s.Filename, s.Name, s.SizeNeededInBytes, s.KBs, s.Version, s.Architecture, s.Language, true, s.IsPatchFile));
+                }
+                finally
+                {
+                    lock (_lock)
+                        _changeChecks.Remove(s.UUID);
+                }
+            });
         }
 
         private void DownloadWorker(CancellationToken token)
