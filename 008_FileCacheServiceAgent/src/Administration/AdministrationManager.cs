@@ -5,6 +5,9 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using FileCacheServiceAgent.Update;
+using log4net;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using TelriLin.Contracts.FileCacheServiceAgent;
 using TelriLin.Contracts.Logging;
 using TelriLin.Logging;
@@ -61,6 +64,21 @@ namespace FileCacheServiceAgent.Administration
                 ProxyCacheService = string.Empty,
                 CanBypassProxyCacheService = true,
             };
+            ApplyLogLevel(_configuration.LogLevel);
+        }
+
+        /// <summary>
+        /// Sets the level of the service's log: 1 Error, 2 Warning, 3 Info, 4 Debug (the levels
+        /// that the diagnostic tool offers); other values leave it as it is.
+        /// </summary>
+        private static void ApplyLogLevel(int logLevel)
+        {
+            Level[] levels = { Level.Error, Level.Warn, Level.Info, Level.Debug };
+            if (logLevel < 1 || logLevel > levels.Length)
+                return;
+            var hierarchy = (Hierarchy)LogManager.GetRepository(typeof(MspLog).Assembly);
+            hierarchy.Root.Level = levels[logLevel - 1];
+            hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
         }
 
         private string ConfigurationFile => Path.Combine(DataLocation, ConfigurationFileName);
@@ -135,6 +153,7 @@ namespace FileCacheServiceAgent.Administration
                     }
                     SaveConfiguration(newConfiguration);
                     _configuration = newConfiguration;
+                    ApplyLogLevel(newConfiguration.LogLevel);
                 }
                 catch (Exception e)
                 {
@@ -177,6 +196,7 @@ namespace FileCacheServiceAgent.Administration
                     SaveConfiguration(newConfiguration);
                     _configuration = newConfiguration;
                 }
+                ApplyLogLevel(newConfiguration.LogLevel);
                 _setNewCacheLocation = true;
                 _setNewCacheLocationMessage = "Cache moved to " + newLocation;
             }
