@@ -92,16 +92,18 @@ namespace FileCacheServiceAgent.Update
         /// </summary>
         public void Stop()
         {
+            List<Thread> threads;
             lock (_lock)
             {
                 if (_cancel == null)
                     return;
                 _cancel.Cancel();
-                _threads.ForEach(t => t.Join(TimeSpan.FromMinutes(1)));
-                _threads.Clear();
                 _cancel = null;
-                _log.Info($"{FullClassName}.Stop => caching stopped");
+                threads = new List<Thread>(_threads);
+                _threads.Clear();
             }
+            threads.ForEach(t => t.Join(TimeSpan.FromMinutes(1)));
+            _log.Info($"{FullClassName}.Stop => caching stopped");
         }
 
         public void DisableCachingAsync()
