@@ -126,6 +126,28 @@ namespace PolicyExecutor
                 // The process has ended already.
             }
         }
+
+        /// <summary>
+        /// Ends every script runner process on the machine, those left by an earlier run of the
+        /// service included.
+        /// </summary>
+        public static void KillAllProcesses()
+        {
+            foreach (var name in new[] { "AutomationManager.ScriptRunner32", "AutomationManager.ScriptRunner64" })
+            {
+                foreach (var process in Process.GetProcessesByName(name))
+                {
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The process has ended already.
+                    }
+                }
+            }
+        }
     }
 
     /// <summary>

@@ -144,6 +144,9 @@ namespace AutomationManager.AgentService
                         _log.ErrorFormat($"Error when copying initial AM binaries.");
                         throw;
                     }
+
+                    // Recorded so that a later start with a newer service version deletes this one.
+                    new UpgradeConfigManager().SaveVersion(currentAssemblyVersion.ToString());
                 }
                 else
                 {
