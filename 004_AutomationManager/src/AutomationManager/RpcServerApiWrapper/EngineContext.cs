@@ -34,7 +34,7 @@ namespace AutomationManager.RpcServerApiWrapper
         /// </summary>
         internal IAutomationManagerInstance Instance { get; private set; }
 
-        public AutomationManagerConfiguration Configuration { get; private set; }
+        private AutomationManagerConfiguration Configuration { get; set; }
 
         /// <summary>
         /// The loaded version, or this wrapper's own version (the one the service deploys) when
