@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using AutomationManager.Logging;
 using PolicyExecutionEngine;
@@ -108,22 +109,58 @@ namespace PolicyExecutor
     {
         private static readonly ConcurrentDictionary<Guid, Process> Processes = new ConcurrentDictionary<Guid, Process>();
 
-        public static void Register(Guid policyInstanceId, Process process) => Processes[policyInstanceId] = process;
+        private static readonly ConcurrentDictionary<Guid, bool> StoppedBeforeStart = new ConcurrentDictionary<Guid, bool>();
+
+        /// <summary>
+        /// A policy stopped before its process started has that process ended at once.
+        /// </summary>
+        public static void Register(Guid policyInstanceId, Process process)
+        {
+            Processes[policyInstanceId] = process;
+            if (StoppedBeforeStart.TryRemove(policyInstanceId, out _))
+                KillProcesses(policyInstanceId);
+        }
 
         public static void Unregister(Guid policyInstanceId) => Processes.TryRemove(policyInstanceId, out _);
 
         public static void KillProcesses(Guid policyInstanceId)
         {
             if (!Processes.TryGetValue(policyInstanceId, out var process))
-                return;
+            {
+                StoppedBeforeStart[policyInstanceId] = true;
+                if (!Processes.TryGetValue(policyInstanceId, out process) || !StoppedBeforeStart.TryRemove(policyInstanceId, out _))
+                    return;
+            }
             try
             {
+                // The PowerShell dotnet tool's launcher runs PowerShell as its child process.
+                foreach (var childId in ChildProcessIds(process.Id))
+                {
+                    try { Process.GetProcessById(childId).Kill(); }
+                    catch (Exception) { /* ended already */ }
+                }
                 process.Kill();
                 Logger.Info($"Killed process {process.Id} of policy instance {policyInstanceId}", nameof(PolicyProcessKiller));
             }
             catch (InvalidOperationException)
             {
                 // The process has ended already.
+            }
+        }
+
+        private static IEnumerable<int> ChildProcessIds(int parentId)
+        {
+            if (!Directory.Exists("/proc"))
+                yield break;
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                string stat;
+                try { stat = File.ReadAllText(Path.Combine(dir, "stat")); }
+                catch (Exception) { continue; }
+                // pid (comm) state ppid ...
+                var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                if (fields.Length > 1 && fields[1] == parentId.ToString())
+                    yield return int.Parse(Path.GetFileName(dir));
             }
         }
 
