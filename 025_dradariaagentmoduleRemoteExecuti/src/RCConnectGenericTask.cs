@@ -26,7 +26,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
         // Registry paths
         private const string SSHRegKey = @"SOFTWARE\Branovik Technologies\OpenSshPack";
         private const string SSHWorkingDirKey = @"WorkingDir";
-        internal const string SSHProcessKey = @"SOFTWARE\Branovik Technologies\Windows Software Probe\Remote Control\";
+        internal const string SSHProcessKey = @"SOFTWARE\Branovik Technologies\Windows Software Probe\Remote Control";
 
         private string m_RemoteControlTaskId = "";
 

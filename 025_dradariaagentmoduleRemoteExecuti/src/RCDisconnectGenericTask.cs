@@ -94,7 +94,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 ShutDownTunnels shutDownAllTunnels =
                    new ShutDownTunnels(UIMessageExchange.shutDownAllUDPAndHTTPTunnels);
                 TunnelProperties tunnelProperties = new TunnelProperties();
-                tunnelProperties.RemoteControlTaskId = remoteControlTaskID.ToString();
+                tunnelProperties.RemoteControlTaskId = m_RemoteControlTaskId;
 
                 shutDownAllTunnels(tunnelProperties);
 

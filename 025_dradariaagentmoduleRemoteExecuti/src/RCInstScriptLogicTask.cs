@@ -20,6 +20,21 @@ namespace dradaria.agent.module.RemoteExecutionModule
         private ArrayList m_OptionVal;
 
         /// <summary>
+        /// Reads the script-logic options, given as OptionKey1/OptionVal1, OptionKey2/OptionVal2...
+        /// </summary>
+        protected override void ParseParameter(Hashtable taskParameter)
+        {
+            base.ParseParameter(taskParameter);
+            m_OptionKey = new ArrayList();
+            m_OptionVal = new ArrayList();
+            for (int i = 1; taskParameter.ContainsKey("OptionKey" + i); i++)
+            {
+                m_OptionKey.Add(taskParameter["OptionKey" + i]);
+                m_OptionVal.Add(taskParameter["OptionVal" + i] ?? "");
+            }
+        }
+
+        /// <summary>
         /// Overriding the DoBeforeLaunch() method of the base class.
         /// This method downloads the required files to launch the Instcript logic session
         /// the files are the rc platform package exe and autoconnect exe
