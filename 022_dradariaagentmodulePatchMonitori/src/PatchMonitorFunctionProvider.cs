@@ -200,20 +200,15 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 return errors;
 
             List<string> wuaErrors = new List<string>();
-            // Inside a character class the '|' is a literal, so the first pattern also matches a
-            // "[CYMEVIA00|]" prefix besides CYMEVIA002 and CYMEVIA005.
             List<string> wuaErrorCodeRegEx = new List<string>() {
-                    @"^\[CYMEVIA00[2|5]\]",
+                    @"^\[CYMEVIA00[25]\]",
                     @"^\[WUA\d{3}\]"};
 
             foreach (string codeRegEx in wuaErrorCodeRegEx)
             {
                 var regex = new Regex(codeRegEx);
-                // Only the first 8 characters are tested, which is exactly the length of a
-                // "[XXX000]" code; shorter strings are excluded up front because Substring(0, 8)
-                // would throw on them.
-                wuaErrors.AddRange(errors.Where(x => {
-                        return (x.Length >= 8) && regex.IsMatch(x.Substring(0, 8)); }));
+                // The patterns are anchored, so the whole string is tested.
+                wuaErrors.AddRange(errors.Where(x => regex.IsMatch(x)));
             }
 
             List<string> errList = new List<string>();
@@ -233,15 +228,12 @@ namespace dradaria.agent.module.PatchMonitoringModule
             {
                 IEnumerable<string> errorsAndWarnings = GetPatchDetectionErrorsAndWarnings();
 
-                // The '|' inside the brackets is literal here too, so this matches CYMEVIA001, CYMEVIA008
-                // and "[CYMEVIA00|]".
-                var regex = new Regex(@"^\[CYMEVIA00[1|8]\]");
+                var regex = new Regex(@"^\[CYMEVIA00[18]\]");
 
                 // The sequence is lazy and reads the stored errors when it is enumerated;
                 // GetPatchDetectionErrors enumerates it once for each item it checks, so results
                 // can shift if the stored errors change in the meantime.
-                return errorsAndWarnings.Where(x => {
-                        return (x.Length >= 8) && regex.IsMatch(x.Substring(0, 8)); });
+                return errorsAndWarnings.Where(x => regex.IsMatch(x));
             }
             else
                 return Enumerable.Empty<string>();

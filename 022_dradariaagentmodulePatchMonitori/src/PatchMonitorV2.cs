@@ -246,7 +246,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
             catch (Exception e)
             {
                 _logger.ErrorFormat("ExecuteImpl => Failed to retrieve task parameters. {0}", e);
-                return MisconfiguredRespose("102 " + e.Message);
+                return MisconfiguredRespose(request.TaskID, "102 " + e.Message);
             }
 
             // Keys are threshold names, and values say whether monitoring is turned on for them. A
@@ -536,10 +536,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
             return suppressionInProgress;
         }
 
-        private DTOResponse MisconfiguredRespose(string errorMessage)
+        private DTOResponse MisconfiguredRespose(int taskId, string errorMessage)
         {
             var res = new DTOResponse(
-                _params.TaskId.ToString(CultureInfo.InvariantCulture),
+                taskId.ToString(CultureInfo.InvariantCulture),
                 Utility.GetCurrentTimeString(),
                 errorMessage);
             

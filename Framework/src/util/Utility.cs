@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 
@@ -16,6 +18,36 @@ namespace dradaria.agent.framework.util
         public static string GetCurrentTimeString()
         {
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The agent's configuration folder: appSetting ConfigFolder, else config beside the
+        /// program.
+        /// </summary>
+        public static string GetConfigFolder()
+        {
+            return ConfigurationManager.AppSettings["ConfigFolder"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
+        }
+
+        /// <summary>
+        /// When the machine last started, local time.
+        /// </summary>
+        public static DateTime GetSystemStartupTime(IAgentLog logger)
+        {
+            try
+            {
+                // /proc/uptime on Linux; elsewhere the tick count (which wraps after 49 days).
+                double seconds = File.Exists("/proc/uptime")
+                    ? double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture)
+                    : Environment.TickCount / 1000.0;
+                return DateTime.Now.AddSeconds(-seconds);
+            }
+            catch (Exception e)
+            {
+                if (logger != null && logger.IsErrorEnabled)
+                    logger.Error("GetSystemStartupTime failed", e);
+                return DateTime.Now;
+            }
         }
 
         /// <summary>

@@ -214,12 +214,27 @@ namespace System.Management
 
         /// <summary>
         /// Win32_Service.ChangeStartMode: writes the new StartMode into the data file; returns
-        /// ReturnValue 0, or 21 (invalid parameter) for an unknown mode.
+        /// ReturnValue 0, or 21 (invalid parameter) for an unknown mode. StartService and
+        /// StopService write State (Running, Stopped); starting a disabled service returns 14.
         /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
             CheckMethod(methodName);
             var output = new ManagementBaseObject();
+            if (!string.Equals(methodName, "ChangeStartMode", StringComparison.OrdinalIgnoreCase))
+            {
+                bool start = string.Equals(methodName, "StartService", StringComparison.OrdinalIgnoreCase);
+                if (start && (string)_source.Attribute("StartMode") == "Disabled")
+                {
+                    output["ReturnValue"] = 14u;
+                    return output;
+                }
+                _source.SetAttributeValue("State", start ? "Running" : "Stopped");
+                Properties["State"] = start ? "Running" : "Stopped";
+                _source.Document.Save(WmiData.FilePath);
+                output["ReturnValue"] = 0u;
+                return output;
+            }
             object mode = null;
             inParameters?.Properties.TryGetValue("StartMode", out mode);
             if (!StartModes.TryGetValue(mode as string ?? "", out var startMode))
@@ -237,7 +252,7 @@ namespace System.Management
         private void CheckMethod(string methodName)
         {
             if (!string.Equals(ClassName, "Win32_Service", StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(methodName, "ChangeStartMode", StringComparison.OrdinalIgnoreCase))
+                || !new[] { "ChangeStartMode", "StartService", "StopService" }.Contains(methodName, StringComparer.OrdinalIgnoreCase))
                 throw new ManagementException(ManagementStatus.InvalidMethod, "Invalid method");
         }
     }
