@@ -1,15 +1,22 @@
 // Stand-in for the Windows Update Agent COM library (wuapi.dll, WUApiLib), which exists only on
-// Windows. It holds the members that the patch monitor's WindowsUpdate (Framework) calls and
-// answers them from a data file that stands for this machine's Windows Update state: the file
-// named by the environment variable WUAPI_UPDATES_FILE, else WUApiLib.updates.xml beside this
-// assembly.
+// Windows. It holds the members that the patch monitor's WindowsUpdate (Framework) and the file
+// cache diagnostic tool (011) call and answers them from a data file that stands for this
+// machine's Windows Update state: the file named by the environment variable WUAPI_UPDATES_FILE,
+// else WUApiLib.updates.xml beside this assembly.
 //
 //   <WindowsUpdate AgentVersion="7.9.9600.18970">
+//     <Service Id="..." Url="..." />
 //     <Update Id="..." Title="..." IsInstalled="false" ReleaseDate="2024-01-09"
-//             Category="Security Updates" CategoryId="0fa1201d-..." Supersedes="id1 id2" />
+//             Category="Security Updates" CategoryId="0fa1201d-..." Supersedes="id1 id2"
+//             Type="Software|Driver" MaxDownloadSize="1234">
+//       <KB>5001</KB>
+//       <Url>http://127.0.0.1:18300/file.cab</Url>
+//     </Update>
 //     <History UpdateId="..." Result="Failed|Succeeded" Date="2024-01-20T10:00:00Z" />
 //     <SearchError>0x8024402C</SearchError>   (optional: every search fails with this HRESULT)
 //   </WindowsUpdate>
+//
+// A software update's files are its bundled updates (one per Url), a driver's are its own.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,6 +36,42 @@ namespace WUApiLib
         orcSucceededWithErrors = 3,
         orcFailed = 4,
         orcAborted = 5
+    }
+
+    public enum ServerSelection
+    {
+        ssDefault = 0,
+        ssManagedServer = 1,
+        ssWindowsUpdate = 2,
+        ssOthers = 3
+    }
+
+    public enum UpdateType
+    {
+        utSoftware = 1,
+        utDriver = 2
+    }
+
+    public interface IUpdateService
+    {
+        string ServiceID { get; }
+        string ServiceUrl { get; }
+    }
+
+    public interface IUpdateServiceManager
+    {
+        IEnumerable<IUpdateService> Services { get; }
+    }
+
+    public interface IUpdateDownloadContent
+    {
+        string DownloadUrl { get; }
+    }
+
+    public interface IUpdateDownloadContentCollection
+    {
+        int Count { get; }
+        IUpdateDownloadContent this[int index] { get; }
     }
 
     public interface IUpdateIdentity
@@ -51,6 +94,11 @@ namespace WUApiLib
         DateTime LastDeploymentChangeTime { get; }
         IList<ICategory> Categories { get; }
         IList<string> SupersededUpdateIDs { get; }
+        UpdateType Type { get; }
+        decimal MaxDownloadSize { get; }
+        IEnumerable<string> KBArticleIDs { get; }
+        IUpdateDownloadContentCollection DownloadContents { get; }
+        UpdateCollection BundledUpdates { get; }
     }
 
     public interface IUpdateHistoryEntry
@@ -68,6 +116,8 @@ namespace WUApiLib
     public interface IUpdateSearcher
     {
         bool Online { get; set; }
+        string ServiceID { get; set; }
+        ServerSelection ServerSelection { get; set; }
 
         /// <summary>
         /// Criteria "IsInstalled=0" and "IsInstalled=1" select; anything else gives all updates.
@@ -100,9 +150,38 @@ namespace WUApiLib
 
     public class UpdateSessionClass
     {
+        public int UserLocale { get; set; }
+
         public IUpdateSearcher CreateUpdateSearcher()
         {
             return new Searcher(Data.Load());
+        }
+
+        public IUpdateServiceManager CreateUpdateServiceManager()
+        {
+            return new ServiceManager(Data.Load());
+        }
+
+        private class ServiceManager : IUpdateServiceManager
+        {
+            public ServiceManager(XElement data)
+            {
+                Services = data.Elements("Service")
+                    .Select(s => (IUpdateService)new Service { ServiceID = (string)s.Attribute("Id"), ServiceUrl = (string)s.Attribute("Url") }).ToList();
+            }
+
+            public IEnumerable<IUpdateService> Services { get; private set; }
+        }
+
+        private class Service : IUpdateService
+        {
+            public string ServiceID { get; set; }
+            public string ServiceUrl { get; set; }
+        }
+
+        private class DownloadContent : IUpdateDownloadContent
+        {
+            public string DownloadUrl { get; set; }
         }
 
         private class Searcher : IUpdateSearcher, ISearchResult
@@ -115,6 +194,8 @@ namespace WUApiLib
             }
 
             public bool Online { get; set; }
+            public string ServiceID { get; set; }
+            public ServerSelection ServerSelection { get; set; }
             public UpdateCollection Updates { get; private set; }
 
             public ISearchResult Search(string criteria)
@@ -156,10 +237,19 @@ namespace WUApiLib
             public string Type { get; set; }
         }
 
-        private class Update : IUpdate
+        private class Update : IUpdate, IUpdateDownloadContentCollection
         {
+            private readonly List<string> _urls;
+
             public Update(XElement u)
             {
+                Type = string.Equals((string)u.Attribute("Type"), "Driver", StringComparison.OrdinalIgnoreCase) ? UpdateType.utDriver : UpdateType.utSoftware;
+                MaxDownloadSize = (decimal?)u.Attribute("MaxDownloadSize") ?? 0;
+                KBArticleIDs = u.Elements("KB").Select(k => k.Value).ToList();
+                _urls = u.Elements("Url").Select(k => k.Value).ToList();
+                BundledUpdates = new UpdateCollection(Type == UpdateType.utDriver ? new IUpdate[0]
+                    : _urls.Select(url => (IUpdate)new Update(new XElement("Update", new XAttribute("Id", Guid.NewGuid()),
+                        new XAttribute("Title", (string)u.Attribute("Title") ?? ""), new XAttribute("Type", "Driver"), new XElement("Url", url)))));
                 Identity = new Identity { UpdateID = (string)u.Attribute("Id") };
                 Title = (string)u.Attribute("Title");
                 IsInstalled = (bool?)u.Attribute("IsInstalled") ?? false;
@@ -177,6 +267,13 @@ namespace WUApiLib
             public DateTime LastDeploymentChangeTime { get; private set; }
             public IList<ICategory> Categories { get; private set; }
             public IList<string> SupersededUpdateIDs { get; private set; }
+            public UpdateType Type { get; private set; }
+            public decimal MaxDownloadSize { get; private set; }
+            public IEnumerable<string> KBArticleIDs { get; private set; }
+            public IUpdateDownloadContentCollection DownloadContents { get { return this; } }
+            public UpdateCollection BundledUpdates { get; private set; }
+            public int Count { get { return _urls.Count; } }
+            public IUpdateDownloadContent this[int index] { get { return new DownloadContent { DownloadUrl = _urls[index] }; } }
         }
 
         private class History : IUpdateHistoryEntry
