@@ -210,14 +210,20 @@ namespace CYMEVIA.Diagnostics.Contract
 
       private void Dispose(bool disposing)
       {
-         // domain is cleared after unloading, so a second call does nothing.
-         if (disposing && domain != null)
+         // domain is cleared after unloading, so a second call does nothing; the lock makes a
+         // caller's Dispose wait for the watchdog's unload after a timeout.
+         lock (disposeLock)
          {
-            resolver?.UnregisterResolver();
-            AppDomain.Unload(domain);
-            domain = null;
+            if (disposing && domain != null)
+            {
+               resolver?.UnregisterResolver();
+               AppDomain.Unload(domain);
+               domain = null;
+            }
          }
       }
+
+      private readonly object disposeLock = new object();
 
       private static string CreateRandomFilePath()
       {
