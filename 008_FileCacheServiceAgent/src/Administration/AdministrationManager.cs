@@ -208,7 +208,8 @@ namespace FileCacheServiceAgent.Administration
             }
             finally
             {
-                UpdateManager.Instance().Start();
+                if (IsCachingEnabled())
+                    UpdateManager.Instance().Start();
                 _relocationInProgress = false;
             }
             ApplyCacheSize();
