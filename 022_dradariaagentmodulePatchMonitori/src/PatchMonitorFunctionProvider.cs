@@ -200,8 +200,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 return errors;
 
             List<string> wuaErrors = new List<string>();
+            // Inside a character class the '|' is a literal, so the first pattern also matches a
+            // "[CYMEVIA00|]" prefix besides CYMEVIA002 and CYMEVIA005.
             List<string> wuaErrorCodeRegEx = new List<string>() {
-                    @"^\[CYMEVIA00[25]\]",
+                    @"^\[CYMEVIA00[2|5]\]",
                     @"^\[WUA\d{3}\]"};
 
             foreach (string codeRegEx in wuaErrorCodeRegEx)
@@ -228,7 +230,9 @@ namespace dradaria.agent.module.PatchMonitoringModule
             {
                 IEnumerable<string> errorsAndWarnings = GetPatchDetectionErrorsAndWarnings();
 
-                var regex = new Regex(@"^\[CYMEVIA00[18]\]");
+                // The '|' inside the brackets is literal here too, so this matches CYMEVIA001, CYMEVIA008
+                // and "[CYMEVIA00|]".
+                var regex = new Regex(@"^\[CYMEVIA00[1|8]\]");
 
                 // The sequence is lazy and reads the stored errors when it is enumerated;
                 // GetPatchDetectionErrors enumerates it once for each item it checks, so results
