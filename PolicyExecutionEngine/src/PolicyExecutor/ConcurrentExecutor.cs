@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -107,30 +106,46 @@ namespace PolicyExecutor
     /// </summary>
     public static class PolicyProcessKiller
     {
-        private static readonly ConcurrentDictionary<Guid, Process> Processes = new ConcurrentDictionary<Guid, Process>();
-
-        private static readonly ConcurrentDictionary<Guid, bool> StoppedBeforeStart = new ConcurrentDictionary<Guid, bool>();
+        private static readonly object Sync = new object();
+        private static readonly Dictionary<Guid, Process> Processes = new Dictionary<Guid, Process>();
+        private static readonly HashSet<Guid> StoppedBeforeStart = new HashSet<Guid>();
 
         /// <summary>
         /// A policy stopped before its process started has that process ended at once.
         /// </summary>
         public static void Register(Guid policyInstanceId, Process process)
         {
-            Processes[policyInstanceId] = process;
-            if (StoppedBeforeStart.TryRemove(policyInstanceId, out _))
-                KillProcesses(policyInstanceId);
+            lock (Sync)
+            {
+                Processes[policyInstanceId] = process;
+                if (!StoppedBeforeStart.Remove(policyInstanceId))
+                    return;
+            }
+            Kill(policyInstanceId, process);
         }
 
-        public static void Unregister(Guid policyInstanceId) => Processes.TryRemove(policyInstanceId, out _);
+        public static void Unregister(Guid policyInstanceId)
+        {
+            lock (Sync)
+                Processes.Remove(policyInstanceId);
+        }
 
         public static void KillProcesses(Guid policyInstanceId)
         {
-            if (!Processes.TryGetValue(policyInstanceId, out var process))
+            Process process;
+            lock (Sync)
             {
-                StoppedBeforeStart[policyInstanceId] = true;
-                if (!Processes.TryGetValue(policyInstanceId, out process) || !StoppedBeforeStart.TryRemove(policyInstanceId, out _))
+                if (!Processes.TryGetValue(policyInstanceId, out process))
+                {
+                    StoppedBeforeStart.Add(policyInstanceId);
                     return;
+                }
             }
+            Kill(policyInstanceId, process);
+        }
+
+        private static void Kill(Guid policyInstanceId, Process process)
+        {
             try
             {
                 // The PowerShell dotnet tool's launcher runs PowerShell as its child process.
