@@ -18,16 +18,18 @@ namespace AutomationManager.RpcServerApiWrapper.Handlers
         public override JsonRpc20Response Handle()
         {
             var user = GetParam("user");
+            var password = GetParam("password");
+            var domain = GetParam("domain");
             var parameters = new AutomationPolicyParameters
             {
                 PolicyId = Guid.Parse(GetRequiredParam("policyId")),
                 Parameters = GetParam("parameters"),
                 PayloadXml = GetParam("payloadXml"),
                 User = user,
-                Password = GetParam("password"),
-                Domain = GetParam("domain"),
+                Password = password,
+                Domain = domain,
                 RunAsLoggedOnUser = GetBoolParam("runAsLoggedOnUser"),
-                Credential = user == null ? null : new Credential { User = user, Password = GetParam("password"), Domain = GetParam("domain") }
+                Credential = user == null ? null : new Credential { User = user, Password = password, Domain = domain }
             };
             return Result(Context.GetInstance().ExecutePolicy(parameters));
         }
