@@ -90,10 +90,10 @@ namespace TelriLin.Tests
             var io = new FileIoUtility(_log);
             string file = Path.Combine(_dir, "abc.txt");
             File.WriteAllText(file, "abc");
-            string sha256 = "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD";
-            Assert.Equal("A9993E364706816ABA3E25717850C26C9CD0D89D", io.ComputeFileHashSha1(file));
+            string sha256 = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
+            Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d", io.ComputeFileHashSha1(file));
             Assert.Equal(sha256, io.ComputeFileHashSha256(file));
-            Assert.True(io.VerifyFileChecksums(file, sha256.ToLowerInvariant(), null));
+            Assert.True(io.VerifyFileChecksums(file, sha256.ToUpperInvariant(), null));
             Assert.False(io.VerifyFileChecksums(file, sha256, "00"));
             Assert.False(io.VerifyFileChecksums(file, null, ""));
 

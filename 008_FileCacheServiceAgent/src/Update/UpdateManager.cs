@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using FileCacheServiceAgent.Administration;
@@ -11,6 +10,7 @@ using FileCacheServiceAgent.SharedComponents;
 using FileCacheServiceAgent.Update.Downloaders;
 using FileCacheServiceAgent.Update.Objects;
 using TelriLin.Contracts.FileCacheServiceAgent;
+using TelriLin.Common.Utility;
 using TelriLin.Contracts.Logging;
 using TelriLin.Logging;
 
@@ -30,6 +30,7 @@ namespace FileCacheServiceAgent.Update
 
         private static UpdateManager _instance;
         private readonly IMspLog _log = new MspLogT<MspLogTypeFileCacheServiceAgent>();
+        private readonly FileIoUtility _fileIo;
         private readonly object _lock = new object();
         private readonly List<Thread> _threads = new List<Thread>();
         private CancellationTokenSource _cancel;
@@ -47,6 +48,7 @@ namespace FileCacheServiceAgent.Update
 
         private UpdateManager()
         {
+            _fileIo = new FileIoUtility(_log);
         }
 
         public BlockingCollection<SubmissionInfo> SubmissionQueue { get; } = new BlockingCollection<SubmissionInfo>();
@@ -221,7 +223,7 @@ namespace FileCacheServiceAgent.Update
                 if (success)
                 {
                     var ui = new UploadInfo();
-                    if (_cacheMetaData.UpdateDownloadSuccess(di.UUID, target, new FileInfo(target).Length.ToString(), GetSHA1(target), ref ui))
+                    if (_cacheMetaData.UpdateDownloadSuccess(di.UUID, target, new FileInfo(target).Length.ToString(), _fileIo.ComputeFileHashSha1(target), ref ui))
                     {
                         _availableUpdates[di.UUID] = ui;
                         _allUpdates.Add(di.UUID);
@@ -237,13 +239,6 @@ namespace FileCacheServiceAgent.Update
             }
             if (success)
                 TrimCache(AdministrationManager.Instance().Configuration.CacheSizeInMBs * 1024 * 1024, out _, out _);
-        }
-
-        private static string GetSHA1(string path)
-        {
-            using (var sha1 = SHA1.Create())
-            using (var file = File.OpenRead(path))
-                return string.Concat(sha1.ComputeHash(file).Select(b => b.ToString("x2")));
         }
 
         /// <summary>

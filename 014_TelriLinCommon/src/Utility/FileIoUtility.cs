@@ -9,7 +9,7 @@ using TelriLin.Contracts.Logging;
 namespace TelriLin.Common.Utility
 {
     /// <summary>
-    /// File hashes, checksum checks, password-protected zip reading and signature checks.
+    /// File hashes (lowercase hex, the form the cache clients compare against), checksum checks, password-protected zip reading and signature checks.
     /// </summary>
     public class FileIoUtility : IFileIoUtility
     {
@@ -99,7 +99,7 @@ namespace TelriLin.Common.Utility
         private static string ComputeFileHash(string fileName, HashAlgorithm algorithm)
         {
             using (var stream = File.OpenRead(fileName))
-                return BitConverter.ToString(algorithm.ComputeHash(stream)).Replace("-", string.Empty);
+                return string.Concat(algorithm.ComputeHash(stream).Select(b => b.ToString("x2")));
         }
     }
 }
