@@ -283,7 +283,7 @@ namespace dradaria.agent.module.asset
                 {
                     last = strFullPath.Length;
                 }
-                int lastSlash = strFullPath.LastIndexOf('\\', last);
+                int lastSlash = strFullPath.LastIndexOf('\\', last - 1);
                 if (-1 == lastSlash)
                 {
                     lastSlash = 0;
@@ -319,11 +319,7 @@ namespace dradaria.agent.module.asset
                 // An unquoted path ends the name at the first space after the last backslash, so
                 // arguments after the executable are dropped.
                 int lastSlash = strFullPath.LastIndexOf('\\');
-                if (-1 == lastSlash)
-                {
-                    lastSlash = 0;
-                }
-                int space = strFullPath.IndexOf(' ', lastSlash);
+                int space = strFullPath.IndexOf(' ', lastSlash + 1);
                 if (-1 == space)
                 {
                     space = strFullPath.Length;

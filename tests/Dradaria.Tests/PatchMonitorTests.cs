@@ -82,6 +82,8 @@ namespace Dradaria.Tests
             var monitor = new PatchMonitorV2 { PatchResponseDelay = TimeSpan.Zero, GetPatchDataSecondAttemptSleepInMs = 0 };
 
             DTOResponse response = monitor.Execute(new DTORequest(41, table, thresholds));
+            if (response.Data.Length == 0)
+                return null;
 
             T_Data data = Assert.Single(response.Data);
             Assert.Equal(41, data.TaskID);
@@ -138,6 +140,22 @@ namespace Dradaria.Tests
             Assert.Equal("Warnings: [CYMEVIA008] Catalogue is old", cooked["WINDOWS_UPDATE_CLIENT_STATUS_V2"]);
             Assert.Equal("0", cooked["WINDOWS_UPDATE_CLIENT_THRESHOLD_STATUS_V2"]);
             Assert.Equal("[CYMEVIA003] Engine failed", cooked["CYMEVIA_STATUS"]);
+        }
+
+        [Fact]
+        public void PersistingSearchError_IsSuppressedOnlyInsideTheWindowOfItsFirstSave()
+        {
+            PatchManagement(false);
+            Updates("<SearchError>0x8024402C</SearchError>");
+
+            Assert.Null(Run());
+            Assert.Null(Run());
+
+            Errors("\"[WUA001] Windows Update search failed: 0x8024402C\"");
+            var cooked = Run();
+
+            Assert.Contains("[WUA001]", cooked["WINDOWS_UPDATE_CLIENT_STATUS_V2"]);
+            Assert.Contains("2020-01-01", File.ReadAllText(Path.Combine(Config, "PatchDetectionError.json")));
         }
 
         [Fact]

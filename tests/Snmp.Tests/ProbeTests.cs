@@ -106,6 +106,8 @@ namespace Snmp.Tests
             Assert.Equal("\"svchost.exe\"", NAAssetScanner.GetExeName("C:\\Windows\\system32\\svchost.exe -k netsvcs", log));
             Assert.Equal("\"disk.sys\"", NAAssetScanner.GetExeName("C:\\drivers\\disk.sys", log));
             Assert.Equal("", NAAssetScanner.GetExeName("", log));
+            Assert.Equal("\"svchost.exe\"", NAAssetScanner.GetExeName("svchost.exe -k netsvcs", log));
+            Assert.Equal("\"dangling.exe\"", NAAssetScanner.GetExeName("\"C:\\Svc\\dangling.exe", log));
             Assert.Equal("\"svchost.exe\"", NAAssetScanner.ParsExe("svchost.exe -k netsvcs", log));
             Assert.Equal("\"run.bat\"", NAAssetScanner.ParsExe("run.bat now", log));
         }

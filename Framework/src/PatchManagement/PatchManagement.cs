@@ -177,13 +177,15 @@ namespace dradaria.agent.framework.PatchManagement.Persistence
         }
 
         /// <summary>
-        /// Replaces the saved Windows Update errors with this one, now.
+        /// Replaces the saved Windows Update errors with this one. The time is stamped only when no
+        /// Windows Update error is saved yet, so the suppression window runs from the first one.
         /// </summary>
         public void SaveWuaError(string error)
         {
             PatchDetectionError saved = ReadConfiguration();
+            if (!saved.Errors.Any(e => e.StartsWith("[WUA")))
+                saved.ErrorTimeLocal = DateTime.Now;
             saved.Errors = saved.Errors.Where(e => !e.StartsWith("[WUA")).Concat(new[] { error }).ToList();
-            saved.ErrorTimeLocal = DateTime.Now;
             ConfigFile.Write(FileName, saved);
         }
 
