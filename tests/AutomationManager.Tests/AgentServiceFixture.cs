@@ -2,8 +2,10 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using AutomationManager.RpcServerApiWrapper;
 using Newtonsoft.Json.Linq;
+using PolicyExecutionEngine.PolicyExecutor;
 using TelriLin.Contracts.Logging;
 using TelriLin.Contracts.Rpc;
 using TelriLin.Logging;
@@ -27,6 +29,14 @@ namespace AutomationManager.Tests
 
         public string EngineFolder => Path.Combine(DataFolder, "Engine");
 
+        public int ProcessId => _service.Id;
+
+        /// <summary>
+        /// A runner that an earlier run of the engine left: PowerShell on an engine script, started
+        /// before the service.
+        /// </summary>
+        public Task<ScriptResult> StaleRunner { get; }
+
         public AgentServiceFixture()
         {
             var folder = AppDomain.CurrentDomain.BaseDirectory;
@@ -42,6 +52,9 @@ namespace AutomationManager.Tests
             startInfo.EnvironmentVariables["AUTOMATIONMANAGER_DATA"] = DataFolder;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             Directory.CreateDirectory(DataFolder);
+            var staleId = Guid.NewGuid();
+            StaleRunner = Task.Run(() => PolicyScript.Run(staleId, "Start-Sleep -Seconds 120", null));
+            TestEnvironment.WaitFor(() => TestEnvironment.ProcessRunsScriptOf(staleId));
             _service = Process.Start(startInfo);
 
             // Ready once the RPC server answers and the engine binaries are deployed.

@@ -11,8 +11,10 @@ namespace AutomationManager.Tests
 {
     /// <summary>
     /// The AM.* methods through the agent service's RPC server and its wrapper route. Each test
-    /// initializes the engine itself, so the order of the tests does not matter.
+    /// initializes the engine itself, so the order of the tests does not matter. They run alone:
+    /// the service's start ends every engine script runner on the machine.
     /// </summary>
+    [Collection(nameof(AgentServiceTests))]
     public class AgentServiceTests : IClassFixture<AgentServiceFixture>
     {
         private readonly AgentServiceFixture _service;
@@ -48,6 +50,12 @@ namespace AutomationManager.Tests
 
             var unknown = _service.Call("AM.NoSuchMethod");
             Assert.Equal(JsonRpc20ErrorCode.MethodNotFoundRpc, unknown.Error.Code);
+        }
+
+        [Fact]
+        public void Start_EndsRunnerThatAnEarlierEngineLeft()
+        {
+            Assert.True(_service.StaleRunner.Wait(TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
@@ -112,6 +120,7 @@ namespace AutomationManager.Tests
             Assert.Equal(newer.ToString(), (string)_service.Result(RpcMethodName.GetLatestVersion));
 
             Assert.Equal(ResultCodes.OK, (int)_service.Result(RpcMethodName.Upgrade)["ResultCode"]);
+            Assert.Contains(Path.Combine(newerFolder, "PolicyExecutionEngine.dll"), File.ReadAllText($"/proc/{_service.ProcessId}/maps"));
 
             Assert.Equal(newer.ToString(), (string)_service.Result(RpcMethodName.GetCapabilities)["Version"]);
             Assert.False((bool)_service.Result(RpcMethodName.IsUpgradeAvailable));
@@ -129,5 +138,10 @@ namespace AutomationManager.Tests
             var afterShutdown = _service.Call(RpcMethodName.GetRunningPolicyCount);
             Assert.Equal(JsonRpc20ErrorCode.InternalErrorServer, afterShutdown.Error.Code);
         }
+    }
+
+    [CollectionDefinition(nameof(AgentServiceTests), DisableParallelization = true)]
+    public class AgentServiceCollection
+    {
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using AutomationManager.Common.Models;
@@ -49,6 +50,19 @@ namespace AutomationManager.Tests
                 Thread.Sleep(200);
             }
             return condition();
+        }
+
+        /// <summary>
+        /// Whether a process runs the engine's script of this policy instance.
+        /// </summary>
+        public static bool ProcessRunsScriptOf(Guid instanceId)
+        {
+            return Directory.GetDirectories("/proc").Any(dir =>
+            {
+                try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains($"am_{instanceId}.ps1"); }
+                catch (IOException) { return false; }
+                catch (UnauthorizedAccessException) { return false; }
+            });
         }
     }
 

@@ -51,7 +51,7 @@ namespace AutomationManager.Tests
 
             Assert.Equal(ResultCodes.OK, _engine.Stop(id).ResultCode);
 
-            Assert.True(TestEnvironment.WaitFor(() => !ProcessRunsScriptOf(id), 10));
+            Assert.True(TestEnvironment.WaitFor(() => !TestEnvironment.ProcessRunsScriptOf(id), 10));
             Assert.Equal(ResultCodes.PolicyNotFound, _engine.IsPolicyInstanceRunning(id).ResultCode);
         }
 
@@ -104,16 +104,6 @@ namespace AutomationManager.Tests
                 "<Settings><InternalAssemblies><Assembly>AutomationManager.Engine.dll</Assembly></InternalAssemblies><ThirdPartyAssemblies /></Settings>");
 
             Assert.Throws<InvalidOperationException>(() => new InstanceProvider().Create(new NormalizedVersion("9.9.9.9")));
-        }
-
-        private static bool ProcessRunsScriptOf(Guid instanceId)
-        {
-            return Directory.GetDirectories("/proc").Any(dir =>
-            {
-                try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains($"am_{instanceId}.ps1"); }
-                catch (IOException) { return false; }
-                catch (UnauthorizedAccessException) { return false; }
-            });
         }
     }
 

@@ -47,7 +47,7 @@ namespace AutomationManager.Engine.Instances
 
             // Creates the proxy inside the new domain; the returned object is a remoting
             // reference, so every call below crosses domains.
-            _proxy = (AutomationManagerInstanceProxy)_appDomain.CreateInstanceFromAndUnwrap(typeof(AutomationManagerInstanceProxy).Assembly.Location, typeof(AutomationManagerInstanceProxy).FullName);
+            _proxy = (AutomationManagerInstanceProxy)_appDomain.CreateInstanceFromAndUnwrap(Path.Combine(applicationBasePath, Path.GetFileName(typeof(AutomationManagerInstanceProxy).Assembly.Location)), typeof(AutomationManagerInstanceProxy).FullName);
             
             this._log.DebugFormat("Created app domain: {0}", appDomainName);
         }

@@ -165,23 +165,59 @@ namespace PolicyExecutor
 
         private static IEnumerable<int> ChildProcessIds(int parentId)
         {
+            return ProcessIds("stat", stat =>
+            {
+                // pid (comm) state ppid ...
+                var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                return fields.Length > 1 && fields[1] == parentId.ToString();
+            });
+        }
+
+        /// <summary>
+        /// The processes that run an engine script, "-File &lt;temp&gt;/am_&lt;instance id&gt;.ps1" (see
+        /// PolicyScript.Run).
+        /// </summary>
+        private static IEnumerable<int> ScriptProcessIds()
+        {
+            return ProcessIds("cmdline", cmdline =>
+            {
+                var args = cmdline.Split('\0');
+                for (var i = 1; i < args.Length; i++)
+                {
+                    var name = Path.GetFileName(args[i]);
+                    if (string.Equals(args[i - 1], "-File", StringComparison.OrdinalIgnoreCase)
+                        && args[i] == Path.Combine(Path.GetTempPath(), name)
+                        && name.StartsWith("am_") && name.EndsWith(".ps1")
+                        && Guid.TryParse(name.Substring(3, name.Length - 7), out _))
+                        return true;
+                }
+                return false;
+            });
+        }
+
+        /// <summary>
+        /// The ids of the processes whose file of this name under /proc matches; none without /proc.
+        /// </summary>
+        private static IEnumerable<int> ProcessIds(string file, Func<string, bool> match)
+        {
             if (!Directory.Exists("/proc"))
                 yield break;
             foreach (var dir in Directory.GetDirectories("/proc"))
             {
-                string stat;
-                try { stat = File.ReadAllText(Path.Combine(dir, "stat")); }
+                string text;
+                if (!int.TryParse(Path.GetFileName(dir), out var id))
+                    continue;
+                try { text = File.ReadAllText(Path.Combine(dir, file)); }
                 catch (Exception) { continue; }
-                // pid (comm) state ppid ...
-                var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
-                if (fields.Length > 1 && fields[1] == parentId.ToString())
-                    yield return int.Parse(Path.GetFileName(dir));
+                if (match(text))
+                    yield return id;
             }
         }
 
         /// <summary>
         /// Ends every script runner process on the machine, those left by an earlier run of the
-        /// service included.
+        /// service included: the runners of either name and the PowerShell processes that run an
+        /// engine script.
         /// </summary>
         public static void KillAllProcesses()
         {
@@ -198,6 +234,11 @@ namespace PolicyExecutor
                         // The process has ended already.
                     }
                 }
+            }
+            foreach (var id in ScriptProcessIds())
+            {
+                try { Process.GetProcessById(id).Kill(); }
+                catch (Exception) { /* ended already */ }
             }
         }
     }
