@@ -115,26 +115,29 @@ namespace AutomationManager.Tests
         }
 
         [Fact]
-        public void Queue_HonoursConcurrencyLimit()
+        public void Queue_StartsQueuedPoliciesUpToTheLimitAtOnce()
         {
             var store = new ResultsStore();
-            var ids = Enumerable.Range(0, 3).Select(_ => Guid.NewGuid()).ToList();
+            var ids = Enumerable.Range(0, 5).Select(_ => Guid.NewGuid()).ToList();
+            var release = Path.Combine(TestEnvironment.DataFolder, "release-" + Guid.NewGuid());
             var mostRunning = 0;
-            using (var handler = new PolicyHandler(store) { MaxConcurrentJobs = 1 })
+            Func<int> running = () => mostRunning = Math.Max(mostRunning, ids.Count(id => store.GetStatus(id) == PolicyStatus.ExecutorProcessRunning));
+            using (var handler = new PolicyHandler(store) { MaxConcurrentJobs = 4 })
             {
                 foreach (var id in ids)
                 {
                     store.AddPolicy(id);
-                    handler.EnqueuePolicy(new Policy { PolicyInstanceID = id, Script = "Start-Sleep -Milliseconds 500" });
+                    handler.EnqueuePolicy(new Policy { PolicyInstanceID = id, Script = $"while (-not (Test-Path '{release}')) {{ Start-Sleep -Milliseconds 100 }}" });
                 }
 
-                Assert.True(TestEnvironment.WaitFor(() =>
-                {
-                    mostRunning = Math.Max(mostRunning, ids.Count(id => store.GetStatus(id) == PolicyStatus.ExecutorProcessRunning));
-                    return ids.All(id => store.GetStatus(id) == PolicyStatus.Success);
-                }, 90));
+                bool fourStarted = TestEnvironment.WaitFor(() => running() == 4, 20);
+                bool fifthWaits = store.GetStatus(ids[4]) != PolicyStatus.ExecutorProcessRunning;
+                File.WriteAllText(release, "");
+                Assert.True(fourStarted);
+                Assert.True(fifthWaits);
+                Assert.True(TestEnvironment.WaitFor(() => running() >= 0 && ids.All(id => store.GetStatus(id) == PolicyStatus.Success), 90));
             }
-            Assert.Equal(1, mostRunning);
+            Assert.Equal(4, mostRunning);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace PolicyExecutor
 
     /// <summary>
     /// Runs policies on background threads, at most MaxJobs at a time. It is one per AppDomain;
-    /// OnReady is raised whenever a run ends.
+    /// OnReady is raised whenever a run ends, and after Run accepts a run while there is still room.
     /// </summary>
     public class ConcurrentExecutor
     {
@@ -60,11 +60,13 @@ namespace PolicyExecutor
 
         public void Run(Policy policy, IResultsStore resultsStore)
         {
+            bool hasRoom;
             lock (_locker)
             {
                 if (_running.Count >= MaxJobs)
                     throw new InvalidOperationException($"{MODULE}: {MaxJobs} jobs are running already.");
                 _running.Add(policy.PolicyInstanceID);
+                hasRoom = _running.Count < MaxJobs;
             }
 
             new Thread(() =>
@@ -85,6 +87,8 @@ namespace PolicyExecutor
                     OnReady?.Invoke(this);
                 }
             }) { IsBackground = true, Name = "Policy " + policy.PolicyInstanceID }.Start();
+            if (hasRoom)
+                OnReady?.Invoke(this);
         }
 
         public void StopJob(Guid policyInstanceId)
