@@ -847,7 +847,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
             // we have already determined if Microsoft updates are monitored in the service portal.
             var errorCount = updateInfos.Count(x =>
                 x.UpdateInfo.Status == UpdateStatus.FailedInstallation &&
-                this.IsMonitored(x));
+                this.IsMonitored(x, countsFailedInstallation: true));
 
             // The missing and unsuccessful lists need the flag to be true. The not-approved and
             // pending lists need only a value, and zero days still counts.
@@ -1241,10 +1241,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
         /// first one that fails excludes the update: failed detection; Microsoft patching off while
         /// patch management is on; third-party patching off; a Microsoft category that is not in
         /// the task's type list; an update that is completely empty; and then, with patch
-        /// management on, failed installs, uninstall-approved patches that are not installed, and
-        /// declined patches.
+        /// management on, failed installs (unless countsFailedInstallation, as for the error count),
+        /// uninstall-approved patches that are not installed, and declined patches.
         /// </summary>
-        private bool IsMonitored(UpdateInfoWithThresholdData updateInfo)
+        private bool IsMonitored(UpdateInfoWithThresholdData updateInfo, bool countsFailedInstallation = false)
         {
             UpdateInfo update = updateInfo.UpdateInfo;
             var approval = updateInfo.Approval;
@@ -1278,12 +1278,11 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 return false;
             }
 
-            // With patch management on, FailedInstallation updates are excluded here. The error
-            // count in FillPatchResponseData relies on this method, so it can only count failures
-            // when patch management is off.
+            // With patch management on, FailedInstallation updates are left out of the lists, but the
+            // error count in FillPatchResponseData still counts them.
             if (_functionProvider.IsPatchManagementEnabled())
             {
-                if (update.Status == UpdateStatus.FailedInstallation)
+                if (update.Status == UpdateStatus.FailedInstallation && !countsFailedInstallation)
                 {
                     return false;
                 }

@@ -112,7 +112,7 @@ namespace Dradaria.Tests
         [Fact]
         public void FailedInstallationAndPendingReboot_Show()
         {
-            PatchManagement(false);
+            PatchManagement(true);
             Updates("<Update Id=\"upd-1\" Title=\"Update\" ReleaseDate=\"2025-03-11\" Category=\"Updates\" />"
                 + "<History UpdateId=\"upd-1\" Result=\"Failed\" Date=\"2025-04-02T03:00:00Z\" />");
             Registry.LocalMachine.CreateSubKey(RebootKey).Close();

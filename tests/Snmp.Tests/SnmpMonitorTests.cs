@@ -7,6 +7,7 @@ using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.module.snmp;
+using dradaria.agent.module.snmp.v3support;
 using Xunit;
 
 namespace Snmp.Tests
@@ -78,6 +79,25 @@ namespace Snmp.Tests
                 "Scandetail.1.ScandetailName", "RAM_USED", "Scandetail.1.Recipe", "( $used * 100 ) / $size", "Scandetail.1.Type", "PERCENT"));
             int percent = int.Parse(Cooked(data, "RAM_USED"));
             Assert.InRange(percent, 0, 100);
+        }
+
+        [Fact]
+        public void Recipe_ReplacesVariablesWhoseNamesShareAStartAsWholeTokens()
+        {
+            Hashtable p = Params(161, "Variable.n", "1.3.6.1.2.1.2.1.0", "Variable.nTotal", "1.3.6.1.2.1.25.2.2.0",
+                "Scandetail.1.ScandetailName", "SUM", "Scandetail.1.Recipe", "$n + $nTotal", "Scandetail.1.Type", "UINT64",
+                "Scandetail.2.ScandetailName", "N", "Scandetail.2.Recipe", "$n", "Scandetail.2.Type", "UINT64",
+                "Scandetail.3.ScandetailName", "NTOTAL", "Scandetail.3.Recipe", "$nTotal", "Scandetail.3.Type", "UINT64");
+            T_Data v3 = Run(new SnmpMonitor(), 9, p);
+            Assert.Equal(ulong.Parse(Cooked(v3, "N")) + ulong.Parse(Cooked(v3, "NTOTAL")), ulong.Parse(Cooked(v3, "SUM")));
+
+            // The older, non-V3 ScanDetailManager over the same readings.
+            var group = new GroupManagerV3Support();
+            var details = new dradaria.agent.module.snmp.parser.ScanDetailManager();
+            foreach (DictionaryEntry e in p)
+                if (((string)e.Key).StartsWith("Scandetail")) details.add((string)e.Key, (string)e.Value); else group.add((string)e.Key, (string)e.Value);
+            group.update(new SnmpClientV3Support(SnmpClientTests.Config("2")));
+            Assert.Equal(Cooked(v3, "SUM"), Cooked(details.processRecipe(group, "9").Data.Single(), "SUM"));
         }
 
         [Fact]

@@ -128,9 +128,8 @@ namespace dradaria.agent.module.snmp.parser
                         }
                             
                         string repValue = (string)h["replacementValue"];
-                        // String.Replace swaps every occurrence, including ones inside longer
-                        // tokens, so "$a" also rewrites part of "$ab".
-                        scanRecipe = scanRecipe.Replace(token, repValue);
+                        // Only whole tokens are replaced, so "$a" leaves "$ab" as it is.
+                        scanRecipe = string.Join(" ", Array.ConvertAll(scanRecipe.Split(' '), part => part == token ? repValue : part));
                     }
                 }
                 

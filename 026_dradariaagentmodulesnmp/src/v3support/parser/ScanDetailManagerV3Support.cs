@@ -127,7 +127,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
         if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
           ScanDetailManagerV3Support.Logger.Debug((object) ("Preparing to parse recipe: " + recipe + " for task: " + taskId));
         // Tokens are split on single spaces. A token starting with $, _ or ^ names a variable
-        // without its prefix, and the token is replaced by its value in the whole recipe text.
+        // without its prefix, and every token equal to it is replaced by its value.
         string[] strArray = recipe.Split(' ');
         string index3;
         foreach (string str in strArray)
@@ -144,9 +144,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
               break;
             else
               index3 = (string) recipeVariable[(object) "replacementValue"];
-            // string.Replace swaps every occurrence, so a token that is also a substring of a
-            // longer token changes that token too.
-            recipe = recipe.Replace(str, index3);
+            recipe = string.Join(" ", Array.ConvertAll(recipe.Split(' '), token => token == str ? index3 : token));
           }
         }
         string Data = (string) null;
