@@ -45,7 +45,7 @@ namespace AmxParent
             var instanceId = Guid.NewGuid();
             var arguments = $"-p {policy} -i {instanceId} -c {Config(client, user, password, server, segment)}";
             if (parameters != null)
-                arguments += " -s " + Convert.ToBase64String(Encoding.ASCII.GetBytes(parameters));
+                arguments += " -s " + Convert.ToBase64String(Encoding.UTF8.GetBytes(parameters));
             var exitCode = RunAmx(amx, instanceId, arguments, TimeSpan.FromMinutes(5), out var log, out _);
             Console.Write(log);
             return exitCode;

@@ -20,13 +20,13 @@ namespace AutomationManager.Tests
         {
             var instanceId = Guid.NewGuid();
             var config = AmxParent.Program.Config("client1", "policy-user", "policy-pass", "http://127.0.0.1:18210", "policies");
-            var parameters = Convert.ToBase64String(Encoding.ASCII.GetBytes("<parameters>beta</parameters>"));
+            var parameters = Convert.ToBase64String(Encoding.UTF8.GetBytes("<parameters>Données-Zürich</parameters>"));
 
             var exitCode = AmxParent.Program.RunAmx(AmxPath, instanceId, $"-p {TestEnvironment.SamplePolicyId} -i {instanceId} -c {config} -s {parameters}", TimeSpan.FromMinutes(2), out var log, out _);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Host report from", log);
-            Assert.Contains("Start parameters: <parameters>beta</parameters>", log);
+            Assert.Contains("Start parameters: <parameters>Données-Zürich</parameters>", log);
         }
 
         [Fact]

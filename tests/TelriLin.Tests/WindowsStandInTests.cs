@@ -72,7 +72,8 @@ namespace TelriLin.Tests
             var update = packages[0];
             Assert.Equal("Package_for_KB5031988~31bf3856ad364e35~amd64~~19041.3562.1.2", update.PackageIdentity);
             Assert.Equal("Security Update", update.ReleaseType);
-            Assert.Equal(new DateTime(2023, 10, 11, 2, 12, 0), update.InstallTimeUtc);
+            Assert.Equal(new DateTime(2023, 10, 11, 2, 12, 0, DateTimeKind.Local).ToUniversalTime(), update.InstallTimeUtc);
+            Assert.Equal(DateTimeKind.Utc, update.InstallTimeUtc.Value.Kind);
             Assert.Equal("Install Pending", packages[3].State);
             Assert.Null(packages[2].InstallTimeUtc);
 

@@ -70,9 +70,8 @@ namespace AMX
                             break;
 
                         case "S":
-                            // The start parameters arrive base64-encoded and are decoded as ASCII,
-                            // so non-ASCII characters do not survive.
-                            StartParameters = Encoding.ASCII.GetString(Convert.FromBase64String(_commandLine[(string) key]));
+                            // The start parameters arrive as the base64 of their UTF-8 bytes.
+                            StartParameters = Encoding.UTF8.GetString(Convert.FromBase64String(_commandLine[(string) key]));
                             break;
 
                         case "U":

@@ -152,8 +152,8 @@ namespace TelriLin.Common.Utility
                         if (!String.IsNullOrEmpty(installTimeString))
                         {
                             var installTime = DateTime.ParseExact(installTimeString, dateFormat, CultureInfo.CurrentCulture);
-                            // The parsed local time is stored as is, without conversion to UTC.
-                            dismPackage.InstallTimeUtc = installTime;
+                            // DISM prints local time.
+                            dismPackage.InstallTimeUtc = installTime.ToUniversalTime();
                         }
 
                         dismPackages.Add(dismPackage);
