@@ -1770,10 +1770,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			try
 			{
 				TelriLin.Contracts.FileCacheServiceAgent.IAdministration administration = new FileCacheServiceAgent.Administration.Client.Administration();
-				// The probe settings, which this form does not show, are sent back as the service has
-				// them.
-				administration.GetConfiguration(out _, out _, out _, out _, out _, out _, out _, out string proxyCacheService, out bool canBypassProxyCacheService, out int bypassProxyCacheServiceTimeoutSeconds);
-				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, proxyProbeVendor, proxyCacheService, canBypassProxyCacheService, bypassProxyCacheServiceTimeoutSeconds, out message);
+				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, proxyProbeVendor, out message);
 			}
 			catch (System.Exception error)
 			{

@@ -105,6 +105,21 @@ namespace FileCacheServiceAgent.Tests
         }
 
         [Fact]
+        public void Configuration_OlderOverloadKeepsTheProbeSettings()
+        {
+            Configure(c => { c.ProxyCacheService = "127.0.0.1:15000@appliance-1"; c.CanBypassProxyCacheService = false; c.BypassProxyCacheServiceTimeoutSeconds = 300; });
+            IFileCacheServiceAgentConfiguration before = _administration.GetConfiguration();
+
+            Assert.True(_administration.SetConfiguration(before.CacheLocation, before.CacheSizeInMBs + 1, before.LogLevel, before.Proxy, before.SisServerUrl, before.ApplianceVersion, before.HostApplication, out string error), error);
+
+            IFileCacheServiceAgentConfiguration after = _administration.GetConfiguration();
+            Assert.Equal(before.CacheSizeInMBs + 1, after.CacheSizeInMBs);
+            Assert.Equal("127.0.0.1:15000@appliance-1", after.ProxyCacheService);
+            Assert.False(after.CanBypassProxyCacheService);
+            Assert.Equal(300, after.BypassProxyCacheServiceTimeoutSeconds);
+        }
+
+        [Fact]
         public void Configuration_WithoutCacheLocationIsRefused()
         {
             IFileCacheServiceAgentConfiguration configuration = _administration.GetConfiguration();

@@ -155,6 +155,23 @@ namespace FileCacheServiceAgent.Tests
         }
 
         [Fact]
+        public void PerunClient_DoesNotResendPatchesOfAMessageStillOnItsWay()
+        {
+            ConfigurePerun(_queueName);
+            PerunClient perunClient = CreatePerunClient();
+
+            // The queue is made only after both calls, so the first message is still being tried at the second.
+            perunClient.SendPatchMetadata(Patches("patch-1", "patch-2"), "agent-1", "profile", "region", "1.0", "host");
+            perunClient.SendPatchMetadata(Patches("patch-1", "patch-2", "patch-3"), "agent-1", "profile", "region", "1.0", "host");
+            string queueUrl = CreateQueue();
+
+            var messages = new List<string>();
+            ServiceFixture.Wait(() => { messages.AddRange(Receive(queueUrl, 1)); return messages.Count >= 2; }, 60);
+            Assert.Equal(2, messages.Count);
+            Assert.DoesNotContain("patch-1", Assert.Single(messages, m => m.Contains("patch-3")));
+        }
+
+        [Fact]
         public void PerunClient_SendsThroughSnsWhenPreferred()
         {
             string queueUrl = CreateQueue();

@@ -213,9 +213,8 @@ namespace TelriLin.Perun.PerunClient
         {
             RefreshPatchesOnTheWay();
             var toSend = new List<PerunPatchMetadata>(patchesMetadata);
-            // Only the sent set is used for filtering; patches still in flight are not removed and
-            // can go out a second time.
-            toSend.RemoveAll(p => _sentPatches.Contains(p.Id));
+            // Patches already sent and patches of a message still on its way are both left out.
+            toSend.RemoveAll(p => _sentPatches.Contains(p.Id) || _patchesOnTheWay.Values.Any(onTheWay => onTheWay.Contains(p.Id)));
             _logger.Debug($"{FullClassName}.FilterOutSentPatches => Filtered out already sent patches, {toSend.Count} patches remain to send.");
             return toSend;
         }

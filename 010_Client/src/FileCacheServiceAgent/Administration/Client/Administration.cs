@@ -86,13 +86,10 @@ namespace FileCacheServiceAgent.Administration.Client
         [Obsolete("This method is obsolete, use bool SetConfiguration(IConfiguration, out string) method instead")]
         public bool SetConfiguration(string cacheLocation, ulong cacheSize, int logLevel, string proxy, string sisServerUrl, string applianceVersion, string hostApplication, out string errorMessage)
         {
-            // Callers of this older overload never pass the proxy cache service settings, so they
-            // are always written as empty, bypass allowed and a zero timeout. Any values already
-            // set on the service for these three are overwritten.
-            const string defaultProxyCacheService = "";
-            const bool defaultCanBypassProxyCacheService = true;
-            const int defaultBypassProxyCacheServiceTimeoutSeconds = 0;
-            return this.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, defaultProxyCacheService, defaultCanBypassProxyCacheService, defaultBypassProxyCacheServiceTimeoutSeconds, out errorMessage);
+            // Callers of this older overload never pass the proxy cache service settings, so the
+            // ones the service has are kept.
+            IFileCacheServiceAgentConfiguration configuration = this.GetConfiguration();
+            return this.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, configuration.ProxyCacheService, configuration.CanBypassProxyCacheService, configuration.BypassProxyCacheServiceTimeoutSeconds, out errorMessage);
         }
 
         [Obsolete("This method is obsolete, use bool SetConfiguration(IConfiguration, out string) method instead")]
