@@ -70,9 +70,10 @@ namespace AmxParent
         {
             log = null;
             var output = new StringBuilder();
+            var onMono = Type.GetType("Mono.Runtime") != null;
             using (var pipe = new NamedPipeServerStream("AMX_" + instanceId, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
-            using (var process = Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : amxPath,
-                (Type.GetType("Mono.Runtime") != null ? $"\"{amxPath}\" " : string.Empty) + arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var process = Process.Start(new ProcessStartInfo(onMono ? "mono" : amxPath,
+                (onMono ? $"\"{amxPath}\" " : string.Empty) + arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();

@@ -294,8 +294,12 @@ namespace AutomationManager.Engine.Instances
             {
                 _log.InfoFormat("Terminating processes for policy instance ID: {0}", instanceId);
 
-                policyHandler?.StopPolicy(instanceId);
-                PolicyProcessKiller.KillProcesses(instanceId);
+                // The handler's StopPolicy kills the processes as well, and keeps a queued instance
+                // from starting.
+                if (policyHandler != null)
+                    policyHandler.StopPolicy(instanceId);
+                else
+                    PolicyProcessKiller.KillProcesses(instanceId);
                 // Processes are killed before the record is removed so a running instance is not
                 // left without a store entry.
                 _resultsStore.RemovePolicy(instanceId);

@@ -37,7 +37,6 @@ namespace FileCacheServiceAgent.Update
         private BlockingCollection<DownloadInfo> _downloadQueue;
         private CacheMetaData _cacheMetaData;
         private string _cacheLocation;
-        private ThreadSafeSlimHashSet<string> _allUpdates;
         private Dictionary<string, UploadInfo> _availableUpdates = new Dictionary<string, UploadInfo>();
         private readonly Dictionary<string, DownloadInfo> _pending = new Dictionary<string, DownloadInfo>();
         private readonly Dictionary<string, DownloadInfo> _failed = new Dictionary<string, DownloadInfo>();
@@ -67,11 +66,11 @@ namespace FileCacheServiceAgent.Update
                 _log.Info($"{FullClassName}.Start => cache location {_cacheLocation}");
                 Directory.CreateDirectory(_cacheLocation);
                 CacheMetaData.RepairCacheMetaData(_cacheLocation, true, _log, out _);
-                _allUpdates = new ThreadSafeSlimHashSet<string>();
+                var allUpdates = new ThreadSafeSlimHashSet<string>();
                 var pending = new List<DownloadInfo>();
                 _availableUpdates = new Dictionary<string, UploadInfo>();
                 bool patchItFailed = false;
-                _cacheMetaData = new CacheMetaData(_log, _cacheLocation, ref _allUpdates, ref pending, ref _availableUpdates, ref patchItFailed);
+                _cacheMetaData = new CacheMetaData(_log, _cacheLocation, ref allUpdates, ref pending, ref _availableUpdates, ref patchItFailed);
                 _pending.Clear();
                 _failed.Clear();
                 _downloadQueue = new BlockingCollection<DownloadInfo>();
@@ -152,7 +151,6 @@ namespace FileCacheServiceAgent.Update
                     return;
                 _failed.Remove(s.UUID);
                 _availableUpdates.Remove(s.UUID);
-                _allUpdates.Remove(s.UUID);
                 _cacheMetaData.Remove(s.UUID);
                 string size = string.IsNullOrEmpty(s.SizeNeededInBytes) ? "0" : s.SizeNeededInBytes;
                 _cacheMetaData.Add(s.UUID, s.URL, s.Filename, s.Name, size, s.KBs, s.Version, s.Architecture, s.Language, "0");
@@ -224,10 +222,7 @@ namespace FileCacheServiceAgent.Update
                 {
                     var ui = new UploadInfo();
                     if (_cacheMetaData.UpdateDownloadSuccess(di.UUID, target, new FileInfo(target).Length.ToString(), _fileIo.ComputeFileHashSha1(target), ref ui))
-                    {
                         _availableUpdates[di.UUID] = ui;
-                        _allUpdates.Add(di.UUID);
-                    }
                 }
                 else
                 {
@@ -298,7 +293,6 @@ namespace FileCacheServiceAgent.Update
                     Directory.Delete(Path.GetDirectoryName(ui.CachedLocation), true);
                     _cacheMetaData.Remove(ui.UUID);
                     _availableUpdates.Remove(ui.UUID);
-                    _allUpdates.Remove(ui.UUID);
                     used -= size;
                     deletedBytes += size;
                     deletedFiles++;

@@ -39,6 +39,9 @@ namespace AutomationManager.Logging
         /// </summary>
         public static string LogFile => _logFile;
 
+        /// <summary>The folder of the default log file.</summary>
+        public static string LogFolder => PSLogging.FileUtils.LogPath ?? PathHelper.AutomationManagerProgramDataLogsPath;
+
         public static void Configure(string configFile)
         {
             lock (Sync)
@@ -51,7 +54,7 @@ namespace AutomationManager.Logging
                     return;
                 }
 
-                var folder = PSLogging.FileUtils.LogPath ?? PathHelper.AutomationManagerProgramDataLogsPath;
+                var folder = LogFolder;
                 Directory.CreateDirectory(folder);
                 var name = AppDomain.CurrentDomain.IsDefaultAppDomain()
                     ? Assembly.GetEntryAssembly()?.GetName().Name ?? "AutomationManager"

@@ -24,7 +24,7 @@ namespace AutomationManager.Logging
         {
             // Touching the logger first makes it pick its file, which must survive the cleanup.
             log.Trace("Log file cleanup");
-            return new LogFileCleanupTask(log, Path.GetDirectoryName(Log.LogFile ?? Path.Combine(PSLogging.FileUtils.LogPath ?? Common.Helpers.PathHelper.AutomationManagerProgramDataLogsPath, "x")));
+            return new LogFileCleanupTask(log, Log.LogFile != null ? Path.GetDirectoryName(Log.LogFile) : Log.LogFolder);
         }
 
         public void CleanUp()

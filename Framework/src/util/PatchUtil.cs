@@ -26,9 +26,8 @@ namespace dradaria.agent.framework.util
             }
         }
 
-        private static void Invoke(string serviceName, string method, ManagementBaseObject parameters)
+        private static void Invoke(ManagementObject service, string serviceName, string method, ManagementBaseObject parameters)
         {
-            ManagementObject service = Find(serviceName);
             if (service == null)
                 throw new InvalidOperationException("No service " + serviceName);
             ManagementBaseObject result = service.InvokeMethod(method, parameters, null);
@@ -50,8 +49,9 @@ namespace dradaria.agent.framework.util
 
         public static void StopService(string serviceName, bool waitForStop, TimeSpan timeout)
         {
-            if (IsRunning(serviceName))
-                Invoke(serviceName, "StopService", null);
+            ManagementObject service = Find(serviceName);
+            if (service != null && "Running".Equals(service["State"]))
+                Invoke(service, serviceName, "StopService", null);
         }
 
         /// <summary>
@@ -66,10 +66,11 @@ namespace dradaria.agent.framework.util
             {
                 ManagementBaseObject parameters = service.GetMethodParameters("ChangeStartMode");
                 parameters["StartMode"] = mode;
-                Invoke(serviceName, "ChangeStartMode", parameters);
+                Invoke(service, serviceName, "ChangeStartMode", parameters);
             }
-            if (!IsRunning(serviceName))
-                Invoke(serviceName, "StartService", null);
+            // Changing the start mode leaves State as it was.
+            if (service == null || !"Running".Equals(service["State"]))
+                Invoke(service, serviceName, "StartService", null);
         }
     }
 

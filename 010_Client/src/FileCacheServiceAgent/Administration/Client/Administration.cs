@@ -89,7 +89,7 @@ namespace FileCacheServiceAgent.Administration.Client
             // Callers of this older overload never pass the proxy cache service settings, so the
             // ones the service has are kept.
             IFileCacheServiceAgentConfiguration configuration = this.GetConfiguration();
-            return this.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, configuration.ProxyCacheService, configuration.CanBypassProxyCacheService, configuration.BypassProxyCacheServiceTimeoutSeconds, out errorMessage);
+            return this.SetConfiguration(configuration, cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, configuration.ProxyCacheService, configuration.CanBypassProxyCacheService, configuration.BypassProxyCacheServiceTimeoutSeconds, out errorMessage);
         }
 
         [Obsolete("This method is obsolete, use bool SetConfiguration(IConfiguration, out string) method instead")]
@@ -98,8 +98,11 @@ namespace FileCacheServiceAgent.Administration.Client
             // Read-modify-write: the current configuration is fetched first so that fields without
             // a parameter here keep their stored values. A change made by another client between
             // this read and the write below is lost.
-            IFileCacheServiceAgentConfiguration configuration = this.GetConfiguration();
+            return this.SetConfiguration(this.GetConfiguration(), cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, proxyCacheService, canBypassProxyCacheService, bypassProxyCacheServiceTimeoutSeconds, out errorMessage);
+        }
 
+        private bool SetConfiguration(IFileCacheServiceAgentConfiguration configuration, string cacheLocation, ulong cacheSize, int logLevel, string proxy, string sisServerUrl, string applianceVersion, string hostApplication, string proxyCacheService, bool canBypassProxyCacheService, int bypassProxyCacheServiceTimeoutSeconds, out string errorMessage)
+        {
             configuration.CacheLocation = cacheLocation;
             configuration.CacheSizeInMBs = cacheSize;
             configuration.LogLevel = logLevel;
