@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using TelriLin.Contracts.Common;
@@ -23,6 +24,8 @@ namespace TelriLin.Tests
             Assert.False(new NormalizedVersion("2.0") == null);
             Assert.Equal("1", new NormalizedVersion("1.2.3.4", 1).ToString());
             Assert.Throws<ArgumentOutOfRangeException>(() => new NormalizedVersion("1.2", 5));
+            Assert.Contains(new NormalizedVersion("1.2.0.0"), new HashSet<NormalizedVersion> { new NormalizedVersion("1.2") });
+            Assert.True(new NormalizedVersion("1.2.3").Equals(new NormalizedVersion("1.2.4"), 2));
         }
 
         [Fact]
@@ -33,7 +36,8 @@ namespace TelriLin.Tests
             Assert.Equal("H2", id.Season);
             Assert.True(new WindowsReleaseId("1909") < new WindowsReleaseId("20H2"));
             Assert.True(new WindowsReleaseId("12345").IsNullOrEmpty());
-            Assert.Equal(@"Ver(\d{4}|2\d{1}H\d{1})", WindowsReleaseId.BuildRegexPattern("Ver(RELEASE_ID_PATTERN)"));
+            Assert.Equal(@"Ver((?:\d{4}|2\d{1}H\d{1}))", WindowsReleaseId.BuildRegexPattern("Ver(RELEASE_ID_PATTERN)"));
+            Assert.DoesNotMatch(WindowsReleaseId.BuildRegexPattern("^Ver RELEASE_ID_PATTERN$"), "Ver 1909 extra");
         }
 
         [Fact]

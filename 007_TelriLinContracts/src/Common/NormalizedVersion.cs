@@ -200,31 +200,38 @@ namespace TelriLin.Contracts.Common
             }
 
             NormalizedVersion other;
+            NormalizedVersion self;
 
+            // Both versions are trimmed to the same components.
             switch (trimComponents)
             {
                 case 1:
                     other = new NormalizedVersion(ver.Major);
+                    self = new NormalizedVersion(Major);
                     break;
                 case 2:
                     other = new NormalizedVersion(ver.Major, ver.Minor);
+                    self = new NormalizedVersion(Major, Minor);
                     break;
                 case 3:
                     other = new NormalizedVersion(ver.Major, ver.Minor, ver.Build);
+                    self = new NormalizedVersion(Major, Minor, Build);
                     break;
                 case 4:
                     other = ver;
+                    self = this;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(trimComponents), "Out of range (1-4).");
             }
 
-            return CompareTo(other) == 0;
+            return self.CompareTo(other) == 0;
         }
 
         public override int GetHashCode()
         {
-            return Major.GetHashCode() + Minor.GetHashCode() + Build.GetHashCode() + Revision.GetHashCode();
+            // Hashes the compared form, where unset components are 0, so equal versions hash alike.
+            return ConvertToVersion(this).GetHashCode();
         }
 
         /// <summary>

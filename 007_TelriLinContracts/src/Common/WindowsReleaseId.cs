@@ -45,11 +45,12 @@ namespace TelriLin.Contracts.Common
         }
 
         /// <summary>
-        /// Swaps the placeholder for RegexPattern. A null pattern gives an empty string.
+        /// Swaps the placeholder for RegexPattern in a non-capturing group, so text around the
+        /// placeholder applies to both alternatives. A null pattern gives an empty string.
         /// </summary>
         public static string BuildRegexPattern(string patternWithPlaceholder, string placeholder = "RELEASE_ID_PATTERN")
         {
-            return (patternWithPlaceholder ?? String.Empty).Replace(placeholder, RegexPattern);
+            return (patternWithPlaceholder ?? String.Empty).Replace(placeholder, "(?:" + RegexPattern + ")");
         }
 
         public override string ToString()
