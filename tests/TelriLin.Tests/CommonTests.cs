@@ -33,6 +33,9 @@ namespace TelriLin.Tests
             var id = Guid.NewGuid();
             provider.Save(path, new Dictionary<Guid, List<string>> { { id, new List<string> { "a", "b" } } });
             Assert.Equal(new[] { "a", "b" }, provider.Load(path)[id]);
+            // A save that fails midway keeps the file that was there.
+            new BinaryPersistenceProvider<object>(_log).Save(path, new List<object> { "c", new System.Diagnostics.Stopwatch() });
+            Assert.Equal(new[] { "a", "b" }, provider.Load(path)?[id]);
 
             // A file holding a type from an assembly that the binder does not allow loads as null.
             new BinaryPersistenceProvider<object>(_log).Save(path, new Persisted());

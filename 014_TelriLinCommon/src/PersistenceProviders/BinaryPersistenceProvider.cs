@@ -37,11 +37,12 @@ namespace TelriLin.Common.PersistenceProviders
                 try
                 {
                     var serializer = new BinaryFormatter();
-                    // File.Create truncates an existing file before the new data is written.
-                    using (var stream = _fileSystem.File.Create(path))
+                    // The object is serialized in memory first, so a failure leaves an existing
+                    // file as it was.
+                    using (var stream = new MemoryStream())
                     {
                         serializer.Serialize(stream, saveObj);
-                        stream.Close();
+                        _fileSystem.File.WriteAllBytes(path, stream.ToArray());
                     }
                 }
                 catch (Exception e)
@@ -73,7 +74,8 @@ namespace TelriLin.Common.PersistenceProviders
             var dirName = _fileSystem.Path.GetDirectoryName(path);
             try
             {
-                if (!_fileSystem.Directory.Exists(dirName))
+                // A plain file name has no directory part and goes to the working folder.
+                if (!string.IsNullOrEmpty(dirName) && !_fileSystem.Directory.Exists(dirName))
                 {
                     _fileSystem.Directory.CreateDirectory(dirName);
                 }
