@@ -35,8 +35,9 @@ namespace TelriLin.Common.RegistryTools
             {
                 // The using block disposes the base key even when reading throws.
                 using (RegistryKey baseKey = GetBaseKey(entry, force32BitView))
+                using (RegistryKey subKey = baseKey.OpenSubKey(entry.SubKey))
                 {
-                    var value = baseKey.OpenSubKey(entry.SubKey)?.GetValue(entry.Value);
+                    var value = subKey?.GetValue(entry.Value);
                     // A value that exists is still returned as null when DataType is the enum
                     // default. A missing sub key or value also yields null.
                     if (value != null && entry.DataType != default(RegistryEntryDataType))
@@ -84,7 +85,10 @@ namespace TelriLin.Common.RegistryTools
                     }
                     // The value kind comes from DataType. A DataType outside the mapped set
                     // throws, and that exception is caught and logged below.
-                    subKey?.SetValue(entry.Value, data, GetRegistryValueKind(entry));
+                    using (subKey)
+                    {
+                        subKey?.SetValue(entry.Value, data, GetRegistryValueKind(entry));
+                    }
                     baseKey.Close();
                 }
             }
@@ -276,11 +280,11 @@ namespace TelriLin.Common.RegistryTools
 
         private RegistryKey GetBaseKey(RegistryEntry entry, bool force32BitView)
         {
-            // When force32BitView is set, RegistryView.Default is used. That view follows the
-            // bitness of the running process.
+            // When force32BitView is set, the 32-bit view is used whatever the bitness of the
+            // process.
             if (force32BitView)
             {
-                return RegistryKey.OpenBaseKey(GetHive(entry), RegistryView.Default);
+                return RegistryKey.OpenBaseKey(GetHive(entry), RegistryView.Registry32);
             }
             // Otherwise the 64-bit view is used on a 64-bit OS, whatever the bitness of the
             // process.

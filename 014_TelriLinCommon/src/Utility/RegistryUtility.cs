@@ -336,9 +336,9 @@ namespace TelriLin.Common.Utility
             if (rc == ERROR_NONE)
             {
                 uint type;
-                // The value goes into a long, but the size claims 1024 bytes. Only numeric values
-                // of eight bytes or less fit here.
-                uint bufferSize = 1024;
+                // The size is that of the long, so a larger value is refused with ERROR_MORE_DATA
+                // instead of being written past it.
+                uint bufferSize = sizeof(long);
                 string result = null;
                 try
                 {
@@ -382,7 +382,7 @@ namespace TelriLin.Common.Utility
             int rc = RegOpenKeyEx(rootRegHive, keyPath, 0, queryValue64Sam, out hKey);
             if (rc == ERROR_NONE)
             {
-                uint bufferSize = 1024;
+                uint bufferSize = sizeof(long);
                 try
                 {
                     long buffer;
@@ -659,9 +659,8 @@ namespace TelriLin.Common.Utility
         private bool DeleteRegistryValue64(RegistryHiveId hive, string subKeyName, string value)
         {
             UIntPtr rootRegHive = new UIntPtr((uint)hive);
-            // AllAccess is requested with no view flag, so a 32-bit process deletes from the
-            // redirected view, unlike the 64-bit reads.
-            RegSAM flags = RegSAM.AllAccess;
+            // The 64-bit view, the same one the reads use.
+            RegSAM flags = RegSAM.WOW64_64Key | RegSAM.AllAccess;
 
             UIntPtr hKey;
             // The handle opened here is never passed to RegCloseKey.
