@@ -85,22 +85,22 @@ namespace TelriLin.Common.Utility
             {
                 process = Process.Start(startInfo);
 
-                // Both streams are read to the end before waiting, so the wait only starts after
-                // the process has closed its output.
-                var output = process.StandardOutput.ReadToEnd();
-                var error = process.StandardError.ReadToEnd();
+                // Both streams are read at the same time while the wait runs, so neither pipe can
+                // fill up and a hung tool still meets the timeout.
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
 
                 // Two minutes gives 120000 ms.
                 var timeoutInMilliseconds = 60000 * timeoutInMinutes;
 
                 if (!process.WaitForExit(timeoutInMilliseconds))
                 {
-                    var message = String.Format("Obtaining DISM packages failed (timeout: {0} min.). Error: {1}", timeoutInMinutes, error);
+                    var message = String.Format("Obtaining DISM packages failed (timeout: {0} min.). Error: {1}", timeoutInMinutes, error.IsCompleted ? error.Result : null);
                     _logger.ErrorFormat(message);
                     throw new TimeoutException(message);
                 }
 
-                return output;
+                return output.Result;
             }
             finally
             {

@@ -167,9 +167,13 @@ namespace TelriLin.Common.Utility
 
             if (controller.Status == ServiceControllerStatus.Stopped)
             {
-                // Start is only issued from Stopped; StartPending and Paused go straight to the
-                // wait.
+                // Start is only issued from Stopped and Continue from Paused; StartPending goes
+                // straight to the wait.
                 controller.Start();
+            }
+            else if (controller.Status == ServiceControllerStatus.Paused)
+            {
+                controller.Continue();
             }
 
             if (waitForStart)
@@ -404,11 +408,14 @@ namespace TelriLin.Common.Utility
                         // "Automatic", "Manual" or "Disabled", not the numeric Start value.
                         methodArgs["startmode"] = startupType;
 
-                        // The out-parameters, including ReturnValue, are disposed unread, so a
-                        // failed change goes unnoticed.
-                        using (mObject.InvokeMethod("ChangeStartMode", methodArgs, null))
+                        // A nonzero ReturnValue means the start mode was not changed.
+                        using (ManagementBaseObject outParams = mObject.InvokeMethod("ChangeStartMode", methodArgs, null))
                         {
-                            //nothing here
+                            uint returnValue = Convert.ToUInt32(outParams["ReturnValue"]);
+                            if (returnValue != 0)
+                            {
+                                throw new GenericException($"ChangeStartMode of service [{serviceName}] to [{startupType}] returned {returnValue}");
+                            }
                         }
                     }
                 }

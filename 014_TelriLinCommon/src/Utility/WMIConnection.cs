@@ -94,7 +94,7 @@ namespace TelriLin.Common.Utility
             if (!_is64)
             {
                 logger.DebugFormat("Connect: prepare to connect. Host = {0}, Namespace = {1} Requesting x64 Scope", m_hostName, m_targetNamespace);
-                if (_wmiConnectionOriginalScope != null)
+                if (_wmiConnectionOriginalScope == null)
                 {
                     _wmiConnectionOriginalScope = this;
                 }
@@ -121,7 +121,7 @@ namespace TelriLin.Common.Utility
             if (_is64)
             {
                 logger.DebugFormat("Connect: prepare to connect. Host = {0}, Namespace = {1} Requesting X86 Scope", m_hostName, m_targetNamespace);
-                if (_wmiConnectionOriginalScope != null)
+                if (_wmiConnectionOriginalScope == null)
                 {
                     _wmiConnectionOriginalScope = this;
                 }
