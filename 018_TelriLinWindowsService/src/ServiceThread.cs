@@ -226,7 +226,7 @@ namespace TelriLin.WindowsService
 			// The wait runs in 250 ms slices. With timeout 1000 it gives up after 4 slices. With
 			// timeout 300 it gives up after 2 slices (500 ms). With 0 it still waits one slice,
 			// and with -1 it waits until the thread exits.
-			while (!WorkerThread.Join(siteTimeout) && rVal)
+			while (rVal && !WorkerThread.Join(siteTimeout))
 			{
 				// If the thread manager tells us we are shutting down, the timeout time can be increased
 				if (ThreadManager.IsStopping())

@@ -6,6 +6,7 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
@@ -55,6 +56,8 @@ namespace TelriLin.WindowsService
             catch (Exception e)
             {
                 _logger.Error("OnStart got an exception when trying to start the ThreadManager", e);
+                // Rethrown, so the service is reported as failed to start, not as running.
+                throw;
             }
 
             _logger.Debug($"Exit  <<< {FullClassName}.OnStart({(args == null ? string.Empty : string.Join(", ", args))})");
@@ -267,7 +270,9 @@ namespace TelriLin.WindowsService
         private static string EncryptConfigValue(string password)
         {
             byte[] passwordDecrypted = Encoding.UTF8.GetBytes(password);
-            string passwordEncrypted = Convert.ToBase64String(passwordDecrypted);
+            // DPAPI with the machine key, so the service's account can decrypt what the installing
+            // user wrote, and the value is of no use off this machine.
+            string passwordEncrypted = Convert.ToBase64String(ProtectedData.Protect(passwordDecrypted, null, DataProtectionScope.LocalMachine));
 
             return passwordEncrypted;
         }
@@ -529,6 +534,7 @@ namespace TelriLin.WindowsService
             finally
             {
                 debugService?.Stop();
+                debugService?.Dispose();
             }
 
             _logger.Debug($"Exit  <<< {FullClassName}.RunServiceInDebug(\"{service.ServiceName}\", {(args == null ? string.Empty : string.Join(", ", args))})");
