@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Amazon.Runtime;
 using Amazon.SimpleNotificationService;
 using Amazon.SQS;
 using Amazon.SQS.Model;
 using FileCacheServiceAgent.Interface.Client;
+using FileCacheServiceAgent.Send.Objects;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using TelriLin.Common.Utility;
@@ -131,6 +133,26 @@ namespace FileCacheServiceAgent.Tests
         }
 
         [Fact]
+        public void SendQueue_ReadsBackItsOwnFilesButNoOtherTypes()
+        {
+            string folder = Path.Combine(_fixture.Root, "sendCache-" + _queueName);
+            PersistentSendMessageQueue NewQueue() => new PersistentSendMessageQueue(new MspLogT<MspLogTypeSendManager>(), new System.IO.Abstractions.FileSystem()) { SendCacheLocation = folder };
+            PersistentSendMessageQueue queue = NewQueue();
+            queue.Start();
+            var message = new SendInfo("{\"hello\":\"queue\"}", "PatchMetadata");
+            queue.Add(message);
+            // A retry list written by someone else, holding a message of a type the service never writes.
+            var foreign = new SendInfo(new StringBuilder("not a queue message"), "PatchMetadata");
+            using (Stream stream = File.Create(Path.Combine(folder, "FailedWaitingForRetryQueue.bin")))
+                new BinaryFormatter().Serialize(stream, new List<SendInfo> { foreign });
+
+            queue = NewQueue();
+            queue.Start();
+            Assert.Equal(SendStatus.Pending, queue.GetStatus(message.Id).Status);
+            Assert.Equal(SendStatus.NotFound, queue.GetStatus(foreign.Id).Status);
+        }
+
+        [Fact]
         public void PerunClient_SendsNewPatchesOnceToSqs()
         {
             string queueUrl = CreateQueue();
@@ -169,6 +191,15 @@ namespace FileCacheServiceAgent.Tests
             ServiceFixture.Wait(() => { messages.AddRange(Receive(queueUrl, 1)); return messages.Count >= 2; }, 60);
             Assert.Equal(2, messages.Count);
             Assert.DoesNotContain("patch-1", Assert.Single(messages, m => m.Contains("patch-3")));
+        }
+
+        [Fact]
+        public void PerunConfiguration_IsLoadedWhileAnotherReaderHoldsTheFile()
+        {
+            ConfigurePerun(_queueName);
+            var loader = new PerunConfigurationLoader(new MspLogT<MspLogTypePerun>(), new DownloadUtility(new MspLogT<MspLogTypeDownloadUtility>(), new UpdateService(ServiceFixture.Log)), new FileIoUtility(ServiceFixture.Log));
+            using (new FileStream(Path.Combine(PerunFolder, "config", "Perun.config"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(_queueName, loader.LoadConfiguration().SqsQueueName);
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace TelriLin.Perun.PerunConfiguration
             {
                 // The stream stays open while the metadata is merged, so the config file is locked
                 // for the whole download.
-                using (var fileStream = new FileStream(configFileName, FileMode.Open))
+                using (var fileStream = new FileStream(configFileName, FileMode.Open, FileAccess.Read))
                 {
                     var config = configSerializer.Deserialize(fileStream) as PerunConfiguration;
                     LoadConfigurationFromPerunMetadata(config);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.IO;
 using System.IO.Abstractions;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using TelriLin.Contracts.Logging;
 using TelriLin.Contracts.FileCacheServiceAgent;
@@ -201,6 +202,7 @@ namespace FileCacheServiceAgent.Send.Objects
                         if (stream.Length > 0)
                         {
                             BinaryFormatter deserializer = new BinaryFormatter();
+                            deserializer.Binder = new QueueTypeBinder();
                             storageFileObject = (T)deserializer.Deserialize(stream);
                         }
                         else
@@ -344,6 +346,28 @@ namespace FileCacheServiceAgent.Send.Objects
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(stream, o);
                 return stream.Length;
+            }
+        }
+
+        /// <summary>
+        /// Admits only the types that SaveToStorage writes: the queues, their string messages and
+        /// the results; a file holding any other type is not read.
+        /// </summary>
+        private sealed class QueueTypeBinder : SerializationBinder
+        {
+            private static readonly Type[] AllowedTypes =
+            {
+                typeof(SendInfo), typeof(SendInfo[]), typeof(List<SendInfo>), typeof(Dictionary<Guid, SendResult>),
+                typeof(KeyValuePair<Guid, SendResult>), typeof(KeyValuePair<Guid, SendResult>[]), EqualityComparer<Guid>.Default.GetType(),
+                typeof(SendResult), typeof(SendStatus), typeof(Guid), typeof(DateTime), typeof(string),
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type == null || Array.IndexOf(AllowedTypes, type) < 0)
+                    throw new SerializationException("Type [" + typeName + "] is not allowed in the send queue's files.");
+                return type;
             }
         }
 
