@@ -4,7 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Xml.Linq;
 using FileCacheServiceAgent.Interface.Client;
+using FileCacheServiceAgent.SharedComponents;
+using FileCacheServiceAgent.Update;
+using FileCacheServiceAgent.Update.Downloaders;
+using FileCacheServiceAgent.Update.Objects;
 using TelriLin.Common.Utility;
 using TelriLin.Contracts.FileCacheServiceAgent;
 using TelriLin.Contracts.Logging;
@@ -83,6 +88,23 @@ namespace FileCacheServiceAgent.Tests
         {
             using (var sha1 = SHA1.Create())
                 return string.Concat(sha1.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
+        }
+
+        /// <summary>
+        /// A web client whose every download ends with the unexpected end of stream of an
+        /// interrupted TLS connection; it records the URLs asked for.
+        /// </summary>
+        private class InterruptedWebClient : IWebClient
+        {
+            public readonly List<string> Urls = new List<string>();
+            public IWebProxy Proxy { get; set; }
+            public ICredentials Credentials { get; set; }
+
+            public void DownloadFile(string url, string downloadFileName)
+            {
+                Urls.Add(url);
+                throw new WebException("The underlying connection was closed.", new IOException("Received an unexpected EOF or 0 bytes from the transport stream."));
+            }
         }
 
         [Fact]
@@ -179,6 +201,17 @@ namespace FileCacheServiceAgent.Tests
         }
 
         [Fact]
+        public void Download_OfAFileOtherThanTheCachedOneIsRefused()
+        {
+            Dictionary<string, string> info = Cache("update7.bin", 1000, out _);
+            Publish("not-cached.bin", 1000);
+            string other = Path.Combine(_fixture.WebRoot, "not-cached.bin");
+            string destination = Path.Combine(_fixture.Root, "fetched-other-" + info["uuid"]);
+            Directory.CreateDirectory(destination);
+            Assert.Equal(DownloadStatus.InvalidLocation, _updateService.Download(info["uuid"], other, "update7.bin", 1000, ref destination));
+        }
+
+        [Fact]
         public void MissingUrl_FailsAndIsRequeued()
         {
             string uuid = Guid.NewGuid().ToString();
@@ -191,6 +224,18 @@ namespace FileCacheServiceAgent.Tests
 
             RemoteAdministration.QueueFailedDownloads();
             WaitFor(() => _updateService.DownloadInfo(uuid), "downloadAttempts", "2");
+        }
+
+        [Fact]
+        public void WebDownloader_InterruptedHttpsDownloadStaysOnHttps()
+        {
+            var webClient = new InterruptedWebClient();
+            var di = new DownloadInfo(Guid.NewGuid().ToString(), "https://updates.example/update.bin", "0", "");
+            var downloader = new WebDownloader(ServiceFixture.Log, webClient, null, new System.IO.Abstractions.FileSystem());
+
+            Assert.False(downloader.DownloadFile(ref di, Path.Combine(_fixture.Root, "interrupted.bin")));
+            Assert.NotEmpty(webClient.Urls);
+            Assert.All(webClient.Urls, url => Assert.StartsWith("https://", url));
         }
 
         [Fact]
@@ -266,6 +311,20 @@ namespace FileCacheServiceAgent.Tests
         }
 
         [Fact]
+        public void UpdateXElementComparer_RecordWithoutUuidIsNoDuplicate()
+        {
+            var comparer = new UpdateXElementComparer(ServiceFixture.Log);
+            var record = new XElement("Update", new XElement("Uuid", "update-1"), new XElement("Checksum", "c1"));
+            Assert.False(comparer.Equals(record, new XElement("Update", new XElement("Checksum", "c1"))));
+        }
+
+        [Fact]
+        public void SharedComponentClient_WithoutDetailsUrlGivesNoDetails()
+        {
+            Assert.Null(new SharedComponentClient(ServiceFixture.Log, ServiceFixture.WebUrl, "").GetComponentDetails());
+        }
+
+        [Fact]
         public void Submit_OfAFileChangedSinceCachingDownloadsItAgain()
         {
             Dictionary<string, string> info = Cache("update6.bin", 3000, out string url);
@@ -275,6 +334,18 @@ namespace FileCacheServiceAgent.Tests
 
             _updateService.Submit(info["uuid"], url, false, false);
             WaitFor(() => _updateService.DownloadInfo(info["uuid"]), "checksum", Sha1(file));
+        }
+
+        [Fact]
+        public void Submit_OfACachedFileGoneFromItsUrlKeepsTheCachedCopy()
+        {
+            Dictionary<string, string> info = Cache("update8.bin", 3000, out string url);
+            File.Delete(Path.Combine(_fixture.WebRoot, "update8.bin"));
+
+            _updateService.Submit(info["uuid"], url, false, false);
+            // The check for a change tries every proxy type, 5 s apart, before it gives up.
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(40));
+            Assert.Equal("true", _updateService.DownloadInfo(info["uuid"])["isupdatepresent"]);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace FileCacheServiceAgent.SharedComponents
 
         public FileCacheServiceAgent.SharedComponents.ComponentDetails GetComponentDetails()
         {
-            if (Download(_detailsUri))
+            if (_detailsUri != null && Download(_detailsUri))
             {
                 try
                 {

@@ -48,7 +48,7 @@ namespace FileCacheServiceAgent.Update
 
         public bool Contains(T item)
         {
-            return hashSet.Contains(item);
+            lock (mutex) return hashSet.Contains(item);
         }
 
         public void Clear()

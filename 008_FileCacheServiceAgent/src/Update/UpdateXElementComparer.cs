@@ -21,10 +21,10 @@ namespace FileCacheServiceAgent.Update
                 return false;
 
             // Two elements match when their Uuid child text is identical, whatever else differs,
-            // and each match is logged.
-            if (x.Element("Uuid").Value == y.Element("Uuid").Value)
+            // or when neither has a Uuid child, and each match is logged.
+            if (x.Element("Uuid")?.Value == y.Element("Uuid")?.Value)
             {
-                _log.DebugFormat("Found Duplicates for UUID:{0}", x.Element("Uuid").Value);
+                _log.DebugFormat("Found Duplicates for UUID:{0}", x.Element("Uuid")?.Value);
                 return true;
             }
 

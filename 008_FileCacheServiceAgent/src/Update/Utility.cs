@@ -21,7 +21,8 @@ namespace FileCacheServiceAgent.Update
         public bool FileHasChangedSinceLastDownload(Objects.Update update, IMspLog _log)
         {
             var headers = TestHEADWithAllProxyTypes(update.Url, 3, _log);
-            if (headers != null)
+            // An unreachable URL gives an empty collection, not null.
+            if (headers != null && headers.Count > 0)
             {
                 var url = update.Url;
                 var fileLastModifiedDateTime = headers.Get("Last-Modified");

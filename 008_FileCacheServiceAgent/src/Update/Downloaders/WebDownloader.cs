@@ -121,14 +121,8 @@ namespace FileCacheServiceAgent.Update.Downloaders
             if (we.InnerException != null && we.InnerException.Message.Contains("Received an unexpected EOF"))
             {
                 _log.Warn($"Download Task({Task.CurrentId}) Download received an unexpected EOF, url: {di.URL}");
-                // Force HTTP downloading if originally HTTPS.
-                if (di.URL.StartsWith("https"))
-                {
-                    string newUrl = di.URL.Replace("https://", "http://");
-                    _log.Warn($"Download Task({Task.CurrentId}) Changing [{di.URL}] to [{newUrl}] and retrying download.");
-                    di = new DownloadInfo(di.UUID, newUrl, di.SizeNeededInBytes, di.KBs);
-                    i--; //so we try again, but only the once
-                }
+                // The URL stays as given (an HTTPS download is never retried over HTTP); the next
+                // proxy setting is tried.
             }
         }
 

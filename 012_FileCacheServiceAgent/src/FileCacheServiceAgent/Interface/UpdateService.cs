@@ -94,6 +94,9 @@ namespace FileCacheServiceAgent.Interface
         throw new InvalidLocationException(location);
       if (!File.Exists(location))
         throw new InvalidLocationException(location);
+      // Only the file that the service cached for this uuid is served.
+      if (!UpdateServiceObserver.Instance().UploadInfo(uuid).TryGetValue("cachedLocation", out string cachedLocation) || cachedLocation != location)
+        throw new InvalidLocationException(location);
       byte[] numArray;
       using (FileStream fileStream = new FileStream(location, FileMode.Open, FileAccess.Read))
       {
