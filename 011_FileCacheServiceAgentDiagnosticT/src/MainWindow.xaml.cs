@@ -722,7 +722,8 @@ namespace FileCacheServiceAgent.DiagnosticTool
 				this.searchResultLabel.Content = string.Empty;
 				this.listView.Items.Clear();
 				int count = 0;
-				foreach (UpdateInfo update in this._availableUpdates)
+				// Before any list has been loaded there is nothing to restore.
+				foreach (UpdateInfo update in this._availableUpdates ?? new System.Collections.Generic.List<UpdateInfo>())
 				{
 					count++;
 					update.Count = count.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -883,14 +884,14 @@ namespace FileCacheServiceAgent.DiagnosticTool
 
 		private void OnSubmitListViewSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			this.submitDeleteButton.IsEnabled = true;
-			this.submitRecacheButton.IsEnabled = true;
+			this.submitDeleteButton.IsEnabled = this.submitListView.SelectedItem != null;
+			this.submitRecacheButton.IsEnabled = this.submitListView.SelectedItem != null;
 		}
 
 		private void OnSubmitRecache(object sender, System.Windows.RoutedEventArgs e)
 		{
-			// The Toggle and Delete buttons are enabled only after a selection. Once the selection
-			// is cleared, SelectedItem can be null and the cast would give null.
+			// The Toggle and Delete buttons are enabled only while an item is selected, so
+			// SelectedItem is not null here.
 			SubmitInfo submitInfo = (SubmitInfo)this.submitListView.SelectedItem;
 			submitInfo.Recache = !submitInfo.Recache;
 			this.submitListView.Items.Refresh();

@@ -89,7 +89,7 @@ namespace FileCacheServiceAgent.Administration.Client
             // Callers of this older overload never pass the proxy cache service settings, so the
             // ones the service has are kept.
             IFileCacheServiceAgentConfiguration configuration = this.GetConfiguration();
-            return this.SetConfiguration(configuration, cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, configuration.ProxyCacheService, configuration.CanBypassProxyCacheService, configuration.BypassProxyCacheServiceTimeoutSeconds, out errorMessage);
+            return this.SetConfiguration(configuration, cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, configuration?.ProxyCacheService, configuration?.CanBypassProxyCacheService ?? true, configuration?.BypassProxyCacheServiceTimeoutSeconds ?? 0, out errorMessage);
         }
 
         [Obsolete("This method is obsolete, use bool SetConfiguration(IConfiguration, out string) method instead")]
@@ -103,6 +103,11 @@ namespace FileCacheServiceAgent.Administration.Client
 
         private bool SetConfiguration(IFileCacheServiceAgentConfiguration configuration, string cacheLocation, ulong cacheSize, int logLevel, string proxy, string sisServerUrl, string applianceVersion, string hostApplication, string proxyCacheService, bool canBypassProxyCacheService, int bypassProxyCacheServiceTimeoutSeconds, out string errorMessage)
         {
+            if (configuration == null)
+            {
+                errorMessage = "The service returned no configuration to change";
+                return false;
+            }
             configuration.CacheLocation = cacheLocation;
             configuration.CacheSizeInMBs = cacheSize;
             configuration.LogLevel = logLevel;
