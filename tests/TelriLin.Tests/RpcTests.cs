@@ -130,16 +130,21 @@ namespace TelriLin.Tests
             // On the wire the server sends only the cache reference.
             var request = new JsonRpc20Request("Test.Echo", new[] { "text=" + text }) { PageLength = 1000 };
             var raw = new RpcClientApi(_server.IId, RpcProtseq.ncacn_ip_tcp, "127.0.0.1", RpcServerFixture.Port);
-            var first = JObject.Parse(Encoding.UTF8.GetString(Bounded(() => raw.Execute(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request))))));
+            JObject Send() => JObject.Parse(Encoding.UTF8.GetString(Bounded(() => raw.Execute(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request))))));
+            var first = Send();
             Assert.Null(first["result"]);
-            Assert.Equal(request.Id, (string)first["cachedResult"]["cacheId"]);
+            var cacheId = (string)first["cachedResult"]["cacheId"];
             var size = (int)first["cachedResult"]["resultSize"];
             Assert.True(size > 5000);
 
-            var cached = Bounded(() => _client.Execute(new JsonRpc20Request("RpcServer.GetCachedResponse", new[] { "cacheId=" + request.Id }) { PageLength = size }));
+            // The same request id again is cached apart, and the request id fetches neither.
+            Assert.NotEqual(cacheId, (string)Send()["cachedResult"]["cacheId"]);
+            Assert.Equal(JsonRpc20ErrorCode.InternalErrorServer, Call("RpcServer.GetCachedResponse", "cacheId=" + request.Id).Error.Code);
+
+            var cached = Bounded(() => _client.Execute(new JsonRpc20Request("RpcServer.GetCachedResponse", new[] { "cacheId=" + cacheId }) { PageLength = size }));
             Assert.Equal(text, (string)((JObject)cached.Result)["text"]);
             // A cached answer is handed out once.
-            Assert.Equal(JsonRpc20ErrorCode.InternalErrorServer, Call("RpcServer.GetCachedResponse", "cacheId=" + request.Id).Error.Code);
+            Assert.Equal(JsonRpc20ErrorCode.InternalErrorServer, Call("RpcServer.GetCachedResponse", "cacheId=" + cacheId).Error.Code);
 
             // RpcClient fetches it by itself.
             var response = Bounded(() => _client.Execute(new JsonRpc20Request("Test.Echo", new[] { "text=" + text }) { PageLength = 1000 }));

@@ -6,7 +6,7 @@ using TelriLin.Contracts.Rpc;
 namespace TelriLin.RpcLibrary
 {
 	/// <summary>
-	/// Holds oversized responses by request id until they are fetched or expire. Every public
+	/// Holds oversized responses by cache id until they are fetched or expire. Every public
 	/// member takes the dictionary lock and purges expired entries before returning.
 	/// </summary>
 	internal class ResponseCache

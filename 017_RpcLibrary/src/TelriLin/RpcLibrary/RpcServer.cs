@@ -205,20 +205,21 @@ namespace TelriLin.RpcLibrary
 			var responseBytes = ConvertResponseToByteArray(response);
 			var bytesTotal = responseBytes.Length;
 			// The comparison is strict, so a response of exactly maxPageLength bytes is sent
-			// whole. The cache is keyed by request id. A second oversized response for an id still
-			// cached makes ResponseCache.Add throw, and that exception leaves OnExecute.
+			// whole. The cache is keyed by a new random id that only this caller is told, not by
+			// the request id, which callers choose and may repeat.
 			if (bytesTotal > maxPageLength)
 			{
 				_logger.Debug($"Response is longer than max page length ({bytesTotal} >= {maxPageLength}), sending CachedResult");
+				var cacheId = Guid.NewGuid().ToString();
 				lock (ResponseCacheLock)
 				{
-					_logger.Debug("Adding cache entry " + id);
-					ResponseCache.Add(id, response, _responseCacheExpiration);
+					_logger.Debug("Adding cache entry " + cacheId);
+					ResponseCache.Add(cacheId, response, _responseCacheExpiration);
 				}
 
-				// The client receives only the id and the full byte count. For example, a
-				// 50000-byte response with PageLength 4096 becomes CachedResult(id, 50000).
-				response = new JsonRpc20Response(id, new JsonRpc20CachedResult(id, bytesTotal));
+				// The client receives only the cache id and the full byte count. For example, a
+				// 50000-byte response with PageLength 4096 becomes CachedResult(cacheId, 50000).
+				response = new JsonRpc20Response(id, new JsonRpc20CachedResult(cacheId, bytesTotal));
 				responseBytes = ConvertResponseToByteArray(response);
 			}
 
