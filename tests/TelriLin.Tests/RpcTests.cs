@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -150,6 +151,17 @@ namespace TelriLin.Tests
             var response = Bounded(() => _client.Execute(new JsonRpc20Request("Test.Echo", new[] { "text=" + text }) { PageLength = 1000 }));
             Assert.Null(response.CachedResult);
             Assert.Equal(text, (string)((JObject)response.Result)["text"]);
+        }
+
+        [Fact]
+        public void ResponseCache_TakesAnIdAgainAfterItsEntryExpired()
+        {
+            var cache = new ResponseCache();
+            cache.Add("1", new JsonRpc20Response("1", "old"), TimeSpan.FromMilliseconds(100));
+            Thread.Sleep(300);
+
+            cache.Add("1", new JsonRpc20Response("1", "new"), TimeSpan.FromMinutes(1));
+            Assert.Equal("new", cache.GetCacheItem("1").Result);
         }
 
         [Fact]

@@ -17,14 +17,14 @@ namespace TelriLin.RpcLibrary
 		{
 			lock (_cache)
 			{
+				RemoveExpiredItems();
+
 				// Dictionary.Add throws ArgumentException if this id is already cached and not yet
 				// expired.
 				_cache.Add(id, new ResponseCacheItem
 					               {
 						               Response = response, ExpirationDateTime = DateTime.Now.Add(expiration)
 					               });
-
-				RemoveExpiredItems();
 			}
 		}
 
