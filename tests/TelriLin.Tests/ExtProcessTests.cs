@@ -36,6 +36,15 @@ namespace TelriLin.Tests
         }
     }
 
+    public class TalkativeRunner : IExtProcessRunner
+    {
+        public object RunFromExtProcess(Dictionary<string, object> inputParams)
+        {
+            Console.Write(new string('x', 1 << 20));
+            return 1;
+        }
+    }
+
     public class NotARunner { }
 
     public class ExtProcessTests
@@ -65,6 +74,14 @@ namespace TelriLin.Tests
             var number = Run<int>(typeof(NumberRunner));
             Assert.Equal(ExtProcessResult.Success, number.Result);
             Assert.True(number.Data > 0 && number.Data != ownId);
+        }
+
+        [Fact]
+        public void RunExtProc_ChildThatWritesMuchOutput_Finishes()
+        {
+            var output = Run<int>(typeof(TalkativeRunner), timeoutSeconds: 30);
+            Assert.Equal(ExtProcessResult.Success, output.Result);
+            Assert.Equal(1, output.Data);
         }
 
         [Fact]

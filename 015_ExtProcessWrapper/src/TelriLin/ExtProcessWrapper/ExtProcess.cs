@@ -90,6 +90,9 @@ namespace TelriLin.ExtProcessWrapper
                     var started = DateTime.Now;
                     _logger.Info($"Running external process \"{ExtProcessExeFileName}\" for type {runnerType.FullName}");
                     process.Start();
+                    // The child's output is read and dropped, so a child that writes more than the
+                    // pipe holds does not block.
+                    process.BeginOutputReadLine();
 
                     while (!process.HasExited)
                     {
