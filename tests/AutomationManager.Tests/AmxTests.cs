@@ -34,9 +34,9 @@ namespace AutomationManager.Tests
         {
             var exitCode = AmxParent.Program.RunAmx(AmxPath, Guid.Empty, $"-p {TestEnvironment.SamplePolicyId}", TimeSpan.FromMinutes(2), out var log, out var console);
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Contains("Usage: amx", console);
-            Assert.Equal(string.Empty, log);
+            Assert.Null(log);
         }
 
         [Fact]

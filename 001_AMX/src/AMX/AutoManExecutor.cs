@@ -107,7 +107,16 @@ namespace AMX
                 return false;
             }
 
-            _commandLine = new CommandLine(args);
+            try
+            {
+                // A config that does not decrypt makes CommandLine throw ArgumentException.
+                _commandLine = new CommandLine(args);
+            }
+            catch (ArgumentException ex)
+            {
+                _log.Error($"Wrong arguments provided, exception: {ex}");
+                return false;
+            }
             return ProcessCommandLine();
         }
 

@@ -38,9 +38,12 @@ namespace AMX
 
             _log.Info("AMX starting");
             var amx = new AutoManExecutor();
-            // The result is ignored. With invalid arguments the run continues with empty ids, and
-            // the pipe connect or the engine reports the failure.
-            amx.GetParameters(args);
+            // With invalid arguments the usage is printed and AMX ends without running a policy.
+            if (!amx.GetParameters(args))
+            {
+                Environment.Exit(1);
+                return 1;
+            }
             // The config holds credentials, so only whether it is present is logged.
             _log.Info($"Parameters: PolicyID [{amx.PolicyId}] PolicyInstanceID [{amx.PolicyInstanceId}] Config [{(string.IsNullOrEmpty(amx.Config) ? string.Empty : "***")}] ");
             if (!string.IsNullOrEmpty(amx.StartParameters))
