@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using AutomationManager.AgentService;
 using AutomationManager.Engine.Common.Results;
 using AutomationManager.RpcServerApiWrapper;
 using PolicyExecutionEngine;
@@ -127,6 +129,32 @@ namespace AutomationManager.Tests
             Assert.False(Directory.Exists(Path.Combine(_service.EngineFolder, current.ToString())));
             Assert.Contains(newer.ToString(), File.ReadAllText(Path.Combine(_service.DataFolder, "upgrade.config")));
             Assert.Equal(0, (int)_service.Result(RpcMethodName.GetRunningPolicyCount)["ResultCode"]);
+        }
+
+        [Fact]
+        public void Configuration_WithoutWrapperType_FailsNamingTheSetting()
+        {
+            var folder = AppDomain.CurrentDomain.BaseDirectory;
+            var config = XDocument.Load(Path.Combine(folder, "AutomationManager.AgentService.exe.config"));
+            config.Descendants("add").Single(e => (string)e.Attribute("key") == "RPCServer.Type").Remove();
+            var configFile = Path.Combine(_service.DataFolder, "no-type.config");
+            config.Save(configFile);
+
+            var domain = AppDomain.CreateDomain("no-type", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = configFile });
+            try
+            {
+                var error = Assert.Throws<TypeInitializationException>(() => domain.DoCallBack(ReadWrapperType));
+                Assert.Contains("RPCServer.Type", error.InnerException.Message);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void ReadWrapperType()
+        {
+            GC.KeepAlive(AppConfiguration.Type);
         }
 
         [Fact]

@@ -11,8 +11,8 @@ namespace AutomationManager.AgentService
     public static class AppConfiguration
     {
         /// <summary>
-        /// Defaults are assigned before reading, so each setting that is missing, invalid or never
-        /// reached keeps its default; Assembly and Type have none and stay null.
+        /// Defaults are assigned before reading. A setting that is missing or invalid makes the
+        /// first use of this class throw, with an error that names the setting.
         /// </summary>
         static AppConfiguration()
         {
@@ -21,18 +21,21 @@ namespace AutomationManager.AgentService
             Id = "8080";
             PageSize = 1024 * 1024;
 
-            // The result is discarded, so callers see only the values, never whether reading
-            // succeeded.
-            ReadConfiguration();
+            Exception error;
+            if (!ReadConfiguration(out error))
+            {
+                throw new ConfigurationErrorsException(error.Message, error);
+            }
         }
 
         /// <summary>
         /// Retrieves parameters from the configuration file.
         /// </summary>
         /// <returns>Returns true if parameters were retrieved successfully.</returns>
-        private static bool ReadConfiguration()
+        private static bool ReadConfiguration(out Exception error)
         {
             bool result = true;
+            error = null;
 
             // The first invalid key stops the read: earlier keys keep their new values and later
             // ones keep their defaults. For example, a bad Protocol leaves IId updated but Id at
@@ -66,14 +69,14 @@ namespace AutomationManager.AgentService
                 // IsNullOrEmpty, unlike the Id check, so a whitespace-only value is accepted.
                 if (string.IsNullOrEmpty(assemblyName))
                 {
-                    throw new ArgumentException("The configuration parameter doesn't contain valid value.", "RPCClient.Assembly");
+                    throw new ArgumentException("The configuration parameter doesn't contain valid value.", "RPCServer.Assembly");
                 }
                 Assembly = assemblyName;
 
                 string typeName = ConfigurationManager.AppSettings["RPCServer.Type"];
                 if (string.IsNullOrEmpty(typeName))
                 {
-                    throw new ArgumentException("The configuration parameter doesn't contain valid value.", "RPCClient.Type");
+                    throw new ArgumentException("The configuration parameter doesn't contain valid value.", "RPCServer.Type");
                 }
                 Type = typeName;
 
@@ -86,8 +89,9 @@ namespace AutomationManager.AgentService
                 }
                 PageSize = pageSize;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                error = ex;
                 result = false;
             }
 

@@ -267,9 +267,9 @@ namespace AutomationManager.AgentService
 
                 _log.Debug($"{nameof(InternalStart)}(): Leaving");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _log.ErrorFormat("An error occurred. We are going to stop the service.");
+                _log.Error("An error occurred. We are going to stop the service.", ex);
                 // Stop() runs OnStop, so InternalStop may run before rpcServer was ever assigned.
                 Stop();
             }
