@@ -94,16 +94,18 @@ namespace AutomationManager.Tests
             }
         }
 
-        [Fact]
-        public void VersionFolder_WithUnsignedInternalAssembly_IsRefused()
+        [Theory]
+        [InlineData("9.9.9.9", "AutomationManager.Engine.dll")]
+        [InlineData("9.9.9.8", "AUTOMATIONMANAGER.ENGINE.DLL")]
+        public void VersionFolder_WithUnsignedInternalAssembly_IsRefused(string version, string listedName)
         {
-            var folder = Path.Combine(TestEnvironment.DataFolder, "Engine", "9.9.9.9");
+            var folder = Path.Combine(TestEnvironment.DataFolder, "Engine", version);
             Directory.CreateDirectory(folder);
             File.Copy(typeof(AutomationManagerClient).Assembly.Location, Path.Combine(folder, "AutomationManager.Engine.dll"), true);
             File.WriteAllText(Path.Combine(folder, "Settings.xml"),
-                "<Settings><InternalAssemblies><Assembly>AutomationManager.Engine.dll</Assembly></InternalAssemblies><ThirdPartyAssemblies /></Settings>");
+                $"<Settings><InternalAssemblies><Assembly>{listedName}</Assembly></InternalAssemblies><ThirdPartyAssemblies /></Settings>");
 
-            Assert.Throws<InvalidOperationException>(() => new InstanceProvider().Create(new NormalizedVersion("9.9.9.9")));
+            Assert.Throws<InvalidOperationException>(() => new InstanceProvider().Create(new NormalizedVersion(version)));
         }
     }
 

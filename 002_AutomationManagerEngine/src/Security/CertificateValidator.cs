@@ -108,13 +108,13 @@ namespace AutomationManager.Engine.Security
                 var filePaths = Directory.EnumerateFiles(directoryPath);
                 List<string> internalLibraries = this.GetInternalLibraries(directoryPath);
 
-                // EndsWith here is culture-sensitive and case-sensitive, so a name listed as
-                // ".DLL" is not checked.
-                var internalLibrariesFiltered = internalLibraries.Where(lib => lib.EndsWith(".dll") || lib.EndsWith(".exe"));
+                // Names are compared without regard to case, as Windows compares file names, so a
+                // name listed as ".DLL" or in another case is checked too.
+                var internalLibrariesFiltered = internalLibraries.Where(lib => lib.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || lib.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
 
                 // All returns true for an empty sequence, so an empty or unmatched
                 // internal-library list passes validation.
-                return filePaths.Where(dllPath => internalLibrariesFiltered.Contains(Path.GetFileName(dllPath))).All(this.Validate);
+                return filePaths.Where(dllPath => internalLibrariesFiltered.Contains(Path.GetFileName(dllPath), StringComparer.OrdinalIgnoreCase)).All(this.Validate);
             }
             catch (Exception ex)
             {
