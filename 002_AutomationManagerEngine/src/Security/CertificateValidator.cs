@@ -8,10 +8,12 @@ namespace AutomationManager.Engine.Security
 
     using AutomationManager.Common.Helpers;
     using AutomationManager.Logging;
+    using TelriLin.Common.Utility;
+    using TelriLin.Logging;
 
     /// <summary>
-    /// Decides whether binaries may be loaded by matching each file's Authenticode signer
-    /// certificate against a fixed allow-list of four fields.
+    /// Decides whether binaries may be loaded: each file's Authenticode signature must verify, and
+    /// its signer certificate must match a fixed allow-list of four fields.
     /// </summary>
     public class CertificateValidator : ICertificateValidator
     {
@@ -78,9 +80,11 @@ namespace AutomationManager.Engine.Security
             try
             {
                 // CreateFromSignedFile throws when the file carries no embedded signature, which
-                // the catch turns into a rejection.
+                // the catch turns into a rejection. It only reads the signer's certificate, so the
+                // trust provider verifies the signature over the file and its chain.
                 var certificate = new CertificateDetails(X509Certificate.CreateFromSignedFile(filePath));
-                result = this._validCertificates.Any(validCert => validCert.Equals(certificate));
+                result = new FileIoUtility(new MspLog("CertificateValidator")).VerifyWinTrust(filePath)
+                         && this._validCertificates.Any(validCert => validCert.Equals(certificate));
 
                 if (!result)
                 {
