@@ -118,7 +118,7 @@ namespace AutomationManager.Engine.Instances
             var appDomainDirectory = new DirectoryInfo(appDomainLocation);
             // The holding folder sits inside the version folder, so the recursive delete below
             // removes it too on success.
-            var moveTempDirectory = Directory.CreateDirectory(Path.Combine(appDomainLocation, Path.GetFileName(Path.GetTempFileName())));
+            var moveTempDirectory = Directory.CreateDirectory(Path.Combine(appDomainLocation, Path.GetRandomFileName()));
 
             try
             {

@@ -191,11 +191,10 @@ namespace AutomationManager.AgentService
                             var dirInfoOfOldAssemblies = new DirectoryInfo(folderOfOldAssemblies);
 
                             // The temporary folder sits inside the old version folder and takes
-                            // its name from a fresh temp file. Path.GetTempFileName also creates
-                            // an empty file in the system temp folder; only its name is used here.
+                            // a random name.
                             var tempDirectory =
                                 Directory.CreateDirectory(Path.Combine(folderOfOldAssemblies,
-                                    Path.GetFileName(Path.GetTempFileName())));
+                                    Path.GetRandomFileName()));
 
                             try
                             {
