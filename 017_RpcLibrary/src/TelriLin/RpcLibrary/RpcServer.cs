@@ -370,7 +370,18 @@ namespace TelriLin.RpcLibrary
 					// host's evidence.
 					var appDomain = AppDomain.CreateDomain(route.Name, AppDomain.CurrentDomain.Evidence, setup);
 					
-					var rpcServerApiWrapper = appDomain.CreateInstanceAndUnwrap(route.Assembly, route.Type) as IRpcServerApiWrapper;
+					IRpcServerApiWrapper rpcServerApiWrapper;
+					try
+					{
+						rpcServerApiWrapper = (IRpcServerApiWrapper)appDomain.CreateInstanceAndUnwrap(route.Assembly, route.Type);
+					}
+					catch
+					{
+						// A type that cannot be created or is no IRpcServerApiWrapper is not kept, and
+						// its domain is unloaded.
+						AppDomain.Unload(appDomain);
+						throw;
+					}
 					// Starts at 1 to count the request that triggered the load.
 					LoadedRpcServerApiWrappers.Add(route.Name,
 						new LoadedRpcServerApiWrapper
