@@ -8,10 +8,12 @@ namespace AutomationManager.Engine.Security
 
     using AutomationManager.Common.Helpers;
     using AutomationManager.Logging;
+    using TelriLin.Common.Utility;
+    using TelriLin.Logging;
 
     /// <summary>
-    /// Decides whether binaries may be loaded by matching each file's Authenticode signer
-    /// certificate against a fixed allow-list of four fields.
+    /// Decides whether binaries may be loaded: each file's Authenticode signature must verify, and
+    /// its signer certificate must match a fixed allow-list of four fields.
     /// </summary>
     public class CertificateValidator : ICertificateValidator
     {
@@ -78,9 +80,11 @@ namespace AutomationManager.Engine.Security
             try
             {
                 // CreateFromSignedFile throws when the file carries no embedded signature, which
-                // the catch turns into a rejection.
+                // the catch turns into a rejection. It only reads the signer's certificate, so the
+                // trust provider verifies the signature over the file and its chain.
                 var certificate = new CertificateDetails(X509Certificate.CreateFromSignedFile(filePath));
-                result = this._validCertificates.Any(validCert => validCert.Equals(certificate));
+                result = new FileIoUtility(new MspLog("CertificateValidator")).VerifyWinTrust(filePath)
+                         && this._validCertificates.Any(validCert => validCert.Equals(certificate));
 
                 if (!result)
                 {
@@ -108,13 +112,13 @@ namespace AutomationManager.Engine.Security
                 var filePaths = Directory.EnumerateFiles(directoryPath);
                 List<string> internalLibraries = this.GetInternalLibraries(directoryPath);
 
-                // EndsWith here is culture-sensitive and case-sensitive, so a name listed as
-                // ".DLL" is not checked.
-                var internalLibrariesFiltered = internalLibraries.Where(lib => lib.EndsWith(".dll") || lib.EndsWith(".exe"));
+                // Names are compared without regard to case, as Windows compares file names, so a
+                // name listed as ".DLL" or in another case is checked too.
+                var internalLibrariesFiltered = internalLibraries.Where(lib => lib.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || lib.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
 
                 // All returns true for an empty sequence, so an empty or unmatched
                 // internal-library list passes validation.
-                return filePaths.Where(dllPath => internalLibrariesFiltered.Contains(Path.GetFileName(dllPath))).All(this.Validate);
+                return filePaths.Where(dllPath => internalLibrariesFiltered.Contains(Path.GetFileName(dllPath), StringComparer.OrdinalIgnoreCase)).All(this.Validate);
             }
             catch (Exception ex)
             {

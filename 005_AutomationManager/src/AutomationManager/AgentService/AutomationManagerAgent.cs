@@ -191,11 +191,10 @@ namespace AutomationManager.AgentService
                             var dirInfoOfOldAssemblies = new DirectoryInfo(folderOfOldAssemblies);
 
                             // The temporary folder sits inside the old version folder and takes
-                            // its name from a fresh temp file. Path.GetTempFileName also creates
-                            // an empty file in the system temp folder; only its name is used here.
+                            // a random name.
                             var tempDirectory =
                                 Directory.CreateDirectory(Path.Combine(folderOfOldAssemblies,
-                                    Path.GetFileName(Path.GetTempFileName())));
+                                    Path.GetRandomFileName()));
 
                             try
                             {
@@ -267,9 +266,9 @@ namespace AutomationManager.AgentService
 
                 _log.Debug($"{nameof(InternalStart)}(): Leaving");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _log.ErrorFormat("An error occurred. We are going to stop the service.");
+                _log.Error("An error occurred. We are going to stop the service.", ex);
                 // Stop() runs OnStop, so InternalStop may run before rpcServer was ever assigned.
                 Stop();
             }
