@@ -77,8 +77,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
         public override T_RemoteExecutionTaskResult Execute(Hashtable taskParameter)
         {
-            // Takes a slot from the shared concurrency counter; only a disconnect task gives it
-            // back, so a connect that fails after this point still holds its slot.
+            // Takes a slot from the shared concurrency counter; a connect that fails gives it
+            // back here, and the disconnect task gives back the slot of one that succeeded.
             if (IsMaxTaskNumberReached())
                 throw new GenericException(NLocalMsg.Get_Exception_String("AG_ERR_SOLE_001", 0));
 
@@ -87,7 +87,15 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 Logger.Debug("ParseParameter() begin");
             }
 
-            ParseParameter(taskParameter);
+            try
+            {
+                ParseParameter(taskParameter);
+            }
+            catch
+            {
+                DecreaseTaskNumber();
+                throw;
+            }
 
             if (Logger.IsDebugEnabled)
             {
@@ -156,6 +164,10 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     Logger.Debug("CreateActivityResultData() end");
                 }
             }
+            else
+            {
+                DecreaseTaskNumber();
+            }
 
             return GenerateTaskResult();
         }
@@ -200,9 +212,12 @@ namespace dradaria.agent.module.RemoteExecutionModule
         {
             lock (lockTaskNumber)
             {
-                // Not bounded below: calling this without a matching successful check drives the
-                // counter under zero and allows extra tasks.
-                --taskNumber;
+                // Bounded below, so a disconnect after a connect that already gave back its
+                // slot does not allow extra tasks.
+                if (taskNumber > 0)
+                {
+                    --taskNumber;
+                }
             }
         }
 

@@ -176,13 +176,17 @@ namespace Dradaria.Tests
         }
 
         [Fact]
-        public void GenericConnect_ServerNotAnswering_Gives999()
+        public void GenericConnect_ServerNotAnswering_Gives999_AndGivesBackItsSlot()
         {
-            var result = RemoteExecution.Execute("RCConnectGenericTask", Params(
-                "RCType", "GenericVNC", "TargetIP", "127.0.0.1", "HostPort", "18409", "RemotePort", "18408",
-                "SSHServerIP", "127.0.0.1", "SSHServerUserName", SshUser, "RemoteControlTaskId", "rc-2"));
+            // One more failed connect than the 5 tunnels allowed at once: each must still be tried.
+            for (int i = 0; i < 6; i++)
+            {
+                var result = RemoteExecution.Execute("RCConnectGenericTask", Params(
+                    "RCType", "GenericVNC", "TargetIP", "127.0.0.1", "HostPort", "18409", "RemotePort", "18408",
+                    "SSHServerIP", "127.0.0.1", "SSHServerUserName", SshUser, "RemoteControlTaskId", "rc-2"));
 
-            Assert.Equal(999, Single(result).Code);
+                Assert.Equal(999, Single(result).Code);
+            }
         }
 
         [Fact]
