@@ -137,7 +137,39 @@ namespace Snmp.Tests
             }
         }
 
-        private static Process StartAgent(string dir)
+        [Fact]
+        public void Task_DeltaOfANegativeInteger()
+        {
+            const int port = 18562;
+            const string oid = "1.3.6.1.4.1.8072.9999.1.0";
+            string dir = Path.Combine(Path.GetTempPath(), "snmp-tests-negative");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "agentaddress udp:127.0.0.1:" + port + "\nrocommunity public 127.0.0.1\n"
+                + "override " + oid + " integer -5\n");
+            Hashtable p = Params(port, "Variable.t", oid, "Scandetail.1.ScandetailName", "T", "Scandetail.1.Recipe", "^t", "Scandetail.1.Type", "INT");
+            var task = new SnmpMonitor();
+            Process agent = StartAgent(dir, port);
+            try
+            {
+                Assert.StartsWith("202 ", Run(task, 8, p).ErrorMessage);
+                Assert.Equal("0", Cooked(Run(task, 8, p), "T"));
+
+                // The older, non-V3 ScanDetailManager over two readings.
+                var group = new GroupManagerV3Support();
+                var details = new dradaria.agent.module.snmp.parser.ScanDetailManager();
+                foreach (DictionaryEntry e in p)
+                    if (((string)e.Key).StartsWith("Scandetail")) details.add((string)e.Key, (string)e.Value); else group.add((string)e.Key, (string)e.Value);
+                group.update(new SnmpClientV3Support(SnmpClientTests.Config("2", port: port)));
+                group.update(new SnmpClientV3Support(SnmpClientTests.Config("2", port: port)));
+                Assert.Equal("0", Cooked(details.processRecipe(group, "8").Data.Single(), "T"));
+            }
+            finally
+            {
+                StopAgent(agent);
+            }
+        }
+
+        private static Process StartAgent(string dir, int port = 18561)
         {
             var info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lf /dev/null -C -c " + Path.Combine(dir, "snmpd.conf"))
             {
@@ -145,7 +177,7 @@ namespace Snmp.Tests
             };
             info.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = Path.Combine(dir, "persist");
             Process agent = Process.Start(info);
-            var client = new dradaria.agent.module.snmp.v3support.SnmpClientV3Support(SnmpClientTests.Config("2", port: 18561));
+            var client = new dradaria.agent.module.snmp.v3support.SnmpClientV3Support(SnmpClientTests.Config("2", port: port));
             for (int i = 0; i < 50; i++)
             {
                 try { client.getSystemUptime(); return agent; }

@@ -440,9 +440,13 @@ namespace dradaria.agent.module.snmp.parser
             if(Logger.IsInfoEnabled)
                 Logger.InfoFormat("calculateDelta VariableName:{0} Datatype: {1}", var.getName(), variableType);
 
-            // The prefix test "INT" also admits INT8 to INT64 values, which UInt64.Parse rejects
-            // when negative.
-            if (variableType.StartsWith("UINT") || variableType.StartsWith("INT")
+            // Signed values (types starting with "INT") are parsed signed; their delta is the
+            // plain difference, which may be negative.
+            if (variableType.StartsWith("INT"))
+            {
+                result.Add("replacementValue", (Int64.Parse(var.getCurrentValue()) - Int64.Parse(var.getPreviousValue())).ToString());
+            }
+            else if (variableType.StartsWith("UINT")
 			|| variableType.StartsWith("COUNTER32") 
 			|| variableType.StartsWith("TIMETICKS")
 			|| variableType.StartsWith("COUNTER64") )

@@ -420,7 +420,8 @@ namespace dradaria.agent.module.snmp.v3support.parser
     }
 
     /// <summary>
-    /// Both values are parsed as ulong, including INT types, so a negative INT value throws here.
+    /// INT types are parsed as long and give the plain, possibly negative, difference; the
+    /// unsigned types are parsed as ulong.
     /// </summary>
     private Hashtable calculateDelta(SnmpVariable var, GroupManagerV3Support manager)
     {
@@ -428,7 +429,9 @@ namespace dradaria.agent.module.snmp.v3support.parser
       string str1 = var.getType();
       if (ScanDetailManagerV3Support.Logger.IsInfoEnabled)
         ScanDetailManagerV3Support.Logger.InfoFormat("calculateDelta VariableName:{0} Datatype: {1}", (object) var.getName(), (object) str1);
-      if (str1.StartsWith("UINT") || str1.StartsWith("INT") || str1.StartsWith("COUNTER32") || str1.StartsWith("TIMETICKS") || str1.StartsWith("COUNTER64"))
+      if (str1.StartsWith("INT"))
+        hashtable.Add((object) "replacementValue", (object) (long.Parse(var.getCurrentValue()) - long.Parse(var.getPreviousValue())).ToString());
+      else if (str1.StartsWith("UINT") || str1.StartsWith("COUNTER32") || str1.StartsWith("TIMETICKS") || str1.StartsWith("COUNTER64"))
       {
         ulong num1 = ulong.Parse(var.getCurrentValue());
         ulong num2 = ulong.Parse(var.getPreviousValue());
