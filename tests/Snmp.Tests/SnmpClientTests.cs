@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using dradaria.agent.framework;
 using dradaria.agent.module.snmp;
@@ -89,6 +90,27 @@ namespace Snmp.Tests
             var vars = new SortedList { { "x", new SnmpVariable("x", "1.3.6.1.2.1.1.99") } };
             var e = Assert.Throws<dradaria.agent.framework.exception.InvalidParameterException>(() => client.updateVariables(vars, new Hashtable { { "1.3.6.1.2.1.1.99", "x" } }, "0"));
             Assert.StartsWith(CustomSnmpError.INVALID_PARAM, e.Message);
+        }
+
+        [Fact]
+        public void Client_V3_KeepsAColonFormattedPhysicalAddress()
+        {
+            const int port = 18563;
+            string dir = Path.Combine(Path.GetTempPath(), "snmp-tests-mac");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "agentaddress udp:127.0.0.1:" + port + "\nrocommunity public 127.0.0.1\n"
+                + "createUser authPrivUser SHA \"authpass123\" AES \"privpass123\"\nrouser authPrivUser priv\n"
+                + "override 1.3.6.1.2.1.2.2.1.6.77 octet_str \"00:1A:2B:3C:4D:5E\"\n");
+            Process agent = SnmpMonitorTests.StartAgent(dir, port);
+            try
+            {
+                var client = new SnmpClientV3Support(Config("3", "authPrivUser", port: port));
+                Assert.Equal("00:1A:2B:3C:4D:5E", client.snmpGet("1.3.6.1.2.1.2.2.1.6.77"));
+            }
+            finally
+            {
+                SnmpMonitorTests.StopAgent(agent);
+            }
         }
 
         [Fact]

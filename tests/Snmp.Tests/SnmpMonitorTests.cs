@@ -169,7 +169,7 @@ namespace Snmp.Tests
             }
         }
 
-        private static Process StartAgent(string dir, int port = 18561)
+        internal static Process StartAgent(string dir, int port = 18561)
         {
             var info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lf /dev/null -C -c " + Path.Combine(dir, "snmpd.conf"))
             {
@@ -186,7 +186,7 @@ namespace Snmp.Tests
             return agent;
         }
 
-        private static void StopAgent(Process agent)
+        internal static void StopAgent(Process agent)
         {
             if (!agent.HasExited) { agent.Kill(); agent.WaitForExit(5000); }
         }

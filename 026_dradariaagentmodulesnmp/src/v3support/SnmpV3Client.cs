@@ -735,7 +735,7 @@ namespace dradaria.agent.module.snmp.v3support
                     // to HexValue.
                     if (each_oid.OID.StartsWith("1.3.6.1.2.1.2.2.1.6"))
                     {
-                        doCheckMacFormatting = checkMacFormatting(each_oid.OID.ToString());
+                        doCheckMacFormatting = checkMacFormatting(each_oid.Value.ToString());
                     }
 
                 }
