@@ -51,9 +51,8 @@ namespace dradaria.agent.module.snmp.v3support
     }
 
     /// <summary>
-    /// Setting this rebuilds the client through SetClient, so it always picks the non-ValteMex
-    /// v1/v2 client even when the flag is on. It also throws on any value other than "1", "2" or
-    /// "3".
+    /// Setting this rebuilds the client for the appliance flag, as the constructor does. It
+    /// throws on any value other than "1", "2" or "3".
     /// </summary>
     public string SnmpVersionNumber
     {
@@ -64,7 +63,10 @@ namespace dradaria.agent.module.snmp.v3support
       set
       {
         this.snmpVersionNumber = value;
-        this.SetClient(this.snmpVersionNumber);
+        if (ApplianceConfig.Instance.EnableValtemexV1V2)
+          this.SetClientSolar(this.snmpVersionNumber);
+        else
+          this.SetClient(this.snmpVersionNumber);
       }
     }
 
