@@ -29,14 +29,18 @@ namespace dradaria.agent.ReactiveManagement
             {
                 // The properties form of the constructor, which Mono also accepts.
                 IpcClientChannel clientChannel = new IpcClientChannel(new System.Collections.Hashtable { { "name", "xmpp" } }, null);
-                // Registering a channel whose name "xmpp" is already registered throws; the empty
-                // catch then leaves remotingObject null. Mono's IPC channel cannot be secured.
+                // Registering a channel whose name "xmpp" is already registered throws; the catch
+                // then logs it and leaves remotingObject null. Mono's IPC channel cannot be secured.
                 ChannelServices.RegisterChannel(clientChannel, Type.GetType("Mono.Runtime") == null);
                 // GetObject only builds a proxy without contacting the service, so an absent
                 // service surfaces as an exception in XMPPSend.
                 remotingObject = (IReqactiveXMPPInterface)Activator.GetObject(typeof(IReqactiveXMPPInterface), "ipc://ReactiveManagerXMPPIpcChannel/RemotingObjectReactiveDll");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (Logger.IsErrorEnabled)
+                    Logger.Error("Init: Exception: " + ex.Message);
+            }
 
         }
 
@@ -49,6 +53,10 @@ namespace dradaria.agent.ReactiveManagement
                 if (remotingObject != null)
                 {
                     remotingObject.XMPPSend("dradaria.agent.ReactiveManagementDll.XMPPSend", obj);
+                }
+                else
+                {
+                    bSuccess = false;
                 }
             }
             catch (Exception ex)

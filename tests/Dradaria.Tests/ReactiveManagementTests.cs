@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 using dradaria.agent.framework;
 using dradaria.agent.ReactiveManagement;
 using Xunit;
@@ -38,6 +40,34 @@ namespace Dradaria.Tests
         public void XMPPSend_WithoutService_ReturnsFalse()
         {
             Assert.False(ReactiveManagerXMPP.Instance.XMPPSend(Log, "hello"));
+        }
+
+        [Fact]
+        public void XMPPSend_AfterFailedSetup_ReturnsFalse()
+        {
+            // In a domain where another channel already holds the name "xmpp", the setup fails.
+            // Two calls, because Mono sets the manager up when it compiles a method that names it.
+            AppDomain domain = AppDomain.CreateDomain("xmpp-taken", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(TakeChannelName);
+                domain.DoCallBack(Send);
+                Assert.False((bool)domain.GetData("sent"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void TakeChannelName()
+        {
+            ChannelServices.RegisterChannel(new IpcClientChannel(new Hashtable { { "name", "xmpp" } }, null), false);
+        }
+
+        private static void Send()
+        {
+            AppDomain.CurrentDomain.SetData("sent", ReactiveManagerXMPP.Instance.XMPPSend(Log, "hello"));
         }
     }
 }
