@@ -572,9 +572,9 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 string patchConfigPath = Path.Combine(Utility.GetConfigFolder(), "PatchConfig.xml");
                 string pendingReboot = GetConfigValue<string>(patchConfigPath, "//Profile/PendingReboot");
                 _logger.TraceFormat("IsPendingRebootFromPatchConfig => Pending Reboot from Patch Config file :{0}", pendingReboot);
-                // Any value other than "0" counts as pending, including a missing element or an
-                // unreadable file, because GetConfigValue then returns null and null != "0".
-                return pendingReboot != "0";
+                // Any value other than "0" counts as pending; a missing element or an unreadable
+                // file (GetConfigValue then returns null) counts as not pending.
+                return pendingReboot != null && pendingReboot != "0";
             }
             catch (Exception ex)
             {

@@ -130,6 +130,15 @@ namespace Dradaria.Tests
         }
 
         [Fact]
+        public void PatchConfigWithoutPendingReboot_IsNoReboot()
+        {
+            PatchManagement(true);
+            Write("PatchConfig.xml", "<Profile><ProbeCacheTimeoutInMins>30</ProbeCacheTimeoutInMins></Profile>");
+
+            Assert.Equal("0", Run()["REBOOT_REQUIRED_V2"]);
+        }
+
+        [Fact]
         public void Cymevia008DetectionError_IsWarningNotEngineError()
         {
             PatchManagement(true);
