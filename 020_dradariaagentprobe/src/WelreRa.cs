@@ -139,12 +139,13 @@ namespace dradaria.agent.probe
         /// <summary>
         /// Builds the SNMP client for one device. Version 3 fills the V3 settings, and versions 1
         /// and 2 fill the shared V2V1 settings with the community used for both read and write. Any
-        /// exception is only logged, which leaves m_SC, m_ipaddr and m_miboids null, so every later
-        /// scan then fails.
+        /// exception is only logged, which leaves m_SC null, so every later scan then fails.
         /// </summary>
         public WelreRa(IPAddress ipaddr, SnmpProperties properties, System.Collections.ArrayList miboids)
         {
             SnmpConfigV3Support cfg = new SnmpConfigV3Support();
+            m_ipaddr = ipaddr;
+            m_miboids = miboids;
             try
             {
                 if (Logger.IsDebugEnabled)
@@ -198,9 +199,6 @@ namespace dradaria.agent.probe
                 cfg.V3.TargetUriOriginal = ipaddr.ToString();
                 cfg.V3.IsDiscovery = true;
                 m_SC = new SnmpClientV3Support(cfg);
-
-                m_ipaddr = ipaddr;
-                m_miboids = miboids;
             }
             catch (Exception ex)
             {
@@ -1541,8 +1539,8 @@ namespace dradaria.agent.probe
             }
             try
             {
-                // bRet is set before the config is read, so an exception part-way through still
-                // returns true, with an empty result list added.
+                // bRet is set before the config is read, but an exception part-way through
+                // returns false.
                 bRet = true;
 
                 string snmpVersion = m_SC.Cfg.SnmpVersion;
@@ -1598,7 +1596,7 @@ namespace dradaria.agent.probe
                 {
                     Logger.DebugFormat("ScanSnmpDiscoveryResult for : {1}", m_ipaddr.ToString(), ex.ToString());
                 }
-                return bRet;
+                return false;
             }
             if (Logger.IsDebugEnabled)
             {

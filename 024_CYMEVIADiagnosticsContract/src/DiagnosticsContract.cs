@@ -216,6 +216,8 @@ namespace CYMEVIA.Diagnostics.Contract
          {
             if (disposing && domain != null)
             {
+               // The watchdog stops itself only after a task total was reported.
+               timer?.Dispose();
                resolver?.UnregisterResolver();
                AppDomain.Unload(domain);
                domain = null;

@@ -23,8 +23,11 @@ namespace dradaria.agent.module.snmp.parser
                 {
                     throw new InvalidParameterException(NLocalMsg.Get_Exception_String ("AG_ERR_SNMP_014", 2));
                 }
-            // Keys without a dot throw IndexOutOfRange on the index below before any prefix check.
             string[] configKeysplit = configKey.Split(new char[] {'.'});
+            if (configKeysplit.Length < 2)
+                {
+                    throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_SNMP_015", 2) + ":" + configKey);
+                }
             string tempKey = "Map." + configKeysplit[1];
                 // Create the mapping. Mapping(s) are stored in a hash table.
             Mapping mappingObj = (Mapping) mapTable[tempKey];
