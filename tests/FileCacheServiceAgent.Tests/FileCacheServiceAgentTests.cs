@@ -336,16 +336,22 @@ namespace FileCacheServiceAgent.Tests
             WaitFor(() => _updateService.DownloadInfo(info["uuid"]), "checksum", Sha1(file));
         }
 
-        [Fact]
-        public void Submit_OfACachedFileGoneFromItsUrlKeepsTheCachedCopy()
+        /// <summary>
+        /// A Utility whose HEAD test reaches the server over no proxy type.
+        /// </summary>
+        private class UnreachableUtility : Utility
         {
-            Dictionary<string, string> info = Cache("update8.bin", 3000, out string url);
-            File.Delete(Path.Combine(_fixture.WebRoot, "update8.bin"));
+            public override WebHeaderCollection TestHEADWithAllProxyTypes(string uriString, int retry, IMspLog _log)
+            {
+                return new WebHeaderCollection();
+            }
+        }
 
-            _updateService.Submit(info["uuid"], url, false, false);
-            // The check for a change tries every proxy type, 5 s apart, before it gives up.
-            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(40));
-            Assert.Equal("true", _updateService.DownloadInfo(info["uuid"])["isupdatepresent"]);
+        [Fact]
+        public void FileHasChangedSinceLastDownload_UnreachableUrlIsNoChange()
+        {
+            var update = new FileCacheServiceAgent.Update.Objects.Update(new XElement("Update", new XElement("Url", ServiceFixture.WebUrl + "gone.bin")));
+            Assert.False(new UnreachableUtility().FileHasChangedSinceLastDownload(update, ServiceFixture.Log));
         }
     }
 }
