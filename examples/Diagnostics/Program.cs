@@ -19,7 +19,7 @@ internal static class Program
 
 	private static int Main(string[] args)
 	{
-		var enginePath = Path.GetFullPath(args.Length > 0 ? args[0] : "023_CYMEVIADiagnostics/bin/Debug/net48");
+		var enginePath = Path.GetFullPath(args.Length > 0 ? args[0] : "CYMEVIA.Diagnostics/bin/Debug/net48");
 		using (var contract = ContractFactory.Create(enginePath, new ConsoleLog()))
 		{
 			if (contract == null)
