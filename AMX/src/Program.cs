@@ -139,7 +139,7 @@ namespace AMX
 
             // Polls once a second until the policy finishes or a status query no longer returns
             // Success.
-            while ((int) policyResponse.Status != (int) PolicyStatus.PolicyStatus_Finished && policyResponse.ResultCode == (int) AutomationManagerResponseCodes.Success)
+            while (policyResponse.Status != (int) PolicyStatus.PolicyStatus_Finished && policyResponse.ResultCode == (int) AutomationManagerResponseCodes.Success)
             {
                 policyResponse = amClient.GetPolicyInstanceStatus(amx.PolicyInstanceId);
                 Thread.Sleep(1000);
