@@ -80,8 +80,7 @@ namespace AutomationManager.Engine.Instances
                 {
                     DravoVikConfiguration dravoVikConfiguration = new DravoVikConfiguration();
                     dravoVikConfiguration.Initialize(config.ConfigString);
-                    DravoVikDataProvider dataProvider = new DravoVikDataProvider(dravoVikConfiguration);
-                    config.DataProvider = dataProvider;
+                    config.DataProvider = new DravoVikDataProvider(dravoVikConfiguration);
                 }
                 // Set before the first log write so initialization messages reach the configured
                 // log file.
