@@ -104,7 +104,7 @@ namespace AutomationManager.AgentService
                     Protocol = AppConfiguration.Protocol,
                     Id = AppConfiguration.Id
                 };
-                ((List<RpcServerRoute>)rpcServerConfiguration.Routes).Add(
+                rpcServerConfiguration.Routes.Add(
                     new RpcServerRoute
                     {
                         Name = "AutomationManager.RpcServerApiWrapper",
@@ -116,9 +116,9 @@ namespace AutomationManager.AgentService
                     });
 
                 var logT = new MspLogT<MspLogTypeRpcServer>();
-                var objName = "AutomationManager.AgentService";
-                var fileIo = new FileIoUtility(new MspLog(objName));
-                var queue = new WrapperQueue(new MspLog(objName), new FileIoUtility(new MspLog(objName)));
+                var logName = "AutomationManager.AgentService";
+                var fileIo = new FileIoUtility(new MspLog(logName));
+                var queue = new WrapperQueue(new MspLog(logName), new FileIoUtility(new MspLog(logName)));
 
                 this.rpcServer = new RpcServer(logT, fileIo, queue);
                 this.rpcServer.InitWithAuth(rpcServerConfiguration);
@@ -340,7 +340,6 @@ namespace AutomationManager.AgentService
         /// </summary>
         private static void CopyInitialAMBinaries()
         {
-            var executableLocation = _executingAssemblyPath;
             var targetPath = Path.Combine(PathHelper.AutomationManagerEngineBasePath,
                 Assembly.GetExecutingAssembly().GetName().Version.ToString());
             Directory.CreateDirectory(targetPath);
@@ -352,7 +351,7 @@ namespace AutomationManager.AgentService
             foreach (var assembly in assemblies)
             {
                 var targetFile = Path.Combine(targetPath, assembly);
-                var executableFile = Path.Combine(executableLocation, assembly);
+                var executableFile = Path.Combine(_executingAssemblyPath, assembly);
                 if (File.Exists(executableFile) && !File.Exists(targetFile))
                 {
                     try
