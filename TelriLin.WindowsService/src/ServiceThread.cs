@@ -222,11 +222,11 @@ namespace TelriLin.WindowsService
 			// Loop at 250ms intervals
 			// Pass control to the ThreadManager to add additional timeout while the service/process is shutting down
 			int noSignalCount = 0;              // Count of iterations since last 'signal'
-			int siteTimeout = 250;              // ms between checks for thread exit conditions
+			int sliceTimeout = 250;             // ms between checks for thread exit conditions
 			// The wait runs in 250 ms slices. With timeout 1000 it gives up after 4 slices. With
 			// timeout 300 it gives up after 2 slices (500 ms). With 0 it still waits one slice,
 			// and with -1 it waits until the thread exits.
-			while (rVal && !WorkerThread.Join(siteTimeout))
+			while (rVal && !WorkerThread.Join(sliceTimeout))
 			{
 				// If the thread manager tells us we are shutting down, the timeout time can be increased
 				if (ThreadManager.IsStopping())
@@ -237,7 +237,7 @@ namespace TelriLin.WindowsService
 				}
 
 				// Update counters for logging purposes
-				noSignalCount += siteTimeout;
+				noSignalCount += sliceTimeout;
 
 				// Log something the first time we wait a "long time" for this thread.
 				if (noSignalCount ==  2000)
@@ -263,7 +263,7 @@ namespace TelriLin.WindowsService
         public static int WaitForStop(int timeoutMilliseconds)
         {
             // Assume the wait timed out
-            int rVal = 258;
+            int rVal = WaitHandle.WaitTimeout;
 
             // Get the current service thread and thread manager, if we can
             ServiceThread serviceThread = ThreadManager.GetCurrentWorkerThread();

@@ -33,7 +33,7 @@ namespace TelriLin.WindowsService
 		/// <summary>
 		/// Holds the one and only instance of this singleton
 		/// </summary>
-		private static readonly object _instanceLogLockObject = new object();
+		private static readonly object _instanceLockObject = new object();
 		private static ThreadManager _instance;
 
 		/// <summary>
@@ -44,14 +44,14 @@ namespace TelriLin.WindowsService
 		{
 			get
 			{
-				lock (_instanceLogLockObject)
+				lock (_instanceLockObject)
 				{
 					return _instance;
 				}
 			}
 			set
 			{
-				lock (_instanceLogLockObject)
+				lock (_instanceLockObject)
 				{
 					_instance = value;
 				}
@@ -134,8 +134,7 @@ namespace TelriLin.WindowsService
 			// is the stop event. If both are signaled, 0 wins. When no manager is registered, only
 			// otherEvent is watched, so 1 is never returned. If neither fires within the timeout,
 			// WaitHandle.WaitTimeout is returned.
-			int result = WaitHandle.WaitAny(ThreadManager.Instance != null ? new WaitHandle[] { otherEvent, ThreadManager.Instance._serviceStopEvent } : new WaitHandle[] { otherEvent }, timeoutMilliseconds);
-			return result;
+			return WaitHandle.WaitAny(ThreadManager.Instance != null ? new WaitHandle[] { otherEvent, ThreadManager.Instance._serviceStopEvent } : new WaitHandle[] { otherEvent }, timeoutMilliseconds);
 		}
 
 
