@@ -389,9 +389,9 @@ namespace TelriLin.RpcLibrary
 				}
 				else
 				{
-					var t = LoadedRpcServerApiWrappers[route.Name];
-					t.NumberOfActiveRequests++;
-					LoadedRpcServerApiWrappers[route.Name] = t;
+					var loadedWrapper = LoadedRpcServerApiWrappers[route.Name];
+					loadedWrapper.NumberOfActiveRequests++;
+					LoadedRpcServerApiWrappers[route.Name] = loadedWrapper;
 					_logger.Debug($"Increasing number of active requests for AppDomain {route.Name} to {LoadedRpcServerApiWrappers[route.Name].NumberOfActiveRequests}...");
 				}
 
@@ -409,9 +409,9 @@ namespace TelriLin.RpcLibrary
 			{
 				if (LoadedRpcServerApiWrappers.ContainsKey(route.Name))
 				{
-					var t = LoadedRpcServerApiWrappers[route.Name];
-					t.NumberOfActiveRequests--;
-					LoadedRpcServerApiWrappers[route.Name] = t;
+					var loadedWrapper = LoadedRpcServerApiWrappers[route.Name];
+					loadedWrapper.NumberOfActiveRequests--;
+					LoadedRpcServerApiWrappers[route.Name] = loadedWrapper;
 					_logger.Debug($"Decreasing number of active requests for AppDomain {route.Name} to {LoadedRpcServerApiWrappers[route.Name].NumberOfActiveRequests}...");
 				}
 
