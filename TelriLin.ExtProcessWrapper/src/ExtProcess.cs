@@ -58,7 +58,7 @@ namespace TelriLin.ExtProcessWrapper
             _logger.Debug($"Enter >>> {FullClassName}.RunExtProc(\"{runnerType.FullName}\", \"{inputParams?.Count}\", {context.Timeout})");
             if (ExtProcessTimeout > context.Timeout)
             {
-                _logger.Debug(($"{FullClassName}.RunExtProc => Changing timeout from {context.Timeout.TotalMinutes} to {ExtProcessTimeout.TotalMinutes} minute."));
+                _logger.Debug($"{FullClassName}.RunExtProc => Changing timeout from {context.Timeout.TotalMinutes} to {ExtProcessTimeout.TotalMinutes} minute.");
                 context.Timeout = ExtProcessTimeout;
             }
 
