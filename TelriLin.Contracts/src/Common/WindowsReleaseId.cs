@@ -15,7 +15,7 @@ namespace TelriLin.Contracts.Common
         public string Year { get; }
         public string Season { get; }
 
-        public WindowsReleaseId() : this((string) null)
+        public WindowsReleaseId() : this(null)
         {
         }
 
