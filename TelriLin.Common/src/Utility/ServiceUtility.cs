@@ -231,10 +231,10 @@ namespace TelriLin.Common.Utility
         /// <returns></returns>
         public Boolean IsDisabled(string serviceName)
         {
-            string fullClassName = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
+            string serviceKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
             // Start values are 0 to 4, so the cast from long is lossless. A missing key reads as 0
             // (Boot), which is none of the three checks.
-            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, fullClassName, "Start");
+            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, serviceKeyPath, "Start");
 
             if (startValue == SERVICE_START_DISABLED)
             {
@@ -254,8 +254,8 @@ namespace TelriLin.Common.Utility
         /// <returns></returns>
         public Boolean IsAutomatic(string serviceName)
         {
-            string fullClassName = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
-            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, fullClassName, "Start");
+            string serviceKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
+            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, serviceKeyPath, "Start");
 
             if (startValue == SERVICE_START_AUTOMATIC)
             {
@@ -275,8 +275,8 @@ namespace TelriLin.Common.Utility
         /// <returns></returns>
         public Boolean IsManual(string serviceName)
         {
-            string fullClassName = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
-            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, fullClassName, "Start");
+            string serviceKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Services\{0}", serviceName);
+            int startValue = (int)_registryUtility.ReadRegKey64Long(RegistryHiveId.LocalMachine, serviceKeyPath, "Start");
 
             if (startValue == SERVICE_START_MANUAL)
             {
