@@ -664,9 +664,9 @@ namespace TelriLin.Common.Utility
 
             UIntPtr hKey;
             // The handle opened here is never passed to RegCloseKey.
-            if (RegOpenKeyEx(rootRegHive, subKeyName, 0, flags, out hKey) == 0)
+            if (RegOpenKeyEx(rootRegHive, subKeyName, 0, flags, out hKey) == ERROR_NONE)
             {
-                return RegDeleteValue(hKey, value) == 0;
+                return RegDeleteValue(hKey, value) == ERROR_NONE;
             }
 
             return false;
