@@ -225,10 +225,10 @@ namespace TelriLin.Common.Utility
             if (TryX64)
             {
                 _is64 = true;
-                ManagementNamedValueCollection amended = new ManagementNamedValueCollection();                
-                amended.Add("__ProviderArchitecture", 64);
-                amended.Add("__RequiredArchitecture", true);
-                options.Context = amended;                
+                ManagementNamedValueCollection context = new ManagementNamedValueCollection();                
+                context.Add("__ProviderArchitecture", 64);
+                context.Add("__RequiredArchitecture", true);
+                options.Context = context;                
             }
             // The Path must exist before HostName is assigned, because the HostName setter writes
             // to Path.Server.
