@@ -245,7 +245,7 @@ namespace TelriLin.Common.Utility
             /// Copies the file-info struct, including its path pointer, so the WinTrustFileInfo
             /// must not be disposed before this object is.
             /// </summary>
-            public WinTrustData(WinTrustFileInfo _fileInfo)
+            public WinTrustData(WinTrustFileInfo fileInfo)
             {
                 // VISTA or higher
                 if (Environment.OSVersion.Version.Major > 6 ||
@@ -259,12 +259,11 @@ namespace TelriLin.Common.Utility
                     ProvFlags |= WinTrustDataProvFlags.DisableMD2andMD4;
                 }
 
-                // Setup the pointer for the _fileInfo.
-                WinTrustFileInfo wtfiData = _fileInfo;
+                // Setup the pointer for the fileInfo.
                 // The struct copy has its own block; the path string it points to is still owned
                 // by WinTrustFileInfo.
                 FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
-                Marshal.StructureToPtr(wtfiData, FileInfoPtr, false);
+                Marshal.StructureToPtr(fileInfo, FileInfoPtr, false);
             }
 
             public void Dispose()
@@ -287,9 +286,9 @@ namespace TelriLin.Common.Utility
         /// Verifies the signed file.
         /// </summary>
         /// <param name="fileName"></param>
-        /// <param name="_logger"></param>
+        /// <param name="logger"></param>
         /// <returns></returns>
-        public static bool WinVerifyTrust(string fileName, IMspLog _logger)
+        public static bool WinVerifyTrust(string fileName, IMspLog logger)
         {
             // The using order disposes trustData before fileInfo, so the path buffer outlives the
             // struct that refers to it.
@@ -307,7 +306,7 @@ namespace TelriLin.Common.Utility
 
                     if (result != WinVerifyTrustResult.Success)
                     {
-                        _logger.Error(String.Format("WinTrustUtility.WinVerifyTrust => File: {0} verification failed with error: {1}.",
+                        logger.Error(String.Format("WinTrustUtility.WinVerifyTrust => File: {0} verification failed with error: {1}.",
                             Path.GetFileName(fileName),
                             result));
                     }
