@@ -267,11 +267,10 @@ namespace TelriLin.Perun.PerunClient
             metadataRequest.Classifications = GetClassifications(metadataRequest.Patches);
             metadataRequest.Products = GetProducts(metadataRequest.Patches);
 
-            var jsonMessage = JsonConvert.SerializeObject(metadataRequest, new JsonSerializerSettings
+            return JsonConvert.SerializeObject(metadataRequest, new JsonSerializerSettings
             {
                 ContractResolver = contractResolver
             });
-            return jsonMessage;
         }
 
         private List<PerunClassificationMetadata> GetClassifications(IEnumerable<PerunPatchMetadata> data)
