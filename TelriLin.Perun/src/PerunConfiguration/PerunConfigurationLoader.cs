@@ -94,7 +94,7 @@ namespace TelriLin.Perun.PerunConfiguration
                     {
                         // If the JSON lacks a Configuration or Credentials section, the matching
                         // access below throws and LoadConfiguration rethrows it.
-                        var perunMetadata = JsonConvert.DeserializeObject<PerunMetadataConfiguration>(Encoding.ASCII.GetString(decompressedFile.ToArray()));;
+                        var perunMetadata = JsonConvert.DeserializeObject<PerunMetadataConfiguration>(Encoding.ASCII.GetString(decompressedFile.ToArray()));
 
                         config.SqsQueueName = perunMetadata.Configuration.SqsQueueName;
                         config.SnsTopicArn = perunMetadata.Configuration.SnsTopicArn;
