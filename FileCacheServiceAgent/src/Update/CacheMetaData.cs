@@ -842,7 +842,7 @@ namespace FileCacheServiceAgent.Update
 		/// </summary>
 		private XElement CloneElement(XElement first)
 		{
-			XElement newElement = new XElement("Update",
+			return new XElement("Update",
 							new XElement("Uuid", first.Element("Uuid").Value),
 							new XElement("Url", new XCData(first.Element("Url").Value)),
                             new XElement("Filename", new XCData(string.IsNullOrEmpty(first.Element("Filename").Value) ? "" : first.Element("Filename").Value)),
@@ -859,8 +859,6 @@ namespace FileCacheServiceAgent.Update
 							new XElement("DownloadError", first.Element("DownloadError").Value),
 							new XElement("DownloadAttempts", first.Element("DownloadAttempts").Value)
 							);
-
-			return newElement;
 		}
 
 		/// <summary>

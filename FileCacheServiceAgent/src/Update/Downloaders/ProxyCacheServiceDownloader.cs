@@ -49,8 +49,7 @@ namespace FileCacheServiceAgent.Update.Downloaders
                 {
                     try
                     {
-                        Dictionary<string, string> info = _updateService.DownloadInfo(uuid);
-                        return info;
+                        return _updateService.DownloadInfo(uuid);
                     }
                     catch (Exception e)
                     {
@@ -122,8 +121,7 @@ namespace FileCacheServiceAgent.Update.Downloaders
                     return retryInterval;
                 });
 
-            var policyWrap = timeoutPolicy.Wrap(retryForeverPolicy);
-            return policyWrap;
+            return timeoutPolicy.Wrap(retryForeverPolicy);
         }
 
         private void DeleteFileSafe(string path)

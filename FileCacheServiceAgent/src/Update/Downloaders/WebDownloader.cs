@@ -111,11 +111,11 @@ namespace FileCacheServiceAgent.Update.Downloaders
 
         private string GetProxyUri(IWebProxy webProxy)
         {
-            WebProxy webProxy1 = webProxy as WebProxy;
-            return webProxy1?.Address?.ToString();
+            WebProxy proxy = webProxy as WebProxy;
+            return proxy?.Address?.ToString();
         }
 
-        private void HandleWebException(WebException we, ref DownloadInfo di, ref int i)
+        private void HandleWebException(WebException we, ref DownloadInfo di, ref int attempt)
         {
             // Check if Inner exception is Unexpected EOF error
             if (we.InnerException != null && we.InnerException.Message.Contains("Received an unexpected EOF"))
