@@ -505,9 +505,9 @@ namespace FileCacheServiceAgent.Update
             xmlIsCorrupt = false;
             string cacheMetaDataLocation;
             int total = 0;
-            int passed = 0;
-            int failed = 0;
-            int passDownloadError1 = 0;
+            int withoutChecksum = 0;
+            int pending = 0;
+            int succeeded = 0;
             int healthyUpdates = 0;
             int totalUpdates = 0;
             int totalDistinctUpdates = 0;
@@ -526,13 +526,12 @@ namespace FileCacheServiceAgent.Update
 
                 XElement xmlUpdates = XElement.Load(cacheMetaDataLocation);
 
-                // "passed" counts records with an empty Checksum, even though the log calls them
-                // error states.
-                passed = (from updates in xmlUpdates.Elements("Update") where updates.Element("Checksum").Value == "" select updates).Count();
+                // The log reports the records with an empty Checksum as updates in error states.
+                withoutChecksum = (from updates in xmlUpdates.Elements("Update") where updates.Element("Checksum").Value == "" select updates).Count();
 
-                passDownloadError1 = (from updates in xmlUpdates.Elements("Update") where updates.Element("DownloadError").Value == "None" select updates).Count();
+                succeeded = (from updates in xmlUpdates.Elements("Update") where updates.Element("DownloadError").Value == "None" select updates).Count();
 
-                failed = (from updates in xmlUpdates.Elements("Update") where updates.Element("DownloadError").Value == "Pending" select updates).Count();
+                pending = (from updates in xmlUpdates.Elements("Update") where updates.Element("DownloadError").Value == "Pending" select updates).Count();
                 total = xmlUpdates.Descendants("Update").Count();
 
                 totalUpdates = (from updates in xmlUpdates.Elements("Update") where updates.Element("Checksum").Value != "" select updates).Count();
@@ -564,11 +563,11 @@ namespace FileCacheServiceAgent.Update
             {
                 // The index is healthy only when every record without a checksum is "Pending" (the
                 // counts are equal) and no duplicates exist.
-                if ( (failed != passed) || duplicatesFound )
+                if ( (pending != withoutChecksum) || duplicatesFound )
                 {
                     _log.Error("CacheMetaData.xml is found to be NOT healthy");
-                    _log.ErrorFormat("| Total updates          ({0})  Total updates in error states ({1})", total, passed);
-                    _log.ErrorFormat("| Total that are success ({0})  Total Pending                 ({1})", passDownloadError1, failed);
+                    _log.ErrorFormat("| Total updates          ({0})  Total updates in error states ({1})", total, withoutChecksum);
+                    _log.ErrorFormat("| Total that are success ({0})  Total Pending                 ({1})", succeeded, pending);
 
                     // Outside start-up, caching is switched off first and polled every 5 seconds
                     // until it stops, so that nothing writes the file while it is being replaced.
