@@ -5,6 +5,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Threading;
 using FileCacheServiceAgent.Administration;
 using FileCacheServiceAgent.Interface;
 using FileCacheServiceAgent.Interface.Utilities;
@@ -86,7 +87,7 @@ namespace FileCacheServiceAgent
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(ValteMex.MSP.Administration.Administration), "Administration", WellKnownObjectMode.SingleCall);
             _log.Info($"{FullClassName}.ThreadMain => serving ipc://{portName} and tcp port {tcpProperties["port"]}");
 
-            while (WaitForStop((int)FailedDownloadsRetryPeriod.TotalMilliseconds) == 258)
+            while (WaitForStop((int)FailedDownloadsRetryPeriod.TotalMilliseconds) == WaitHandle.WaitTimeout)
                 updateManager.QueueFailedDownloads(true);
 
             _log.Info($"{FullClassName}.ThreadMain => stopping");

@@ -6,7 +6,7 @@ namespace FileCacheServiceAgent
 {
     /// <summary>
     /// Installs FileCacheService as the Windows service "FileCacheServiceAgent"; the "install"
-    /// command (018's WindowsService.DoInstall) runs it through ManagedInstallerClass.InstallHelper.
+    /// command (WindowsService.DoInstall in TelriLin.WindowsService) runs it through ManagedInstallerClass.InstallHelper.
     /// </summary>
     [RunInstaller(true)]
     public class ProjectInstaller : Installer

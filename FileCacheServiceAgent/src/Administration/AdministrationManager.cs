@@ -234,15 +234,15 @@ namespace FileCacheServiceAgent.Administration
             errorMessage = string.Empty;
             try
             {
-                string flag = Path.Combine(DataLocation, CachingDisabledFileName);
+                string cachingDisabledFile = Path.Combine(DataLocation, CachingDisabledFileName);
                 if (enable)
                 {
-                    File.Delete(flag);
+                    File.Delete(cachingDisabledFile);
                     UpdateManager.Instance().EnableCaching();
                 }
                 else
                 {
-                    File.WriteAllText(flag, DateTime.Now.ToString("s"));
+                    File.WriteAllText(cachingDisabledFile, DateTime.Now.ToString("s"));
                     UpdateManager.Instance().DisableCachingAsync();
                 }
                 return true;
