@@ -22,7 +22,7 @@ namespace FileCacheServiceAgent.Interface
 
     public override void GetObjectData(SerializationInfo info, StreamingContext context)
     {
-      info.AddValue(nameof (_internalMessage), (object) this._internalMessage);
+      info.AddValue(nameof (_internalMessage), this._internalMessage);
     }
 
     public override string Message => "Caching location is not present. " + this._internalMessage;

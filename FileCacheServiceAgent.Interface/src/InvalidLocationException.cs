@@ -20,7 +20,7 @@ namespace FileCacheServiceAgent.Interface
 
     public override void GetObjectData(SerializationInfo info, StreamingContext context)
     {
-      info.AddValue(nameof (_internalMessage), (object) this._internalMessage);
+      info.AddValue(nameof (_internalMessage), this._internalMessage);
     }
 
     public override string Message => "Invalid location " + this._internalMessage;

@@ -24,7 +24,7 @@ namespace FileCacheServiceAgent.Interface
       SerializationInfo info,
       StreamingContext context)
     {
-      info.AddValue(nameof (_internalMessage), (object) this._internalMessage);
+      info.AddValue(nameof (_internalMessage), this._internalMessage);
     }
 
     public override string Message => "File is being updated. " + this._internalMessage;

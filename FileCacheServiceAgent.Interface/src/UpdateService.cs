@@ -97,16 +97,16 @@ namespace FileCacheServiceAgent.Interface
       // Only the file that the service cached for this uuid is served.
       if (!UpdateServiceObserver.Instance().UploadInfo(uuid).TryGetValue("cachedLocation", out string cachedLocation) || cachedLocation != location)
         throw new InvalidLocationException(location);
-      byte[] numArray;
+      byte[] block;
       using (FileStream fileStream = new FileStream(location, FileMode.Open, FileAccess.Read))
       {
-        if (fileStream.Length < offset + (long) size)
-          throw new ArgumentException(string.Format("Requested block is out of range. FileSize: {0}, offset: {1}, block size: {2}", (object) fileStream.Length, (object) offset, (object) size));
-        numArray = new byte[size];
+        if (fileStream.Length < offset + size)
+          throw new ArgumentException(string.Format("Requested block is out of range. FileSize: {0}, offset: {1}, block size: {2}", fileStream.Length, offset, size));
+        block = new byte[size];
         fileStream.Seek(offset, SeekOrigin.Begin);
-        fileStream.Read(numArray, 0, size);
+        fileStream.Read(block, 0, size);
       }
-      return numArray;
+      return block;
     }
   }
 }

@@ -30,10 +30,10 @@ namespace FileCacheServiceAgent.Interface.Utilities
     {
       object address = requestHeaders?[CommonTransportKeys.IPAddress];
       CallContext.SetData(ClientIPKey, address is IPAddress ip ? ip.ToString() : address as string);
-      sinkStack.Push((IServerChannelSink) this, (object) null);
+      sinkStack.Push(this, null);
       ServerProcessing serverProcessing = this._nextSink.ProcessMessage(sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg, out responseHeaders, out responseStream);
       if (serverProcessing != ServerProcessing.Async)
-        sinkStack.Pop((IServerChannelSink) this);
+        sinkStack.Pop(this);
       return serverProcessing;
     }
 
@@ -53,7 +53,7 @@ namespace FileCacheServiceAgent.Interface.Utilities
       IMessage msg,
       ITransportHeaders headers)
     {
-      return (Stream) null;
+      return null;
     }
   }
 }

@@ -23,10 +23,10 @@ namespace FileCacheServiceAgent.Interface.Utilities
 
     public IServerChannelSink CreateSink(IChannelReceiver channel)
     {
-      IServerChannelSink nextSink = (IServerChannelSink) null;
+      IServerChannelSink nextSink = null;
       if (this._nextProvider != null)
         nextSink = this._nextProvider.CreateSink(channel);
-      return (IServerChannelSink) new ClientIPServerSink(nextSink);
+      return new ClientIPServerSink(nextSink);
     }
 
     public void GetChannelData(IChannelDataStore channelData)
