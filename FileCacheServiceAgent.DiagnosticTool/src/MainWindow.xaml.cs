@@ -252,12 +252,12 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			// disabled.
 			if (inputDialog.IsLocalIpAddress)
 			{
-				this.autoUpdateCheckbox.IsChecked = new bool?(true);
+				this.autoUpdateCheckbox.IsChecked = true;
 				this.autoUpdateCheckbox.IsEnabled = true;
 			}
 			else
 			{
-				this.autoUpdateCheckbox.IsChecked = new bool?(false);
+				this.autoUpdateCheckbox.IsChecked = false;
 				this.autoUpdateCheckbox.IsEnabled = false;
 			}
 			// Reset first so that a failed parse leaves IPAddress.None, not the previous address.
@@ -511,8 +511,8 @@ namespace FileCacheServiceAgent.DiagnosticTool
 
 				// Bytes go to MiB and then GiB in decimal. For example, 5368709120 bytes / 1048576
 				// = 5120, and 5120 / 1024 = 5, shown as "5.000 GB".
-				decimal ts = ((decimal)totalSizeInBytes) / (1024 * 1024);
-				decimal sizeInGBs = ts / 1024;
+				decimal totalSizeInMBs = ((decimal)totalSizeInBytes) / (1024 * 1024);
+				decimal sizeInGBs = totalSizeInMBs / 1024;
 
 				Dispatcher.Invoke(new System.Action(() =>
 				{
@@ -790,7 +790,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 		{
 			// Both auto refresh handlers reload only after statistics have flagged a change in
 			// used cache size, so plain tab switches do not reload.
-			if (this._loadAvailableUpdates && this.AvailableUpdatesTabItem.IsSelected && this.autoUpdateCheckbox.IsChecked == new bool?(true))
+			if (this._loadAvailableUpdates && this.AvailableUpdatesTabItem.IsSelected && this.autoUpdateCheckbox.IsChecked == true)
 			{
 				this.OnRefresh(null, null);
 			}
@@ -798,7 +798,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 
 		private void OnAutoUpdateCheckboxChecked(object sender, System.Windows.RoutedEventArgs e)
 		{
-			if (this.autoUpdateCheckbox.IsChecked == new bool?(true) && this._loadAvailableUpdates && this.AvailableUpdatesTabItem.IsSelected)
+			if (this.autoUpdateCheckbox.IsChecked == true && this._loadAvailableUpdates && this.AvailableUpdatesTabItem.IsSelected)
 			{
 				this.OnRefresh(null, null);
 			}
@@ -1044,9 +1044,9 @@ namespace FileCacheServiceAgent.DiagnosticTool
 									downloadUrl = updateDownloadContent.DownloadUrl;
 								}
 							}
-							catch (System.Exception ex2)
+							catch (System.Exception ex)
 							{
-								this._log.ErrorFormat("Couldn't retrieve driver update download url. {0}", ex2);
+								this._log.ErrorFormat("Couldn't retrieve driver update download url. {0}", ex);
 							}
 						}
 					}
@@ -1067,9 +1067,9 @@ namespace FileCacheServiceAgent.DiagnosticTool
 									downloadUrl = updateDownloadContent.DownloadUrl;
 								}
 							}
-							catch (System.Exception ex3)
+							catch (System.Exception ex)
 							{
-								this._log.ErrorFormat("Couldn't retrieve software update download url. {0}", ex3);
+								this._log.ErrorFormat("Couldn't retrieve software update download url. {0}", ex);
 							}
 						}
 					}
@@ -1232,7 +1232,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 		/// </summary>
 		private void OnAdministration(object sender, System.Windows.RoutedEventArgs e)
 		{
-			if (this.administrationStatusCheckbox.IsChecked == new bool?(true))
+			if (this.administrationStatusCheckbox.IsChecked == true)
 			{
 				this._administrationCounter = 5;
 				this.EnableCacheSettings();
@@ -1417,8 +1417,8 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			try
 			{
 				TelriLin.Contracts.FileCacheServiceAgent.IAdministration administration = new FileCacheServiceAgent.Administration.Client.Administration();
-				string proxyProbeVendor;
-				administration.GetConfiguration(out cacheLocation, out cacheSize, out logLevel, out proxy, out sisServerUrl, out applianceVersion, out proxyProbeVendor);
+				string hostApplication;
+				administration.GetConfiguration(out cacheLocation, out cacheSize, out logLevel, out proxy, out sisServerUrl, out applianceVersion, out hostApplication);
 			}
 			catch (System.Exception error)
 			{
@@ -1533,7 +1533,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 				string currentUsedCacheSize = this.usedCacheSizeLabel.Text.ToString();
 				// A change in the formatted used size is the only trigger for auto reloading the
 				// update list. A change under half a MiB is lost to rounding.
-				if (string.CompareOrdinal(previousUsedCacheSize, currentUsedCacheSize) != 0 && this.autoUpdateCheckbox.IsChecked == new bool?(true))
+				if (string.CompareOrdinal(previousUsedCacheSize, currentUsedCacheSize) != 0 && this.autoUpdateCheckbox.IsChecked == true)
 				{
 					this._loadAvailableUpdates = true;
 					this.OnRefresh(null, null);
@@ -1756,9 +1756,9 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			// at index 3 is sent as 4.
 			int logLevel = this.logLevelComboBox.SelectedIndex + 1;
 			string proxy = this.proxyTextBox.Text;
-			// A fixed proxy probe vendor is always sent. The value read back in
+			// A fixed host application is always sent. The value read back in
 			// GetCacheConfiguration is ignored.
-			string proxyProbeVendor = "RMM";
+			string hostApplication = "RMM";
 			this._log.DebugFormat("Sending cache configuration. CacheLocation:{0} CacheSize:{1} LogLevel:{2} Proxy:{3}", new object[]
 			{
 				cacheLocation,
@@ -1771,7 +1771,7 @@ namespace FileCacheServiceAgent.DiagnosticTool
 			try
 			{
 				TelriLin.Contracts.FileCacheServiceAgent.IAdministration administration = new FileCacheServiceAgent.Administration.Client.Administration();
-				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, proxyProbeVendor, out message);
+				succeeded = administration.SetConfiguration(cacheLocation, cacheSize, logLevel, proxy, sisServerUrl, applianceVersion, hostApplication, out message);
 			}
 			catch (System.Exception error)
 			{
