@@ -617,7 +617,7 @@ namespace dradaria.agent.probe
             try
             {
 
-                string strType, strVolume, strOid, strDescr, strNum;
+                string strType, strVolume, strOid, strUnitSize, strUnitCount;
                 System.Collections.ArrayList idx = new System.Collections.ArrayList();
                 m_SC.getIndex(strHrStorageDescr, out idx);
 
@@ -643,13 +643,13 @@ namespace dradaria.agent.probe
                     if (strVolume.Equals("Memory Buffers", StringComparison.CurrentCultureIgnoreCase))
                         continue;
                     strOid = strHrStorageAllocationUnits + "." + s1;
-                    strDescr = m_SC.snmpGet(strOid);
+                    strUnitSize = m_SC.snmpGet(strOid);
                     strOid = strHrStorageSize + "." + s1;
-                    strNum = m_SC.snmpGet(strOid);
+                    strUnitCount = m_SC.snmpGet(strOid);
                     Dictionary<string, string> dict_tmp = new Dictionary<string, string>();
                     dict_tmp.Add("Volumn", strVolume);
-                    dict_tmp.Add("UnitCount", strNum);
-                    dict_tmp.Add("UnitSize", strDescr);
+                    dict_tmp.Add("UnitCount", strUnitCount);
+                    dict_tmp.Add("UnitSize", strUnitSize);
                     dict_tmp.Add("DriveType", strType);
                     dict_tmp.Add("Index", s1);
                     bRet = true;
@@ -1089,7 +1089,7 @@ namespace dradaria.agent.probe
             }
             try
             {
-                string strOid, strIndex64, strSpeed, strOutOctets;
+                string strOid, strName64, strSpeed, strOutOctets;
 
                 foreach (Dictionary<string, string> dict_tmp in alIntInfo) //interfaces available in previous probe
                 {
@@ -1133,8 +1133,8 @@ namespace dradaria.agent.probe
                     try
                     {
                         strOid = strIfName + "." + s1;
-                        strIndex64 = m_SC.snmpGet(strOid, true);
-                        ValidateInterfaceValue(strIndex64);
+                        strName64 = m_SC.snmpGet(strOid, true);
+                        ValidateInterfaceValue(strName64);
                     }
                     catch (Exception ex)
                     {
@@ -1168,7 +1168,7 @@ namespace dradaria.agent.probe
                     dict_tmp64.Add("ifAlias64", strAlias);
                     dict_tmp64.Add("Type64", strType);                    
                     // The field named Descr64 is filled from ifName, not ifDescr.
-                    dict_tmp64.Add("Descr64", strIndex64);
+                    dict_tmp64.Add("Descr64", strName64);
                     dict_tmp64.Add("ifSpeed64", strSpeed);
                     
                     alIntInfo64.Add(dict_tmp64);
@@ -1373,9 +1373,9 @@ namespace dradaria.agent.probe
             }
             try
             {
-                System.Collections.ArrayList tmpAlDellControllers;
-                m_SC.getIndex(strCUCMccmName, out tmpAlDellControllers);
-                foreach (string s1 in tmpAlDellControllers)
+                System.Collections.ArrayList tmpAlCUCMNames;
+                m_SC.getIndex(strCUCMccmName, out tmpAlCUCMNames);
+                foreach (string s1 in tmpAlCUCMNames)
                 {
                     bRet = true;
                     string strCUCMccmName1, strCUCMccmVersion1;
@@ -1494,8 +1494,8 @@ namespace dradaria.agent.probe
                     string strDellBatteryConnectionNumber1 = strDellBatteryConnectionNumber + '.' + s1;
                     string dellBatteryConnectionNumber = m_SC.snmpGet(strDellBatteryConnectionNumber1, true);
 
-                    string strDellControllerInfoinVDisk1 = strDellBatteryControllerNumber + '.' + s1;
-                    string dellBatteryControllerNumber = m_SC.snmpGet(strDellControllerInfoinVDisk1, true);
+                    string strDellBatteryControllerNumber1 = strDellBatteryControllerNumber + '.' + s1;
+                    string dellBatteryControllerNumber = m_SC.snmpGet(strDellBatteryControllerNumber1, true);
 
                     Dictionary<string, string> dict_tmp = new Dictionary<string, string>();
                     dict_tmp.Add("batteryindex", dellBatteryConnectionNumber);
