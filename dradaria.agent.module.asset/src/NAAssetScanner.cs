@@ -188,9 +188,7 @@ namespace dradaria.agent.module.asset
         {
             // Only printable ASCII from 32 to 126 is kept. Tabs, newlines and all non-ASCII
             // characters, including accented letters, are removed.
-            string strRet = string.Join("", strInput.Where(ch => ch > 31 && ch < 127));
-
-            return strRet;
+            return string.Join("", strInput.Where(ch => ch > 31 && ch < 127));
         }
 
         /// <summary>
@@ -389,7 +387,7 @@ namespace dradaria.agent.module.asset
                     // appears anywhere in the path wins, even when a later one comes earlier in
                     // the string.
                     int exeIndex = strFullPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                    int dbBatIndex = strFullPath.IndexOf(".sys", StringComparison.OrdinalIgnoreCase);
+                    int sysIndex = strFullPath.IndexOf(".sys", StringComparison.OrdinalIgnoreCase);
                     int bat = strFullPath.IndexOf(".bat", StringComparison.OrdinalIgnoreCase);
 
                     if (exeIndex != -1)
@@ -411,18 +409,18 @@ namespace dradaria.agent.module.asset
                             strServiceExe = strFullPath.Substring(0, exeIndex + 4);
                         }
                     }
-                    else if (dbBatIndex != -1)
+                    else if (sysIndex != -1)
                     {
-                        string quoteStrTmp = strFullPath.Substring(0, dbBatIndex + 4);
+                        string quoteStrTmp = strFullPath.Substring(0, sysIndex + 4);
                         int lastB = quoteStrTmp.LastIndexOfAny(Path.GetInvalidFileNameChars());
                         if (lastB >= 0)
                         {
-                            int length = dbBatIndex + 4 - lastB - 1;
+                            int length = sysIndex + 4 - lastB - 1;
                             strServiceExe = strFullPath.Substring(lastB + 1, length);
                         }
                         else
                         {
-                            strServiceExe = strFullPath.Substring(0, dbBatIndex + 4);
+                            strServiceExe = strFullPath.Substring(0, sysIndex + 4);
                         }
                     }
                     else if (bat != -1)
@@ -624,8 +622,7 @@ namespace dradaria.agent.module.asset
             hour = System.Convert.ToInt32(strTime.Substring(8, 2));
             minute = System.Convert.ToInt32(strTime.Substring(10, 2));
             second = System.Convert.ToInt32(strTime.Substring(12, 2));
-            System.DateTime dateTime = new System.DateTime(year, month, day, hour, minute, second);
-            return dateTime;
+            return new System.DateTime(year, month, day, hour, minute, second);
         }
 
         /// <summary>
