@@ -51,14 +51,14 @@ namespace CYMEVIA.Diagnostics.Contract
                RegistryView.Registry32))
          {
             // Attempt to get the registry key
-            using (RegistryKey dotNet = hklmRegistry.OpenSubKey(@"SOFTWARE\TelriLin\Orion\Core"))
+            using (RegistryKey coreKey = hklmRegistry.OpenSubKey(@"SOFTWARE\TelriLin\Orion\Core"))
             {
                // A missing key means not installed; a missing InstallPath value makes Path.Combine
                // throw.
-               if (dotNet != null)
+               if (coreKey != null)
                {
                   return Path.Combine(
-                     dotNet.GetValue("InstallPath") as string,
+                     coreKey.GetValue("InstallPath") as string,
                      EntryAssemblyName);
                }
             }
