@@ -484,9 +484,8 @@ namespace CYMEVIA.Diagnostics.ViewModel
             {
                 // The selection is copied first because removing items from the bound collection
                 // can change the selected list while it is being walked.
-                foreach (var o in list.Cast<string>().ToArray())
+                foreach (var attachment in list.Cast<string>().ToArray())
                 {
-                    var attachment = o;
                     AttachmentsCollection.Remove(attachment);
                     Attachments.Remove(attachment);
                 }

@@ -20,7 +20,7 @@ namespace CYMEVIA.Diagnostics.ViewModel
         /// The path depends on the working directory when the class is first used, not on the
         /// executable's folder.
         /// </summary>
-        private static readonly string ConfigFilePath = Path.Combine(Directory.GetCurrentDirectory(), "DiagnosticsSelectionState.xml");
+        private static readonly string ConfigFilePath = Path.Combine(Directory.GetCurrentDirectory(), DataSelectionConfigFile);
         private static readonly ILog Log = LogManager.GetLogger(typeof(DataSelection));
 
         private const string DataSelectionConfigFile = "DiagnosticsSelectionState.xml";
