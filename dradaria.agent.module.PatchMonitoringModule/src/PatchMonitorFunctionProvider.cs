@@ -160,8 +160,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
 
             if (method != null)
             {
-                var result = method.Invoke(framework.PatchManagement.Managers.ApprovalsMngr.Instance, null);
-                return (Dictionary<string, DateTime>)result;
+                return (Dictionary<string, DateTime>)method.Invoke(framework.PatchManagement.Managers.ApprovalsMngr.Instance, null);
             }
 
             _logger.Error("PatchMonitorFunctionProvider => Could not find method GetApprovalDateTimes in framework");
@@ -474,13 +473,13 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 cymeviaWrapperFile = Path.Combine(cymeviaInstallFolder, "ValteMex.MSP.CYMEVIA.RpcServerApiWrapper.dll");
             }
 
-            ProcessWrapper cymeviaWrapper2 = new ProcessWrapper();
-            NormalizedVersion cymeviaVersion2 = cymeviaWrapper2.GetFileVersion(cymeviaWrapperFile);
+            ProcessWrapper processWrapper = new ProcessWrapper();
+            NormalizedVersion fileVersion = processWrapper.GetFileVersion(cymeviaWrapperFile);
 
             _logger.DebugFormat("GetCYMEVIAVersion => method 'GetCYMEVIAVersion' not found in Framework. "
-                + "Checked CYMEVIA version directly: {0}, file: [{1}]", cymeviaVersion2, cymeviaWrapperFile);
+                + "Checked CYMEVIA version directly: {0}, file: [{1}]", fileVersion, cymeviaWrapperFile);
 
-            return cymeviaVersion2;
+            return fileVersion;
         }
 
         [Obsolete("Backward compatibility - 'Minor Upgrade' scenario")]
@@ -689,8 +688,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
 
                 // Matching is by name only, so a method, property or field with that name all
                 // count.
-                var member = type.GetMembers().Any(m => m.Name.Equals(memberName));
-                return member;
+                return type.GetMembers().Any(m => m.Name.Equals(memberName));
             }
             catch (Exception ex)
             {

@@ -1690,11 +1690,11 @@ namespace dradaria.agent.module.PatchMonitoringModule
             {
                 return string.Empty;
             }
-            var e = string.Join(", ", errors);
+            var joinedErrors = string.Join(", ", errors);
             // A space only is added when the joined errors already end with a full stop, so the
             // reference sentence never follows a doubled full stop.
-            var punctuation = e.EndsWith(".") ? " " : ". ";
-            return e + punctuation + KbLinkMessage;
+            var punctuation = joinedErrors.EndsWith(".") ? " " : ". ";
+            return joinedErrors + punctuation + KbLinkMessage;
         }
 
         /// <summary>
@@ -1713,15 +1713,15 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 return string.Empty;
             }
 
-            var theFirstErrors = warnings.Take(takeFirstXSentences);
+            var firstWarnings = warnings.Take(takeFirstXSentences);
 
-            var e = string.Join(",<br/>", theFirstErrors);
-            var howManyIsLeft = warnings.Count();
-            if (howManyIsLeft > takeFirstXSentences)
+            var joinedWarnings = string.Join(",<br/>", firstWarnings);
+            var warningCount = warnings.Count();
+            if (warningCount > takeFirstXSentences)
             {
-                return $"Warnings: {e}, ...(+{howManyIsLeft - takeFirstXSentences})";
+                return $"Warnings: {joinedWarnings}, ...(+{warningCount - takeFirstXSentences})";
             }
-            return $"Warnings: {e}";
+            return $"Warnings: {joinedWarnings}";
         }
 
         private string BuildNextAndLastDetectionScheduleString()
