@@ -20,8 +20,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
     static ScanDetailManagerV3Support() {
       // The logger is created under the non-V3 ScanDetailManager type, so this class writes under
       // that logger's name.
-      AgentLog agentLog = new AgentLog(log4net.LogManager.GetLogger(typeof (dradaria.agent.module.snmp.parser.ScanDetailManager)), null, null);
-      ScanDetailManagerV3Support.Logger = agentLog;
+      ScanDetailManagerV3Support.Logger = new AgentLog(log4net.LogManager.GetLogger(typeof (dradaria.agent.module.snmp.parser.ScanDetailManager)), null, null);
     }
 
     public ScanDetailManagerV3Support()
@@ -35,16 +34,15 @@ namespace dradaria.agent.module.snmp.v3support.parser
     /// </summary>
     public void add(string pKey, string pValue)
     {
-      string str = pKey;
-      if (str == null)
+      if (pKey == null)
         return;
-      if (str.StartsWith("Scandetail"))
+      if (pKey.StartsWith("Scandetail"))
       {
         // "Scandetail.7.Recipe" gives the group key "Scandetail.7" and the field "Recipe"; every
         // field sharing a group key fills the same SnmpScanDetail.
-        string[] strArray = str.Split('.');
-        StringBuilder stringBuilder = new StringBuilder(strArray[0]);
-        stringBuilder.Append(".").Append(strArray[1]);
+        string[] keyParts = pKey.Split('.');
+        StringBuilder stringBuilder = new StringBuilder(keyParts[0]);
+        stringBuilder.Append(".").Append(keyParts[1]);
         string key = stringBuilder.ToString();
         SnmpScanDetail snmpScanDetail = (SnmpScanDetail) this.scanDetailHash[key];
         if (snmpScanDetail == null)
@@ -52,35 +50,35 @@ namespace dradaria.agent.module.snmp.v3support.parser
           snmpScanDetail = new SnmpScanDetail();
           this.scanDetailHash.Add(key, snmpScanDetail);
         }
-        string strA = strArray[2];
-        if ("Recipe".Equals(strA))
+        string field = keyParts[2];
+        if ("Recipe".Equals(field))
         {
           snmpScanDetail.Recipe = pValue;
         }
-        else if ("ScandetailName".Equals(strA))
+        else if ("ScandetailName".Equals(field))
         {
           snmpScanDetail.ScanDetailName = pValue;
         }
-        else if ("Type".Equals(strA))
+        else if ("Type".Equals(field))
         {
           snmpScanDetail.UnitType = pValue;
         }
-        else if ("Map".Equals(strA) || "MapValue".Equals(strA))
+        else if ("Map".Equals(field) || "MapValue".Equals(field))
         {
-          snmpScanDetail.addMapping(strArray[2] + "." + strArray[3], pValue);
+          snmpScanDetail.addMapping(keyParts[2] + "." + keyParts[3], pValue);
         }
         else
         {
           // Unknown field names are dropped silently once the group entry exists.
-          if (!"Regex".Equals(strA))
+          if (!"Regex".Equals(field))
             return;
-          snmpScanDetail.addRegex(strArray[2] + "." + strArray[3], pValue);
+          snmpScanDetail.addRegex(keyParts[2] + "." + keyParts[3], pValue);
         }
       }
       else
       {
         if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-          ScanDetailManagerV3Support.Logger.Error((object) (" Failed to decipher grammar, \"Scandetail\" expected instead of " + pKey));
+          ScanDetailManagerV3Support.Logger.Error(" Failed to decipher grammar, \"Scandetail\" expected instead of " + pKey);
         throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_SNMP_006", 2));
       }
     }
@@ -89,7 +87,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
     {
       // The copy has no defined order because Hashtable values are unordered; processRecipe sorts
       // the keys itself.
-      return new ArrayList((ICollection) this.scanDetailHash.Values);
+      return new ArrayList(this.scanDetailHash.Values);
     }
 
     /// <summary>
@@ -98,79 +96,78 @@ namespace dradaria.agent.module.snmp.v3support.parser
     /// </summary>
     public DTOResponse processRecipe(GroupManagerV3Support groupManager, string taskId)
     {
-      DTOResponse dtoResponse = (DTOResponse) null;
-      string errorMessage = (string) null;
+      string errorMessage = null;
       T_Data tData = new T_Data();
       // Throws if taskId is not an integer, before any detail is evaluated.
-      tData.TaskID = new int?(int.Parse(taskId));
+      tData.TaskID = int.Parse(taskId);
       tData.LocalScanTime = Utility.GetCurrentTimeString();
       // Sized for every detail; slots stay null only if a detail fails, and in that case the array
       // is not sent.
       T_Cooked[] tCookedArray = new T_Cooked[this.scanDetailHash.Count];
-      int index1 = 0;
-      ArrayList arrayList = new ArrayList((ICollection) this.scanDetailHash.Keys);
+      int cookedCount = 0;
+      ArrayList scanDetailKeys = new ArrayList(this.scanDetailHash.Keys);
       // The keys sort as strings, so "Scandetail.10" comes before "Scandetail.2".
-      arrayList.Sort();
+      scanDetailKeys.Sort();
       // Called before any delta is evaluated; calculateDelta later reads IsDeviceResetDetected
       // from the same manager.
       groupManager.hasRebooted();
-      foreach (string index2 in arrayList)
+      foreach (string scanDetailKey in scanDetailKeys)
       {
-        SnmpScanDetail snmpScanDetail = (SnmpScanDetail) this.scanDetailHash[(object) index2];
+        SnmpScanDetail snmpScanDetail = (SnmpScanDetail) this.scanDetailHash[scanDetailKey];
         string scanDetailName = snmpScanDetail.ScanDetailName;
         if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-          ScanDetailManagerV3Support.Logger.Debug((object) ("Processing scan detail: " + scanDetailName + " for task: " + taskId));
+          ScanDetailManagerV3Support.Logger.Debug("Processing scan detail: " + scanDetailName + " for task: " + taskId);
         string recipe = snmpScanDetail.Recipe;
         string unitType = snmpScanDetail.UnitType;
         if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-          ScanDetailManagerV3Support.Logger.DebugFormat("Scandetailtype is [{0}]", (object) unitType);
+          ScanDetailManagerV3Support.Logger.DebugFormat("Scandetailtype is [{0}]", unitType);
         if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-          ScanDetailManagerV3Support.Logger.Debug((object) ("Preparing to parse recipe: " + recipe + " for task: " + taskId));
+          ScanDetailManagerV3Support.Logger.Debug("Preparing to parse recipe: " + recipe + " for task: " + taskId);
         // Tokens are split on single spaces. A token starting with $, _ or ^ names a variable
         // without its prefix, and every token equal to it is replaced by its value.
-        string[] strArray = recipe.Split(' ');
-        string index3;
-        foreach (string str in strArray)
+        string[] recipeTokens = recipe.Split(' ');
+        string replacementValue;
+        foreach (string variableToken in recipeTokens)
         {
-          if (str.StartsWith("$") || str.StartsWith("_") || str.StartsWith("^"))
+          if (variableToken.StartsWith("$") || variableToken.StartsWith("_") || variableToken.StartsWith("^"))
           {
-            string pName = str.Substring(1);
-            SnmpVariable snmpVar = groupManager.getSnmpVariable(pName);
-            Hashtable recipeVariable = this.evaluateRecipeVariable(groupManager, snmpVar, str);
-            errorMessage = (string) recipeVariable[(object) "errorMsg"];
+            string variableName = variableToken.Substring(1);
+            SnmpVariable snmpVar = groupManager.getSnmpVariable(variableName);
+            Hashtable recipeVariable = this.evaluateRecipeVariable(groupManager, snmpVar, variableToken);
+            errorMessage = (string) recipeVariable["errorMsg"];
             // This break only leaves the token loop; the error is checked after it, so the recipe
             // is not run.
             if (errorMessage != null)
               break;
             else
-              index3 = (string) recipeVariable[(object) "replacementValue"];
-            recipe = string.Join(" ", Array.ConvertAll(recipe.Split(' '), token => token == str ? index3 : token));
+              replacementValue = (string) recipeVariable["replacementValue"];
+            recipe = string.Join(" ", Array.ConvertAll(recipe.Split(' '), token => token == variableToken ? replacementValue : token));
           }
         }
-        string Data = (string) null;
-        bool flag = false;
+        string value = null;
+        bool customMapping = false;
         if (string.IsNullOrEmpty(errorMessage))
         {
-          Data = snmpScanDetail.processRecipe(recipe, unitType, out flag);
-          // When flag is set, the result came from a mapping and the numeric type checks are
+          value = snmpScanDetail.processRecipe(recipe, unitType, out customMapping);
+          // When customMapping is set, the result came from a mapping and the numeric type checks are
           // skipped.
-          if (!flag)
+          if (!customMapping)
           {
             switch (snmpScanDetail.UnitType)
             {
               case "PERCENT":
-                long result1 = 0;
-                if (!string.IsNullOrEmpty(Data) && long.TryParse(Data, out result1))
+                long percentValue = 0;
+                if (!string.IsNullOrEmpty(value) && long.TryParse(value, out percentValue))
                 {
                   // Percentages above 100 are capped at 100. Negative values pass through
                   // unchanged.
-                  if (result1 > 100L)
+                  if (percentValue > 100)
                   {
-                    Data = "100";
+                    value = "100";
                     if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
                     {
-                      ScanDetailManagerV3Support.Logger.Debug((object) ("Task: " + taskId + " RecipeSentence: " + recipe + " Return value is: " + Data));
-                      ScanDetailManagerV3Support.Logger.Debug((object) ("Task: " + taskId + " Recipe for percentage calculation returned a value greater than 100, resetting the value to 100 "));
+                      ScanDetailManagerV3Support.Logger.Debug("Task: " + taskId + " RecipeSentence: " + recipe + " Return value is: " + value);
+                      ScanDetailManagerV3Support.Logger.Debug("Task: " + taskId + " Recipe for percentage calculation returned a value greater than 100, resetting the value to 100 ");
                     }
                   }
                 }
@@ -178,22 +175,22 @@ namespace dradaria.agent.module.snmp.v3support.parser
                 {
                   errorMessage = "201 Non numeric value returned by SNMP for " + scanDetailName;
                   if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-                    ScanDetailManagerV3Support.Logger.ErrorFormat("Non numeric value returned by SNMP for {0} ,Value={1}", (object) scanDetailName, (object) Data);
+                    ScanDetailManagerV3Support.Logger.ErrorFormat("Non numeric value returned by SNMP for {0} ,Value={1}", scanDetailName, value);
                 }
                 break;
               case "INT8":
               case "INT16":
               case "INT32":
               case "INT64":
-                long result2 = 0;
+                long signedValue = 0;
                 // An empty result passes the integer checks; only non-empty, non-numeric text is
                 // an error.
-                if (!string.IsNullOrEmpty(Data) && !long.TryParse(Data, out result2))
+                if (!string.IsNullOrEmpty(value) && !long.TryParse(value, out signedValue))
                 {
                   errorMessage = "201 Non numeric value returned by SNMP for " + scanDetailName;
                   if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
                   {
-                    ScanDetailManagerV3Support.Logger.ErrorFormat("Int64 Parse Non numeric value returned by SNMP for {0} ,Value={1}", (object) scanDetailName, (object) Data);
+                    ScanDetailManagerV3Support.Logger.ErrorFormat("Int64 Parse Non numeric value returned by SNMP for {0} ,Value={1}", scanDetailName, value);
                     break;
                   }
                   else
@@ -208,13 +205,13 @@ namespace dradaria.agent.module.snmp.v3support.parser
               case "TIMETICKS":
               case "UINT64":
               case "COUNTER64":
-                ulong result3 = 0;
-                if (!string.IsNullOrEmpty(Data) && !ulong.TryParse(Data, out result3))
+                ulong unsignedValue = 0;
+                if (!string.IsNullOrEmpty(value) && !ulong.TryParse(value, out unsignedValue))
                 {
                   errorMessage = "201 Non numeric value returned by SNMP for " + scanDetailName;
                   if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
                   {
-                    ScanDetailManagerV3Support.Logger.ErrorFormat("UInt64 Parse Non numeric value returned by SNMP for {0} ,Value={1}", (object) scanDetailName, (object) Data);
+                    ScanDetailManagerV3Support.Logger.ErrorFormat("UInt64 Parse Non numeric value returned by SNMP for {0} ,Value={1}", scanDetailName, value);
                     break;
                   }
                   else
@@ -228,24 +225,24 @@ namespace dradaria.agent.module.snmp.v3support.parser
           }
         }
         // This only logs; an empty mapped value is still sent as cooked data.
-        if (flag && string.IsNullOrEmpty(Data))
+        if (customMapping && string.IsNullOrEmpty(value))
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
             ScanDetailManagerV3Support.Logger.ErrorFormat("custom mapping has returned a null, PASSING NULL TO DATABASE, please check the mapping");
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.ErrorFormat("NULL MAPPING DETECTED the service might be working however it needs to be changed SNMP for {0} ,Value={1}", (object) scanDetailName, (object) Data);
+            ScanDetailManagerV3Support.Logger.ErrorFormat("NULL MAPPING DETECTED the service might be working however it needs to be changed SNMP for {0} ,Value={1}", scanDetailName, value);
         }
         // For these toner details a negative level is an error and ends the whole task.
         if (scanDetailName.Contains("SNMP20651_MAXCAPACIT") || scanDetailName.Contains("SNMP20651_LEVEL"))
         {
           if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-            ScanDetailManagerV3Support.Logger.Debug((object) ("Checking Printer Toner Service 20651 return values: " + scanDetailName + " for task: " + taskId));
-          long result = 0;
-          if (!string.IsNullOrEmpty(Data) && long.TryParse(Data, out result) && result < 0L)
+            ScanDetailManagerV3Support.Logger.Debug("Checking Printer Toner Service 20651 return values: " + scanDetailName + " for task: " + taskId);
+          long tonerLevel = 0;
+          if (!string.IsNullOrEmpty(value) && long.TryParse(value, out tonerLevel) && tonerLevel < 0)
           {
             if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-              ScanDetailManagerV3Support.Logger.Debug((object) ("Negative Value detected for Toner : " + scanDetailName + " Value: " + (object) result));
-            errorMessage = "201 SNMP value for Printer Toner Level is negative - PrinterToner Levels might not be supported for this printer; please check with vendor " + scanDetailName + " value" + (object) result;
+              ScanDetailManagerV3Support.Logger.Debug("Negative Value detected for Toner : " + scanDetailName + " Value: " + tonerLevel);
+            errorMessage = "201 SNMP value for Printer Toner Level is negative - PrinterToner Levels might not be supported for this printer; please check with vendor " + scanDetailName + " value" + tonerLevel;
             break;
           }
         }
@@ -254,42 +251,41 @@ namespace dradaria.agent.module.snmp.v3support.parser
         if (scanDetailName.Contains("SNMP241_9"))
         {
           if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-            ScanDetailManagerV3Support.Logger.Debug((object) ("Checking Netapp Service return values: " + scanDetailName + " for task: " + taskId));
-          ulong result = 0;
-          if (!string.IsNullOrEmpty(Data) && ulong.TryParse(Data, out result))
+            ScanDetailManagerV3Support.Logger.Debug("Checking Netapp Service return values: " + scanDetailName + " for task: " + taskId);
+          ulong deviceEpoch = 0;
+          if (!string.IsNullOrEmpty(value) && ulong.TryParse(value, out deviceEpoch))
           {
-            if (result == 0UL)
+            if (deviceEpoch == 0)
             {
               if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                ScanDetailManagerV3Support.Logger.Debug((object) ("Zero epoch!! : " + scanDetailName + " Value: " + (object) result));
-              Data = result.ToString();
+                ScanDetailManagerV3Support.Logger.Debug("Zero epoch!! : " + scanDetailName + " Value: " + deviceEpoch);
+              value = deviceEpoch.ToString();
             }
             else
             {
               DateTime now = DateTime.Now;
               // Seconds since the Unix epoch in UTC, rounded by Convert.ToUInt64.
-              ulong num1 = Convert.ToUInt64((now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
+              ulong nowEpoch = Convert.ToUInt64((now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
               if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                ScanDetailManagerV3Support.Logger.Debug((object) ("Nowepoch: " + (object) num1));
-              ulong num2 = result;
+                ScanDetailManagerV3Support.Logger.Debug("Nowepoch: " + nowEpoch);
               if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                ScanDetailManagerV3Support.Logger.Debug((object) ("deviceEpoch: " + (object) num2));
+                ScanDetailManagerV3Support.Logger.Debug("deviceEpoch: " + deviceEpoch);
               // A device epoch later than now would underflow the unsigned subtraction, so it is
               // reported as an error.
-              if (num1 >= num2)
+              if (nowEpoch >= deviceEpoch)
               {
-                ulong num3 = num1 - num2;
+                ulong epochAge = nowEpoch - deviceEpoch;
                 if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                  ScanDetailManagerV3Support.Logger.Debug((object) ("Nowepoch - deviceEpoch: " + (object) num3));
-                Data = num3.ToString();
+                  ScanDetailManagerV3Support.Logger.Debug("Nowepoch - deviceEpoch: " + epochAge);
+                value = epochAge.ToString();
                 if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                  ScanDetailManagerV3Support.Logger.Debug((object) ("Nowepoch - deviceEpoch: " + Data));
+                  ScanDetailManagerV3Support.Logger.Debug("Nowepoch - deviceEpoch: " + value);
               }
               else
               {
                 if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-                  ScanDetailManagerV3Support.Logger.Debug((object) ("device epoch value is less than now epoch!! : " + scanDetailName + " Value: " + Data));
-                errorMessage = "201 SNMP value LastPartnerContact as epoch has less value than now epoch  " + scanDetailName + " value" + Data;
+                  ScanDetailManagerV3Support.Logger.Debug("device epoch value is less than now epoch!! : " + scanDetailName + " Value: " + value);
+                errorMessage = "201 SNMP value LastPartnerContact as epoch has less value than now epoch  " + scanDetailName + " value" + value;
                 break;
               }
             }
@@ -297,8 +293,8 @@ namespace dradaria.agent.module.snmp.v3support.parser
           else
           {
             if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-              ScanDetailManagerV3Support.Logger.Debug((object) ("Null or non numeric value forepoch!! : " + scanDetailName + " Value: " + Data));
-            errorMessage = "201 SNMP value LastPartnerContact as epoch has returned Null or non numeric  " + scanDetailName + " value" + Data;
+              ScanDetailManagerV3Support.Logger.Debug("Null or non numeric value forepoch!! : " + scanDetailName + " Value: " + value);
+            errorMessage = "201 SNMP value LastPartnerContact as epoch has returned Null or non numeric  " + scanDetailName + " value" + value;
             break;
           }
         }
@@ -307,26 +303,25 @@ namespace dradaria.agent.module.snmp.v3support.parser
         {
           T_Cooked tCooked = new T_Cooked();
           tCooked.ScanDetail = scanDetailName;
-          tCooked.CookedData = Data;
-          tCookedArray[index1++] = tCooked;
+          tCooked.CookedData = value;
+          tCookedArray[cookedCount++] = tCooked;
         }
         else
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) ("Error occured while evaluating scandetail: " + scanDetailName));
+            ScanDetailManagerV3Support.Logger.Error("Error occured while evaluating scandetail: " + scanDetailName);
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) errorMessage);
+            ScanDetailManagerV3Support.Logger.Error(errorMessage);
           break;
         }
       }
       tData.ErrorMessage = errorMessage;
       if (errorMessage == null)
         tData.Cooked = tCookedArray;
-      dtoResponse = new DTOResponse(new T_Data[1]
+      return new DTOResponse(new T_Data[1]
       {
         tData
       });
-      return dtoResponse;
     }
 
     /// <summary>
@@ -336,7 +331,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
     /// </summary>
     private Hashtable evaluateRecipeVariable(GroupManagerV3Support groupManager, SnmpVariable snmpVar, string varName)
     {
-      Hashtable hashtable = new Hashtable(2);
+      Hashtable result = new Hashtable(2);
       string currentValue = snmpVar.getCurrentValue();
       string previousValue = snmpVar.getPreviousValue();
       if (varName.StartsWith("$"))
@@ -344,42 +339,42 @@ namespace dradaria.agent.module.snmp.v3support.parser
         if (currentValue == null)
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) "201 Internal error, snmp variable not updated");
-          hashtable.Add((object) "errorMsg", (object) ("201 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_017")));
+            ScanDetailManagerV3Support.Logger.Error("201 Internal error, snmp variable not updated");
+          result.Add("errorMsg", "201 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_017"));
         }
         else
-          hashtable.Add((object) "replacementValue", (object) currentValue);
+          result.Add("replacementValue", currentValue);
       }
       else if (varName.StartsWith("_"))
       {
         if (previousValue == null)
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) "202  Run-time warning. Task executed for first time ");
-          hashtable.Add((object) "errorMsg", (object) ("202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005")));
+            ScanDetailManagerV3Support.Logger.Error("202  Run-time warning. Task executed for first time ");
+          result.Add("errorMsg", "202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005"));
         }
         else
-          hashtable.Add((object) "replacementValue", (object) previousValue);
+          result.Add("replacementValue", previousValue);
       }
       else if (varName.StartsWith("^"))
       {
         if (currentValue == null)
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) "201 Internal error, snmp variable not updated");
-          hashtable.Add((object) "errorMsg", (object) ("201 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_017")));
+            ScanDetailManagerV3Support.Logger.Error("201 Internal error, snmp variable not updated");
+          result.Add("errorMsg", "201 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_017"));
         }
         else if (previousValue == null)
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) "202  Run-time warning. Task executed for first time ");
-          hashtable.Add((object) "errorMsg", (object) ("202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005")));
+            ScanDetailManagerV3Support.Logger.Error("202  Run-time warning. Task executed for first time ");
+          result.Add("errorMsg", "202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005"));
         }
         else
         {
           if (ScanDetailManagerV3Support.Logger.IsInfoEnabled)
-            ScanDetailManagerV3Support.Logger.InfoFormat("evaluateRecipeVariable VariableName:{0} Datatype: {1}", (object) snmpVar.getName(), (object) snmpVar.getType());
-          hashtable = this.calculateDelta(snmpVar, groupManager);
+            ScanDetailManagerV3Support.Logger.InfoFormat("evaluateRecipeVariable VariableName:{0} Datatype: {1}", snmpVar.getName(), snmpVar.getType());
+          result = this.calculateDelta(snmpVar, groupManager);
         }
       }
       else
@@ -393,8 +388,8 @@ namespace dradaria.agent.module.snmp.v3support.parser
             if (previousValue == null)
             {
               if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-                ScanDetailManagerV3Support.Logger.Error((object) "202  Run-time warning. Task executed for first time ");
-              hashtable.Add((object) "errorMsg", (object) ("202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005")));
+                ScanDetailManagerV3Support.Logger.Error("202  Run-time warning. Task executed for first time ");
+              result.Add("errorMsg", "202 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_005"));
             }
             else
             {
@@ -402,21 +397,21 @@ namespace dradaria.agent.module.snmp.v3support.parser
               // used.
               ulong uCurrentValue = ulong.Parse(currentValue);
               ulong uPreviousValue = ulong.Parse(previousValue);
-              string str = (string) null;
+              string largerValue = null;
               if (uCurrentValue > uPreviousValue)
-                str = currentValue;
+                largerValue = currentValue;
               else
-                str = previousValue;
-              hashtable.Add((object) "replacementValue", (object) str);
+                largerValue = previousValue;
+              result.Add("replacementValue", largerValue);
             }
           }
-          return hashtable;
+          return result;
         }
         if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-          ScanDetailManagerV3Support.Logger.Error((object) ("evaluateRecipeVariable: Recipe variable must start with one of: '$', '_', '^', '#':" + varName));
+          ScanDetailManagerV3Support.Logger.Error("evaluateRecipeVariable: Recipe variable must start with one of: '$', '_', '^', '#':" + varName);
         throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_INV_037", 2));
       }
-      return hashtable;
+      return result;
     }
 
     /// <summary>
@@ -425,55 +420,55 @@ namespace dradaria.agent.module.snmp.v3support.parser
     /// </summary>
     private Hashtable calculateDelta(SnmpVariable var, GroupManagerV3Support manager)
     {
-      Hashtable hashtable = new Hashtable(2);
-      string str1 = var.getType();
+      Hashtable result = new Hashtable(2);
+      string variableType = var.getType();
       if (ScanDetailManagerV3Support.Logger.IsInfoEnabled)
-        ScanDetailManagerV3Support.Logger.InfoFormat("calculateDelta VariableName:{0} Datatype: {1}", (object) var.getName(), (object) str1);
-      if (str1.StartsWith("INT"))
-        hashtable.Add((object) "replacementValue", (object) (long.Parse(var.getCurrentValue()) - long.Parse(var.getPreviousValue())).ToString());
-      else if (str1.StartsWith("UINT") || str1.StartsWith("COUNTER32") || str1.StartsWith("TIMETICKS") || str1.StartsWith("COUNTER64"))
+        ScanDetailManagerV3Support.Logger.InfoFormat("calculateDelta VariableName:{0} Datatype: {1}", var.getName(), variableType);
+      if (variableType.StartsWith("INT"))
+        result.Add("replacementValue", (long.Parse(var.getCurrentValue()) - long.Parse(var.getPreviousValue())).ToString());
+      else if (variableType.StartsWith("UINT") || variableType.StartsWith("COUNTER32") || variableType.StartsWith("TIMETICKS") || variableType.StartsWith("COUNTER64"))
       {
-        ulong num1 = ulong.Parse(var.getCurrentValue());
-        ulong num2 = ulong.Parse(var.getPreviousValue());
+        ulong currValue = ulong.Parse(var.getCurrentValue());
+        ulong prevValue = ulong.Parse(var.getPreviousValue());
         // A drop in value is treated as a device reset when the manager flagged one, and as a
         // counter wrap otherwise.
-        if (num1 >= num2)
+        if (currValue >= prevValue)
         {
-          ulong num3 = num1 - num2;
-          hashtable.Add((object) "replacementValue", (object) num3.ToString());
+          ulong deltaVal = currValue - prevValue;
+          result.Add("replacementValue", deltaVal.ToString());
         }
         else if (manager.IsDeviceResetDetected)
         {
           if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-            ScanDetailManagerV3Support.Logger.Error((object) "203 Device has been rebooted.");
-          hashtable.Add((object) "errorMsg", (object) ("203 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_006")));
+            ScanDetailManagerV3Support.Logger.Error("203 Device has been rebooted.");
+          result.Add("errorMsg", "203 " + NLocalMsg.Get_Exception_String("AG_ERR_DEF_006"));
         }
         else
         {
           // Wrap delta = max - previous + current. For example, with a max of 4294967295, previous
           // 4294967290 and current 5, the result is 10. This is one short of true modular
           // arithmetic unless the max already allows for that.
-          ulong num3 = var.getUnitMaxSize() - num2 + num1;
+          ulong deltaVal = var.getUnitMaxSize() - prevValue + currValue;
           if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-            ScanDetailManagerV3Support.Logger.Debug((object) ("SNMP CounterWrap: uCurrentValue: " + (object) num1 + " uPreviousValue:" + (object) num2 + " Result:" + (object) num3));
-          hashtable.Add((object) "replacementValue", (object) num3.ToString());
+            ScanDetailManagerV3Support.Logger.Debug("SNMP CounterWrap: uCurrentValue: " + currValue + " uPreviousValue:" + prevValue + " Result:" + deltaVal);
+          result.Add("replacementValue", deltaVal.ToString());
         }
       }
       else
       {
         if (ScanDetailManagerV3Support.Logger.IsErrorEnabled)
-          ScanDetailManagerV3Support.Logger.Error((object) ("102 Cannot apply delta value recipe on non integer type for variable named: " + var.getName()));
-        hashtable.Add((object) "errorMsg", (object) ("102 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_016", var.getName())));
+          ScanDetailManagerV3Support.Logger.Error("102 Cannot apply delta value recipe on non integer type for variable named: " + var.getName());
+        result.Add("errorMsg", "102 " + NLocalMsg.Get_Exception_String("AG_ERR_SNMP_016", var.getName()));
       }
-      return hashtable;
+      return result;
     }
 
     public void printValues()
     {
-      foreach (SnmpScanDetail snmpScanDetail in (IEnumerable) this.scanDetailHash.Values)
+      foreach (SnmpScanDetail snmpScanDetail in this.scanDetailHash.Values)
       {
         if (ScanDetailManagerV3Support.Logger.IsDebugEnabled)
-          ScanDetailManagerV3Support.Logger.Debug((object) (snmpScanDetail.ScanDetailName + ": " + snmpScanDetail.Recipe + ",  " + snmpScanDetail.UnitType));
+          ScanDetailManagerV3Support.Logger.Debug(snmpScanDetail.ScanDetailName + ": " + snmpScanDetail.Recipe + ",  " + snmpScanDetail.UnitType);
         snmpScanDetail.print();
       }
     }
