@@ -19,17 +19,16 @@ namespace dradaria.agent.module.snmp.v3support
     private ISnmpClient client;
 
     static SnmpClientV3Support() {
-      AgentLog agentLog = new AgentLog(log4net.LogManager.GetLogger(typeof (SnmpClientV3Support)), null, null);
-      SnmpClientV3Support.Logger = agentLog;
+      SnmpClientV3Support.Logger = new AgentLog(log4net.LogManager.GetLogger(typeof (SnmpClientV3Support)), null, null);
     }
 
     public SnmpClientV3Support(SnmpConfigV3Support config)
     {
       this.cfg = config;
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("SnmpClientV3Support: " + this.snmpVersionNumber));
+        SnmpClientV3Support.Logger.Debug("SnmpClientV3Support: " + this.snmpVersionNumber);
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("ApplianceConfig.Instance.EnableValtemexV1V2: " + (object) ApplianceConfig.Instance.EnableValtemexV1V2));
+        SnmpClientV3Support.Logger.Debug("ApplianceConfig.Instance.EnableValtemexV1V2: " + ApplianceConfig.Instance.EnableValtemexV1V2);
       // The appliance flag picks the ValteMex-based v1/v2 client family. The v3 client is the
       // same either way.
       if (ApplianceConfig.Instance.EnableValtemexV1V2)
@@ -77,34 +76,34 @@ namespace dradaria.agent.module.snmp.v3support
     private void SetClientSolar(string v)
     {
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) "Inside set client Solar: ");
+        SnmpClientV3Support.Logger.Debug("Inside set client Solar: ");
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
+        SnmpClientV3Support.Logger.Debug("SnmpClientV3Support: " + this.cfg.SnmpVersion);
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("ApplianceConfig.Instance.EnableValtemexV1V2: " + (object) ApplianceConfig.Instance.EnableValtemexV1V2));
+        SnmpClientV3Support.Logger.Debug("ApplianceConfig.Instance.EnableValtemexV1V2: " + ApplianceConfig.Instance.EnableValtemexV1V2);
       if (v == "1")
       {
-        this.client = (ISnmpClient) new SNMPV2V1SwClient(this.cfg);
+        this.client = new SNMPV2V1SwClient(this.cfg);
       }
       else
       {
         if (v == "2")
         {
-          this.client = (ISnmpClient) new SNMPV2V1SwClient(this.cfg);
+          this.client = new SNMPV2V1SwClient(this.cfg);
           return;
         }
         if (v == "3")
         {
           if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.ONSITE && SnmpClientV3Support.Logger.IsDebugEnabled)
-            SnmpClientV3Support.Logger.Debug((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
-          this.client = (ISnmpClient) new SnmpV3Client(this.cfg);
+            SnmpClientV3Support.Logger.Debug("SnmpClientV3Support: " + this.cfg.SnmpVersion);
+          this.client = new SnmpV3Client(this.cfg);
         }
         else
         {
           if (SnmpClientV3Support.Logger.IsErrorEnabled)
-            SnmpClientV3Support.Logger.Error((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
+            SnmpClientV3Support.Logger.Error("SnmpClientV3Support: " + this.cfg.SnmpVersion);
           if (SnmpClientV3Support.Logger.IsErrorEnabled)
-            SnmpClientV3Support.Logger.Error((object) ("Unsupported SNMP version: " + v));
+            SnmpClientV3Support.Logger.Error("Unsupported SNMP version: " + v);
           throw new Exception(NLocalMsg.Get_Exception_String("AG_ERR_SNMP_020", 2) + ":" + v);
         }
       }
@@ -116,18 +115,18 @@ namespace dradaria.agent.module.snmp.v3support
     private void SetClient(string v)
     {
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
+        SnmpClientV3Support.Logger.Debug("SnmpClientV3Support: " + this.cfg.SnmpVersion);
       if (SnmpClientV3Support.Logger.IsDebugEnabled)
-        SnmpClientV3Support.Logger.Debug((object) ("ApplianceConfig.Instance.EnableValtemexV1V2: " + (object) ApplianceConfig.Instance.EnableValtemexV1V2));
+        SnmpClientV3Support.Logger.Debug("ApplianceConfig.Instance.EnableValtemexV1V2: " + ApplianceConfig.Instance.EnableValtemexV1V2);
       if (v == "1")
       {
-        this.client = (ISnmpClient) new SnmpV2V1Client(this.cfg);
+        this.client = new SnmpV2V1Client(this.cfg);
       }
       else
       {
         if (v == "2")
         {
-          this.client = (ISnmpClient) new SnmpV2V1Client(this.cfg);
+          this.client = new SnmpV2V1Client(this.cfg);
           return;
         }
         if (v == "3")
@@ -135,18 +134,18 @@ namespace dradaria.agent.module.snmp.v3support
           if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.ONSITE)
           {
             if (SnmpClientV3Support.Logger.IsDebugEnabled)
-              SnmpClientV3Support.Logger.Debug((object) "Agent SNMP V3 ");
+              SnmpClientV3Support.Logger.Debug("Agent SNMP V3 ");
             if (SnmpClientV3Support.Logger.IsDebugEnabled)
-              SnmpClientV3Support.Logger.Debug((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
+              SnmpClientV3Support.Logger.Debug("SnmpClientV3Support: " + this.cfg.SnmpVersion);
           }
-          this.client = (ISnmpClient) new SnmpV3Client(this.cfg);
+          this.client = new SnmpV3Client(this.cfg);
         }
         else
         {
           if (SnmpClientV3Support.Logger.IsErrorEnabled)
-            SnmpClientV3Support.Logger.Error((object) ("SnmpClientV3Support: " + this.cfg.SnmpVersion));
+            SnmpClientV3Support.Logger.Error("SnmpClientV3Support: " + this.cfg.SnmpVersion);
           if (SnmpClientV3Support.Logger.IsErrorEnabled)
-            SnmpClientV3Support.Logger.Error((object) ("Unsupported SNMP version: " + v));
+            SnmpClientV3Support.Logger.Error("Unsupported SNMP version: " + v);
           throw new Exception(NLocalMsg.Get_Exception_String("AG_ERR_SNMP_020", 2) + ":" + v);
         }
       }
@@ -166,7 +165,7 @@ namespace dradaria.agent.module.snmp.v3support
     {
       // This logs snmpVersionNumber, which is only set through its property and not by the
       // constructor.
-      SnmpClientV3Support.Logger.InfoFormat("SnmpClient updateVariables version [{0}] targetIndex [{1}] ", (object) this.snmpVersionNumber, (object) targetIndex);
+      SnmpClientV3Support.Logger.InfoFormat("SnmpClient updateVariables version [{0}] targetIndex [{1}] ", this.snmpVersionNumber, targetIndex);
       this.client.updateVariables(snmpVarList, oidToKeyHash, targetIndex);
     }
 

@@ -19,8 +19,7 @@ namespace dradaria.agent.module.snmp.v3support
     private SNMPV3Config v3 = new SNMPV3Config();
 
     static SnmpConfigV3Support() {
-      AgentLog agentLog = new AgentLog(log4net.LogManager.GetLogger(typeof (SnmpConfigV3Support)), null, null);
-      SnmpConfigV3Support.logger = agentLog;
+      SnmpConfigV3Support.logger = new AgentLog(log4net.LogManager.GetLogger(typeof (SnmpConfigV3Support)), null, null);
     }
 
     public string SnmpVersion
@@ -88,7 +87,7 @@ namespace dradaria.agent.module.snmp.v3support
           else
           {
             IPAddress address;
-            string str = val;
+            string resolved = val;
             // A host name is resolved once, here, to its first IPv4 address. If there is none, the
             // name is kept as given. Dns.GetHostEntry throws if the lookup fails.
             if (!IPAddress.TryParse(val, out address))
@@ -97,14 +96,14 @@ namespace dradaria.agent.module.snmp.v3support
               {
                 if (hostAddress.AddressFamily == AddressFamily.InterNetwork)
                 {
-                  str = hostAddress.ToString();
+                  resolved = hostAddress.ToString();
                   break;
                 }
               }
             }
-            SnmpConfigV3Support.logger.DebugFormat("ip cached value [{0}]", (object) str);
-            this.v2v1.TargetUri = str;
-            this.v3.TargetUri = str;
+            SnmpConfigV3Support.logger.DebugFormat("ip cached value [{0}]", resolved);
+            this.v2v1.TargetUri = resolved;
+            this.v3.TargetUri = resolved;
           }
         }
         else if (Keys.SNMP_TIMEOUT.ToLower().Equals(lower))
@@ -178,30 +177,30 @@ namespace dradaria.agent.module.snmp.v3support
     /// </summary>
     public string getValidationError()
     {
-      bool flag = false;
-      string str = (string) null;
+      bool missing = false;
+      string error = null;
       StringBuilder stringBuilder = new StringBuilder();
       if (this.snmpVersion == "3")
       {
         if (this.V3.TargetUri == null || this.V3.TargetUri.Length == 0)
         {
-          flag = true;
+          missing = true;
           stringBuilder.Append(NLocalMsg.Get_Exception_String("AG_ERR_MIS_003", 3));
         }
         else if (this.V3.SnmpV3Port == 0)
         {
-          flag = true;
+          missing = true;
           stringBuilder.Append(NLocalMsg.Get_Exception_String("AG_ERR_MIS_005", 3));
         }
         else if (this.V3.SnmpVersion == null || this.V3.SnmpVersion.Length == 0)
         {
-          flag = true;
+          missing = true;
           stringBuilder.Append(NLocalMsg.Get_Exception_String("AG_ERR_MIS_006", 3));
         }
-        if (flag)
-          str = stringBuilder.ToString();
+        if (missing)
+          error = stringBuilder.ToString();
       }
-      return str;
+      return error;
     }
   }
 }
