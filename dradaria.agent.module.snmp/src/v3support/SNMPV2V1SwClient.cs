@@ -52,7 +52,7 @@ namespace dradaria.agent.module.snmp.v3support
 				requestGetNext.OIDs.Add(trimmedrootOid);
 				string nextOID = null;
 				string trimmedNextOID = null;
-				string rvalV3 = null;
+				string returnedVal = null;
 				int i = 0;
 				for (;; )
 				{
@@ -66,12 +66,12 @@ namespace dradaria.agent.module.snmp.v3support
 						nextOID = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].OID;
 						trimmedNextOID = trimming(nextOID); /* this is used for compare and recurstion */
 						Logger.InfoFormat("nextOID [{0}]  trimmedNextOID [{1}] trimmedrootOid[{2}] ", nextOID, trimmedNextOID, trimmedrootOid);
-						rvalV3 = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].Value;
+						returnedVal = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].Value;
 
 						// The value is compared as text against these sentinel strings; a match
 						// throws GenericException, which the catch below turns into
 						// InvalidParameterException.
-						switch (rvalV3)
+						switch (returnedVal)
 						{
 							case "OID_TYPE_NOSUCHOBJECT":
 								throw new dradaria.agent.framework.exception.GenericException("SNMPV3 Exception OID_TYPE_NOSUCHOBJECT.");
@@ -94,13 +94,13 @@ namespace dradaria.agent.module.snmp.v3support
 							break;
 						}
 
-						if (string.IsNullOrEmpty(rvalV3))
+						if (string.IsNullOrEmpty(returnedVal))
 						{
-							rvalV3 = "";
+							returnedVal = "";
 						}
 						// Values are matched exactly after trimming whitespace; a null or empty
 						// device value is treated as "" so the comparison cannot throw.
-						if (targetValue.Equals(rvalV3.Trim()))
+						if (targetValue.Equals(returnedVal.Trim()))
 						{
 							string rootOIDIndex = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].OID.ToString();
 							if (oidString.StartsWith("."))
@@ -291,13 +291,13 @@ namespace dradaria.agent.module.snmp.v3support
 						nextOID = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].OID;
 						trimmedNextOID = trimming(nextOID);
 						Logger.InfoFormat("nextOID [{0}]  trimmedNextOID [{1}] trimmedrootOid[{2}] ", nextOID, trimmedNextOID, trimmedRootOid);
-						string rvalV3 = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].Value;
-						Logger.InfoFormat("v3returnedVal is [{0}] ", rvalV3);
+						string returnedVal = responseSyncGetNext.OIDs[responseSyncGetNext.OIDs.Count - 1].Value;
+						Logger.InfoFormat("v3returnedVal is [{0}] ", returnedVal);
 						// go on to next oid
 						Logger.InfoFormat("about to clear [{0}] rootOid [{1}]", requestGetNext.OIDs.Count, rootOid);
 						requestGetNext.OIDs.Clear();
 						Logger.InfoFormat("nextOID [{0}] ", nextOID);
-						switch (rvalV3)
+						switch (returnedVal)
 						{
 							case "OID_TYPE_NOSUCHOBJECT":
 								throw new dradaria.agent.framework.exception.GenericException("SNMPV3 Exception OID_TYPE_NOSUCHOBJECT.");
@@ -518,8 +518,7 @@ namespace dradaria.agent.module.snmp.v3support
 
 		public string snmpGet(string oidStr)
 		{
-			string value = snmpGet(oidStr, false);
-			return value;
+			return snmpGet(oidStr, false);
 		}
 
 		/// <summary>

@@ -63,10 +63,10 @@ namespace dradaria.agent.module.snmp.v3support
             String nextOID = null;
             String trimmedNextOID = null;
             String v3returnedVal = null;
-            int zcount = 0;
+            int steps = 0;
             // The 5000 cap stops a device that keeps returning OIDs inside the subtree from
             // looping forever. Hitting the cap returns null, the same as not finding the value.
-            while (zcount < 5000)
+            while (steps < 5000)
             {
                 try
                 {
@@ -187,7 +187,7 @@ namespace dradaria.agent.module.snmp.v3support
 
                     throw new Exception("SNMP exception with Error: " + e.Message);
                 }
-                zcount++;
+                steps++;
             }
             if (Logger.IsWarnEnabled)
             {
@@ -336,9 +336,9 @@ namespace dradaria.agent.module.snmp.v3support
             request.OIDs.Add(baseOID);
             String nextOID = null;
             String trimmedNextOID = null;
-            int zcount = 0;
+            int steps = 0;
             String v3returnedVal = null;
-            while (zcount < 5000)
+            while (steps < 5000)
             {
                 try
                 {
@@ -429,7 +429,7 @@ namespace dradaria.agent.module.snmp.v3support
 
                     throw new Exception("SNMP exception with Error: " + e.Message);
                 }
-                zcount++;
+                steps++;
             }
             // Reaching 5000 steps keeps the indexes gathered so far and only logs a warning.
             if (Logger.IsWarnEnabled)
@@ -445,18 +445,18 @@ namespace dradaria.agent.module.snmp.v3support
         /// </summary>
         public static bool isPrintableASCII(String str)
         {
-            bool k = true;
+            bool printable = true;
 
             try
             {
-                k = str.All(b => b >= 32 && b <= 127);
+                printable = str.All(b => b >= 32 && b <= 127);
             }
             catch (Exception)
             {
 
             }
 
-            return k;
+            return printable;
         }
 
 
@@ -513,11 +513,11 @@ namespace dradaria.agent.module.snmp.v3support
                         requestOid = new Oid(each_key);
                     }
 
-                    String t = (String)oidToKeyHash[each_key];
+                    String varName = (String)oidToKeyHash[each_key];
 
                     // There is no null check on this lookup. A name missing from snmpVarList fails
                     // at getName and is rewrapped by the outer catch.
-                    SnmpVariable snmpVar = (SnmpVariable)snmpVarList[t];
+                    SnmpVariable snmpVar = (SnmpVariable)snmpVarList[varName];
 
                     name = snmpVar.getName();
 
@@ -786,8 +786,7 @@ namespace dradaria.agent.module.snmp.v3support
          * */
         public string snmpGet(string oidStr)
         {
-		    bool bTreatAsNormalString = false;
-            return snmpGet(oidStr, bTreatAsNormalString);
+            return snmpGet(oidStr, false);
         }
 
         /// <summary>
@@ -796,7 +795,7 @@ namespace dradaria.agent.module.snmp.v3support
         /// </summary>
         public uint getSystemUptime()
         {
-            uint up_tick = 0;
+            uint uptime = 0;
             string oidStr = "1.3.6.1.2.1.1.3.0";
 
             String v3returnedVal=snmpGet(oidStr);
@@ -805,7 +804,7 @@ namespace dradaria.agent.module.snmp.v3support
             // names the target.
             if (v3returnedVal != null)
             {
-                up_tick=UInt32.Parse(v3returnedVal);
+                uptime=UInt32.Parse(v3returnedVal);
             }
             else
             {
@@ -816,7 +815,7 @@ namespace dradaria.agent.module.snmp.v3support
                 throw new GenericException(NLocalMsg.Get_Exception_String("AG_ERR_SNMP_019", 2) + ":" + targetUri);
             }
 
-            return up_tick;
+            return uptime;
         }
 
         /// <summary>
@@ -831,10 +830,10 @@ namespace dradaria.agent.module.snmp.v3support
 
                 //Build SNMP package
                 request.IPAddress = cfg.TargetUri;
-                request.Retries = (int)cfg.SnmpV3Retry;
+                request.Retries = cfg.SnmpV3Retry;
                 request.Timeout = TimeSpan.FromMilliseconds(cfg.SnmpV3Timeout);
                 request.SNMPVersion = 3;
-                request.TargetPort = (int)cfg.SnmpV3Port;
+                request.TargetPort = cfg.SnmpV3Port;
 
                 if (Logger.IsDebugEnabled)
                 {
@@ -951,10 +950,10 @@ namespace dradaria.agent.module.snmp.v3support
 
                 //Build SNMP package
                 request.IPAddress = cfg.TargetUri;
-                request.Retries = (int)cfg.SnmpV3Retry;
+                request.Retries = cfg.SnmpV3Retry;
                 request.Timeout = TimeSpan.FromMilliseconds(cfg.SnmpV3Timeout);
                 request.SNMPVersion = 3;
-                request.TargetPort = (int)cfg.SnmpV3Port;
+                request.TargetPort = cfg.SnmpV3Port;
 
                 if (Logger.IsDebugEnabled)
                 {
