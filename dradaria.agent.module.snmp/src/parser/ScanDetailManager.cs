@@ -70,8 +70,7 @@ namespace dradaria.agent.module.snmp.parser
 
         public System.Collections.ArrayList getScanDetailList()
         {
-            System.Collections.ArrayList l = new System.Collections.ArrayList (scanDetailHash.Values);
-            return (l);
+            return new System.Collections.ArrayList (scanDetailHash.Values);
         }
         
         /// <summary>
@@ -80,7 +79,6 @@ namespace dradaria.agent.module.snmp.parser
         /// </summary>
         public DTOResponse processRecipe (GroupManager groupManager, string taskId)
         {
-            DTOResponse dtoResponse = null;
             string errMsg = null;
             T_Data data = new T_Data();
             data.TaskID = int.Parse(taskId);
@@ -258,15 +256,13 @@ namespace dradaria.agent.module.snmp.parser
                             if (Logger.IsDebugEnabled)
                                 Logger.Debug("Nowepoch: " + nowepoch);
                             
-                            ulong deviceEpoch2 = deviceEpoch;
-
                             if (Logger.IsDebugEnabled)
-                                Logger.Debug("deviceEpoch: " + deviceEpoch2);
+                                Logger.Debug("deviceEpoch: " + deviceEpoch);
                             // A device time ahead of local time would underflow the unsigned
                             // subtraction, so it is reported as an error.
-                            if (nowepoch >= deviceEpoch2)
+                            if (nowepoch >= deviceEpoch)
                             {
-                                ulong epochcalcValue = nowepoch - deviceEpoch2;
+                                ulong epochcalcValue = nowepoch - deviceEpoch;
                                 if (Logger.IsDebugEnabled)
                                     Logger.Debug("Nowepoch - deviceEpoch: " + epochcalcValue);
                                 value = epochcalcValue.ToString();
@@ -320,8 +316,7 @@ namespace dradaria.agent.module.snmp.parser
                 data.Cooked = cookedDataArray ;
             }
             T_Data [] dataArray = {data};
-            dtoResponse = new DTOResponse(dataArray);
-            return (dtoResponse);
+            return new DTOResponse(dataArray);
         }
 
          /// <summary>
