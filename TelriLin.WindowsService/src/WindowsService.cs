@@ -470,9 +470,9 @@ namespace TelriLin.WindowsService
             _logger.Debug($"Enter >>> {FullClassName}.WaitForServiceStatus(\"{serviceController.ServiceName}\", {status}, {retryPeriod}, {waitingTimeout})");
 
             _logger.Debug($"Waiting until {serviceController.ServiceName} service has status {status}...");
-            var tickCount = DateTime.Now;
+            var startTime = DateTime.Now;
             while (serviceController.Status != status &&
-                   DateTime.Now.Subtract(tickCount).TotalMilliseconds < waitingTimeout)
+                   DateTime.Now.Subtract(startTime).TotalMilliseconds < waitingTimeout)
             {
                 _logger.Debug($"Current {serviceController.ServiceName} service status is {serviceController.Status}");
                 _logger.Debug($"Retrying in {retryPeriod / 1000} second...");
@@ -483,10 +483,10 @@ namespace TelriLin.WindowsService
             if (serviceController.Status == ServiceControllerStatus.Stopped &&
                 status == ServiceControllerStatus.Stopped)
             {
-                WaitForProcessEnd(retryPeriod, waitingTimeout - (int)DateTime.Now.Subtract(tickCount).TotalMilliseconds);
+                WaitForProcessEnd(retryPeriod, waitingTimeout - (int)DateTime.Now.Subtract(startTime).TotalMilliseconds);
             }
 
-            if (DateTime.Now.Subtract(tickCount).TotalMilliseconds >= waitingTimeout)
+            if (DateTime.Now.Subtract(startTime).TotalMilliseconds >= waitingTimeout)
             {
                 _logger.Error($"Waited over {waitingTimeout / 1000 / 60} minutes for changing {serviceController.ServiceName} service status. Giving up.");
             }
@@ -499,9 +499,9 @@ namespace TelriLin.WindowsService
             _logger.Debug($"Enter >>> {FullClassName}.WaitForProcessEnd({retryPeriod}, {waitingTimeout})");
 
             _logger.Debug("Waiting until current process ends...");
-            var tickCount = DateTime.Now;
+            var startTime = DateTime.Now;
             while (_windowsServiceHelper.CurrentProcessRunningCount() > 1 &&
-                   DateTime.Now.Subtract(tickCount).TotalMilliseconds < waitingTimeout)
+                   DateTime.Now.Subtract(startTime).TotalMilliseconds < waitingTimeout)
             {
                 _logger.Debug("Current process is still alive");
                 _logger.Debug($"Retrying in {retryPeriod / 1000} second...");
