@@ -11,7 +11,7 @@ using dradaria.agent.probe;
 namespace AgentHost
 {
     /// <summary>
-    /// The agent's discovery job for one target: builds the asset scanner (019) from the task's
+    /// The agent's discovery job for one target: builds the asset scanner (dradaria.agent.module.asset) from the task's
     /// parameters (Keys.* SNMP settings, WmiUserName, WmiPassword, MibOids "oid:index;oid:"),
     /// prints the prechecks, scans and prints the rows and the completion event.
     /// </summary>

@@ -5,7 +5,7 @@ using System.Threading;
 using CYMEVIA.Diagnostics.Contract;
 
 /// <summary>
-/// Drives the diagnostics engine folder that 023 builds through ContractFactory:
+/// Drives the diagnostics engine folder that CYMEVIA.Diagnostics builds through ContractFactory:
 /// Diagnostics.exe ENGINE_FOLDER [ZIP_FILE] [DAYS]
 /// </summary>
 internal static class Program

@@ -11,7 +11,7 @@ using AdministrationClient = FileCacheServiceAgent.Administration.Client.Adminis
 namespace FileCache
 {
     /// <summary>
-    /// Example of the file cache client libraries (010, 013): has the running service cache a URL,
+    /// Example of the file cache client libraries: has the running service cache a URL,
     /// fetches the cached file into a folder and prints the cache statistics.
     /// </summary>
     internal static class Program

@@ -1,4 +1,4 @@
-// Stand-in for the remote control helper program that 025's unattended and script-logic tasks
+// Stand-in for the remote control helper program that the remote control module's unattended and script-logic tasks
 // download and start with the name of the INI file they wrote (the real program sets up the
 // remote control session or runs the script-logic install). This one reads the [RemoteControl]
 // section of that INI, checks that the FileNameN files it lists are in its folder and writes

@@ -13,7 +13,7 @@ using Xunit;
 namespace Dradaria.Tests
 {
     /// <summary>
-    /// Runs 022's PatchMonitorV2.Execute on data files that stand for the device: the agent's
+    /// Runs the patch monitor's PatchMonitorV2.Execute on data files that stand for the device: the agent's
     /// patch files in the configuration folder, Windows Update data for the WUApiLib stand-in and
     /// the wuauserv entry of the WMI stand-in.
     /// </summary>

@@ -17,7 +17,7 @@ using Xunit;
 namespace Dradaria.Tests
 {
     /// <summary>
-    /// Runs 025's tasks through RemoteExecution.Execute. Needs what .ci/run sets up: sshd on
+    /// Runs the remote control module's tasks through RemoteExecution.Execute. Needs what .ci/run sets up: sshd on
     /// 127.0.0.1:22 with the user rctunnel (password Tunnel-Pass-1) and plink.
     /// </summary>
     public class RemoteExecutionTests : IDisposable

@@ -33,7 +33,7 @@ namespace FileCacheServiceAgent.Tests
         }
 
         /// <summary>
-        /// The service's administration object itself, for the calls that the 010 client does not offer.
+        /// The service's administration object itself, for the calls that the administration client does not offer.
         /// </summary>
         private static FileCacheServiceAgent.Administration.Administration RemoteAdministration =>
             (FileCacheServiceAgent.Administration.Administration)Activator.GetObject(typeof(FileCacheServiceAgent.Administration.Administration), "ipc://CacheService/Administration");

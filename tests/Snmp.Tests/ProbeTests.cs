@@ -13,7 +13,7 @@ using Xunit;
 namespace Snmp.Tests
 {
     /// <summary>
-    /// 020's SNMP device scans and 019's asset scanner against the snmpd of stubs/snmpd and the
+    /// The probe's SNMP device scans and the asset scanner against the snmpd of stubs/snmpd and the
     /// sshd on 127.0.0.1:22 that .ci/run starts.
     /// </summary>
     public class ProbeTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace Snmp.Tests
 {
     /// <summary>
-    /// 026's SNMP client against the snmpd of stubs/snmpd (127.0.0.1 UDP 161, started by .ci/run
+    /// The snmp module's SNMP client against the snmpd of stubs/snmpd (127.0.0.1 UDP 161, started by .ci/run
     /// or stubs/snmpd/start-snmpd.sh).
     /// </summary>
     public class SnmpClientTests

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Snmp.Tests
 {
-    /// <summary>The SNMP monitoring task of 026, run as the agent runs it, against snmpd.</summary>
+    /// <summary>The SNMP monitoring task of the snmp module, run as the agent runs it, against snmpd.</summary>
     public class SnmpMonitorTests
     {
         private static T_Data Run(SnmpMonitor task, int taskId, Hashtable parameters)

@@ -11,7 +11,7 @@ using Xunit;
 namespace TelriLin.Tests
 {
     /// <summary>
-    /// 014's WMI and DISM utilities on the stand-ins of stubs/ (copied beside the tests).
+    /// TelriLin.Common's WMI and DISM utilities on the stand-ins of stubs/ (copied beside the tests).
     /// </summary>
     public class WindowsStandInTests
     {

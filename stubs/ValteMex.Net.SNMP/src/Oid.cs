@@ -1,5 +1,5 @@
 // Stand-in for Org.Snmp.Snmp_pp.Oid of SNMP++.NET (a Windows-only C++/CLI library): the only
-// member of it that the snmp module (026) uses, an OID built from and turned back into text.
+// member of it that the snmp module uses, an OID built from and turned back into text.
 namespace Org.Snmp.Snmp_pp
 {
 	public class Oid

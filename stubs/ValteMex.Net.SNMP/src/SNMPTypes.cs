@@ -1,5 +1,5 @@
 // Stand-in for the maker's ValteMex.Net.SNMP library (not to be had): the request, response and
-// value types that the snmp module (026) uses, with the members it calls. SNMPManager does the work.
+// value types that the snmp module uses, with the members it calls. SNMPManager does the work.
 using System;
 using System.Collections.Generic;
 

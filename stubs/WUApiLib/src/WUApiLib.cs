@@ -1,6 +1,6 @@
 // Stand-in for the Windows Update Agent COM library (wuapi.dll, WUApiLib), which exists only on
 // Windows. It holds the members that the patch monitor's WindowsUpdate (Framework) and the file
-// cache diagnostic tool (011) call and answers them from a data file that stands for this
+// cache diagnostic tool call and answers them from a data file that stands for this
 // machine's Windows Update state: the file named by the environment variable WUAPI_UPDATES_FILE,
 // else WUApiLib.updates.xml beside this assembly.
 //
