@@ -37,7 +37,11 @@ namespace dradaria.agent.framework.util
 
         public static bool IsRunning(string serviceName)
         {
-            ManagementObject service = Find(serviceName);
+            return IsRunning(Find(serviceName));
+        }
+
+        private static bool IsRunning(ManagementObject service)
+        {
             return service != null && "Running".Equals(service["State"]);
         }
 
@@ -50,7 +54,7 @@ namespace dradaria.agent.framework.util
         public static void StopService(string serviceName, bool waitForStop, TimeSpan timeout)
         {
             ManagementObject service = Find(serviceName);
-            if (service != null && "Running".Equals(service["State"]))
+            if (IsRunning(service))
                 Invoke(service, serviceName, "StopService", null);
         }
 
@@ -69,7 +73,7 @@ namespace dradaria.agent.framework.util
                 Invoke(service, serviceName, "ChangeStartMode", parameters);
             }
             // Changing the start mode leaves State as it was.
-            if (service == null || !"Running".Equals(service["State"]))
+            if (!IsRunning(service))
                 Invoke(service, serviceName, "StartService", null);
         }
     }

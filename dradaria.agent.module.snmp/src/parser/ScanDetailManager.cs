@@ -72,6 +72,15 @@ namespace dradaria.agent.module.snmp.parser
         {
             return new System.Collections.ArrayList (scanDetailHash.Values);
         }
+
+        /// <summary>
+        /// Replaces every space-separated token of the recipe that equals token. Only whole tokens
+        /// are replaced, so "$a" leaves "$ab" as it is.
+        /// </summary>
+        internal static string ReplaceToken(string recipe, string token, string value)
+        {
+            return string.Join(" ", Array.ConvertAll(recipe.Split(' '), part => part == token ? value : part));
+        }
         
         /// <summary>
         /// Builds one T_Data for the task. Scan details run in sorted key order and stop at the
@@ -126,8 +135,7 @@ namespace dradaria.agent.module.snmp.parser
                         }
                             
                         string repValue = (string)h["replacementValue"];
-                        // Only whole tokens are replaced, so "$a" leaves "$ab" as it is.
-                        scanRecipe = string.Join(" ", Array.ConvertAll(scanRecipe.Split(' '), part => part == token ? repValue : part));
+                        scanRecipe = ReplaceToken(scanRecipe, token, repValue);
                     }
                 }
                 

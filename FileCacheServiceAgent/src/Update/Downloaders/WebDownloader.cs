@@ -98,7 +98,7 @@ namespace FileCacheServiceAgent.Update.Downloaders
                 catch (WebException we)
                 {
                     _log.Debug($"Cannot download file {di.URL} using proxy {proxySettings}. Retrying with different proxy settings. Error message: {we.Message}");
-                    HandleWebException(we, ref di, ref attempt);
+                    HandleWebException(we, di);
                     continue;
                 }
                 finally
@@ -115,7 +115,7 @@ namespace FileCacheServiceAgent.Update.Downloaders
             return proxy?.Address?.ToString();
         }
 
-        private void HandleWebException(WebException we, ref DownloadInfo di, ref int attempt)
+        private void HandleWebException(WebException we, DownloadInfo di)
         {
             // Check if Inner exception is Unexpected EOF error
             if (we.InnerException != null && we.InnerException.Message.Contains("Received an unexpected EOF"))

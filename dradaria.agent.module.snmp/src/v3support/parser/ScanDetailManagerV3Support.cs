@@ -141,7 +141,7 @@ namespace dradaria.agent.module.snmp.v3support.parser
               break;
             else
               replacementValue = (string) recipeVariable["replacementValue"];
-            recipe = string.Join(" ", Array.ConvertAll(recipe.Split(' '), token => token == variableToken ? replacementValue : token));
+            recipe = dradaria.agent.module.snmp.parser.ScanDetailManager.ReplaceToken(recipe, variableToken, replacementValue);
           }
         }
         string value = null;
